@@ -24,6 +24,8 @@ namespace RepoGeral
         internal const int MaximumBytes = 512 * 1024;
         internal const int MaximumEntries = 8192;
         internal const int MaximumPlayers = 256;
+        internal const int SupportedSaveVersion = 1;
+        internal const long MaxNativeFileBytes = 8L * 1024 * 1024;
 
         internal static readonly string[] Groups = {
             "runStats", "itemsPurchased", "itemsPurchasedTotal", "itemsUpgradesPurchased", "itemBatteryUpgrades",

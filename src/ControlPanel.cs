@@ -418,8 +418,8 @@ namespace RepoGeral
                         module("Objeto", ItemEditor.DrawPanel);
                         break;
                     case 6:
-                        if (worldTab == 0) module("Entradas", LateJoin.DrawPanel);
-                        else if (worldTab == 1) module("Sala", SessionTools.DrawPanel);
+                        if (worldTab == 0) module("Sala", LateJoin.DrawPanel);
+                        else if (worldTab == 1) module("Sessão", SessionTools.DrawPanel);
                         else module("Mundo", WorldTools.DrawPanel);
                         break;
                     case 7:

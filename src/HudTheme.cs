@@ -522,7 +522,7 @@ namespace RepoGeral
             return value;
         }
         internal static void Button(string title, Action action, bool enabled = true, bool primary = false, bool danger = false) { _ = Skin; bool previousEnabled = GUI.enabled; try { GUI.enabled = previousEnabled && enabled; if (GUILayout.Button(L.T(title), primary ? primaryStyle : danger ? dangerStyle : skin.button, GUILayout.MinHeight(42f))) { UiFeedback.Click(); RuntimeSupport.Safe(action); } } finally { GUI.enabled = previousEnabled; } }
-        internal static int Tabs(int current, string[] titles)
+        internal static int Tabs(int current, params string[] titles)
         {
             _ = Skin; int selected = current; GUILayout.BeginHorizontal();
             // Returns current unless a tab was clicked. The current tab uses the primary style.

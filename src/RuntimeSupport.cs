@@ -119,7 +119,7 @@ internal static class RuntimeSupport
 	public static string PlayerName(PlayerAvatar avatar) => Clean(avatar ? SemiFunc.PlayerGetName(avatar) : "Jogador desconectado");
 	public static T[] Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 	public static void Button(string label, Action action, bool enabled = true) => HudTheme.Button(label, action, enabled, false, false);
-	public static string TextField(string id, string value, int maxLength, params GUILayoutOption[] options)
+	public static string TextField(string id, string value, int maxLength = 40, params GUILayoutOption[] options)
 	{
 		// The prefixed control name lets focus on this field be checked or set by name.
 		GUI.SetNextControlName("RepoGeral_Text_" + id);

@@ -181,6 +181,11 @@ namespace RepoGeral
                     Observe(found);
             }
 
+            public void Observe(Component component)
+            {
+                if (component is T member && Eligible(member)) members[member.GetInstanceID()] = member;
+            }
+
             /// <summary>
             /// Prunes members that are no longer eligible and returns only active ones. The same
             /// array instance is returned while contents and order are unchanged, so callers must

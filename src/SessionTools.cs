@@ -233,11 +233,11 @@ internal static class SessionTools {
 
     public static void DrawDiagnostics() {
         HudTheme.Hint("Informações deste computador para ajudar no teste.");
-        if (HudTheme.Foldout("sala_filtro", "Proteção contra avisos falsos", open: false)) {
+        if (HudTheme.Foldout("sala_filtro", "Proteção contra avisos falsos", initiallyOpen: false)) {
             filterKick.Value = HudTheme.Toggle(filterKick.Value, "Filtrar expulsões falsas", "Ignora avisos de quem não tem autoridade. Expulsões legítimas e desconexões continuam valendo.");
             HudTheme.Hint(filteredKicks + " avisos ignorados neste computador.");
         }
-        if (HudTheme.Foldout("sala_plugins", "Mods carregados neste perfil", open: false)) {
+        if (HudTheme.Foldout("sala_plugins", "Mods carregados neste perfil", initiallyOpen: false)) {
             HudTheme.Button("Conferir mods locais", RefreshConflicts, true, false); HudTheme.Notice(conflicts.Length == 0 ? "Somente R.O.P.E carregado neste perfil." : "Outros mods: " + string.Join(", ", conflicts), conflicts.Length != 0);
             HudTheme.Hint("Mods que alteram a mesma função podem conflitar. Esta lista não revela os mods de outros jogadores.");
         }

@@ -886,7 +886,7 @@ namespace RepoGeral
             }
         }
 
-        internal static string TranslatedName(string technical, string fallback, int number)
+        internal static string TranslatedName(string technical, string fallback, int number = 0)
         {
             // Example: "Valuable Vase 2" becomes "Vase 2", which has no direct match. The root
             // "Vase" does, giving "Vaso 2". "Enemy - Clown(Clone)" becomes "Clown", giving

@@ -769,16 +769,16 @@ namespace RepoGeral
             {
                 EnemyParent parent = enemy.GetComponentInParent<EnemyParent>();
                 HudTheme.Section(parent ? VisualTools.Localize(parent.enemyNameLocalized, "Monstro") : "Monstro");
-                bool value = HudTheme.Toggle(IsFrozen(enemy), "Congelar", action: true);
+                bool value = HudTheme.Toggle(IsFrozen(enemy), "Congelar");
                 if (value != IsFrozen(enemy))
                     SetFrozen(enemy, value);
                 value = HudTheme.Toggle(IsBlind(enemy), "Bloquear visão", "O monstro ainda pode ouvir.", true);
                 if (value != IsBlind(enemy))
                     SetBlind(enemy, value);
-                value = HudTheme.Toggle(IsPacified(enemy), "Suspender perseguição", action: true);
+                value = HudTheme.Toggle(IsPacified(enemy), "Suspender perseguição");
                 if (value != IsPacified(enemy))
                     SetPacified(enemy, value);
-                value = HudTheme.Toggle(IsFollowing(enemy), "Seguir você", action: true);
+                value = HudTheme.Toggle(IsFollowing(enemy), "Seguir você");
                 if (value != IsFollowing(enemy))
                     SetFollowing(enemy, value);
                 HudTheme.Hint("Seguir ou suspender perseguição não impede todo ataque especial nem dano por contato.");

@@ -1,0 +1,142 @@
+// The start: does BepInEx's and the game's part for the plug-in. It boots the game stand-in, creates the Plugin
+// component as BepInEx's chain-loader does, runs frames and passes on a player's keys, clicks and typed text,
+// read one command a line from standard input. The tests drive the plug-in through the same Session.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using GameStandIn;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+
+namespace RepoGeral.Example
+{
+    public sealed class Session : ILogListener
+    {
+        public readonly List<string> Log = new List<string>();
+        public Plugin Plugin { get; private set; }
+        public string Root { get; }
+        public bool Echo { get; set; }
+
+        /// <summary>A fresh game under <paramref name="root"/>, in the main menu unless told otherwise, with the plug-in loaded.</summary>
+        public Session(string root, bool echo = true, Action<Session> beforePlugin = null)
+        {
+            Root = Path.GetFullPath(root); Echo = echo;
+            Paths.SetRoot(Root);
+            Chainloader.Reset();
+            foreach (ILogListener old in BepInEx.Logging.Logger.Listeners.OfType<Session>().ToList()) BepInEx.Logging.Logger.Listeners.Remove(old);
+            foreach (ILogListener console in BepInEx.Logging.Logger.Listeners.OfType<ConsoleLogListener>().ToList()) BepInEx.Logging.Logger.Listeners.Remove(console);
+            BepInEx.Logging.Logger.Listeners.Add(this);
+            Engine.EchoLog = echo;
+            GameHost.Boot(Path.Combine(Root, "game"));
+            GameHost.MainMenu();
+            beforePlugin?.Invoke(this);
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            Chainloader.ManagerObject = manager;
+            Plugin = manager.AddComponent<Plugin>();
+            Chainloader.Register(Plugin);
+            Engine.Frame();
+        }
+
+        public void LogEvent(object sender, LogEventArgs e)
+        {
+            string line = e.ToString();
+            Log.Add(line);
+            if (Echo) Console.WriteLine(line);
+        }
+
+        public void Dispose() { }
+
+        /// <summary>Runs one command line and returns what it prints (besides the log).</summary>
+        public string Run(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return "";
+            int space = line.IndexOf(' ');
+            string verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant(), rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "frames": Engine.Frames(rest.Length == 0 ? 1 : int.Parse(rest)); return "";
+                case "key": InputHost.Tap(ParseKey(rest)); Engine.Frame(); return "";
+                case "hold": InputHost.Press(ParseKey(rest)); Engine.Frame(); return "";
+                case "release": InputHost.Release(ParseKey(rest)); Engine.Frame(); return "";
+                case "click":
+                {
+                    int occurrence = 0, hash = rest.LastIndexOf(" #", StringComparison.Ordinal);
+                    if (hash > 0 && int.TryParse(rest.Substring(hash + 2), out int n)) { occurrence = n - 1; rest = rest.Substring(0, hash); }
+                    GuiHost.Click(rest, occurrence); Engine.Frame();
+                    return string.IsNullOrEmpty(GuiHost.LastClickResult) ? "" : "click: " + GuiHost.LastClickResult;
+                }
+                case "type": GuiHost.Type(rest); Engine.Frame(); return string.IsNullOrEmpty(GuiHost.LastTypeResult) ? "" : "type: " + GuiHost.LastTypeResult;
+                case "slide":
+                {
+                    int cut = rest.LastIndexOf(' ');
+                    GuiHost.Slide(rest.Substring(0, cut), float.Parse(rest.Substring(cut + 1), System.Globalization.CultureInfo.InvariantCulture)); Engine.Frame();
+                    return string.IsNullOrEmpty(GuiHost.LastSlideResult) ? "" : "slide: " + GuiHost.LastSlideResult;
+                }
+                case "hover": GuiHost.Hover(rest.Length == 0 ? null : rest); Engine.Frame(); return "";
+                case "screen": return string.Join(Environment.NewLine, GuiHost.ScreenText);
+                case "controls": return GuiHost.Dump();
+                case "menu": GameHost.MainMenu(); return "";
+                case "lobbymenu": GameHost.LobbyMenu(); return "";
+                case "lobby": case "truck": GameHost.Truck(); return "";
+                case "level": GameHost.Level(); return "";
+                case "shop": GameHost.Shop(); return "";
+                case "arena": GameHost.Arena(); return "";
+                case "host": GameHost.HostRoom(rest.Replace(" public", "").Trim().Length == 0 ? "Sala" : rest.Replace(" public", "").Trim(), rest.EndsWith("public")); return "";
+                case "guest": GameHost.AddGuest(rest); Engine.Frame(); return "";
+                case "leave": GameHost.RemoveGuest(rest); Engine.Frame(); return "";
+                case "look": PlayerController.instance.AimAt(Find(rest).position); Engine.Frame(); return "";
+                case "grab":
+                {
+                    var target = Find(rest).GetComponentInParent<PhysGrabObject>();
+                    if (!target) return "grab: " + rest + " is not an object";
+                    PlayerController.instance.AimAt(target.transform.position);
+                    PlayerAvatar.instance.physGrabber.GrabObject(target); Engine.Frame(); return "";
+                }
+                case "drop": PlayerAvatar.instance.physGrabber.ReleaseObject(-1, 0.1f); Engine.Frame(); return "";
+                case "config": return File.Exists(Plugin.Config.ConfigFilePath) ? File.ReadAllText(Plugin.Config.ConfigFilePath) : "";
+                case "quit": UnityEngine.Object.Destroy(Plugin.gameObject); Engine.Frame(); return "";
+                default: return "unknown command: " + verb;
+            }
+        }
+
+        static Key ParseKey(string name) => (Key)Enum.Parse(typeof(Key), name, true);
+
+        /// <summary>A guest's avatar by guest name, else the first live object whose name is or contains the text.</summary>
+        public static Transform Find(string name)
+        {
+            Guest guest = GameHost.FindGuest(name);
+            if (guest != null && guest.Avatar) return guest.Avatar.transform;
+            Transform[] all = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+            return all.FirstOrDefault(t => t.name == name)
+                ?? all.FirstOrDefault(t => t.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
+                ?? throw new ArgumentException("Nothing named " + name);
+        }
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string root = args.Length > 0 ? args[0] : Path.Combine("example", "run");
+            var session = new Session(root);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                try
+                {
+                    string output = session.Run(line);
+                    if (output.Length > 0) Console.WriteLine(output);
+                }
+                catch (Exception error) { Console.WriteLine("error: " + error.Message); }
+            }
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Linq;
+using RepoGeral.Example;
+using UnityEngine.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RepoGeral.Tests
+{
+    /// <summary>A fresh game with the plug-in loaded, driven like the example: keys, clicks, typed text.</summary>
+    public abstract class PluginTest : IDisposable
+    {
+        protected readonly Session S;
+        protected PluginTest() { S = new Session(Path.Combine(Path.GetTempPath(), "repogeral-tests", Guid.NewGuid().ToString("N")), echo: false); }
+        public virtual void Dispose() { try { Directory.Delete(S.Root, true); } catch (IOException) { } }
+
+        protected string Run(params string[] lines) { string last = ""; foreach (string line in lines) last = S.Run(line); return last; }
+        protected string Screen => string.Join("\n", GuiHost.ScreenText);
+        protected void Click(string text, int occurrence = 1)
+        {
+            string result = S.Run("click " + text + (occurrence > 1 ? " #" + occurrence : ""));
+            Assert.True(result.Length == 0, result);
+        }
+        protected bool Logged(string text) => S.Log.Any(l => l.Contains(text));
+    }
+}
