@@ -255,6 +255,21 @@ namespace GameStandIn
 
         public static Guest FindGuest(string name) => guests.Find(g => g.Name == name);
 
+        /// <summary>The guest walks: its client sends one movement update of its avatar (isMoving, new position) per frame.</summary>
+        public static void MoveGuest(string name, Vector3 step, int packets = 6)
+        {
+            Guest guest = FindGuest(name) ?? throw new ArgumentException("No guest named " + name);
+            if (!guest.Avatar) throw new InvalidOperationException(name + " has no avatar in this scene.");
+            Vector3 position = guest.Avatar.transform.position;
+            for (int i = 0; i < packets; i++)
+            {
+                position += step;
+                PhotonHost.ReceiveSerialize(guest.Player, guest.Avatar.photonView, position, guest.Avatar.transform.rotation, true,
+                    step.normalized, 1f, false, false, 40);
+                Engine.Frame();
+            }
+        }
+
         /// <summary>
         /// The local player joins, as a guest, a room whose master client is simulated (PhotonHost.JoinRoomAsGuest), and
         /// plays the level the master announces (default: the truck). Returns the master.
@@ -556,13 +571,22 @@ namespace GameStandIn
             Register(ExtractionPointPath, point);
         }
 
+        /// <summary>A valuable prefab, plus its volume (LevelGenerator.ValuableVolumePrefix) holding a copy as a child.</summary>
         static GameObject Valuable(string path, Vector3 size, float mass, float min, float max)
         {
-            GameObject go = Body(Path.GetFileName(path), size, mass, new Color(0.9f, 0.75f, 0.2f), true);
-            ValuableObject valuable = go.AddComponent<ValuableObject>();
-            valuable.valueMin = min;
-            valuable.valueMax = max;
-            return Register(path, go);
+            GameObject Build()
+            {
+                GameObject go = Body(Path.GetFileName(path), size, mass, new Color(0.9f, 0.75f, 0.2f), true);
+                ValuableObject valuable = go.AddComponent<ValuableObject>();
+                valuable.valueMin = min;
+                valuable.valueMax = max;
+                return go;
+            }
+            GameObject volume = new GameObject("Valuable Volume " + Path.GetFileName(path));
+            volume.AddComponent<PhotonView>();
+            Build().transform.SetParent(volume.transform, false);
+            Register(LevelGenerator.ValuableVolumePrefix + Path.GetFileName(path), volume);
+            return Register(path, Build());
         }
 
         static void RegisterValuables()

@@ -41,6 +41,9 @@ public class LevelGenerator : MonoBehaviourPun
     bool modulesReadySent, playerSpawnedSent;
 
     public bool NavMeshReady => navMeshBuildState == NavMeshBuildState.Done;
+    /// <summary>A level valuable is spawned inside its volume (the prefab at this prefix + the valuable's prefab name,
+    /// holding the valuable as a child) when there is one, so the valuable is a child view of the volume.</summary>
+    public static string ValuableVolumePrefix = "Level/Valuable Volume/";
 
     void Awake()
     {
@@ -230,7 +233,11 @@ public class LevelGenerator : MonoBehaviourPun
         foreach (LevelValuables preset in Level.ValuablePresets) if (preset) prefabs.AddRange(preset.All());
         if (prefabs.Count == 0) return;
         for (int i = 0; i < Level.ValuableAmount; i++)
-            NetworkSpawn(prefabs[i % prefabs.Count].ResourcePath, ModuleCenter(ContentModule(i)) + GridSpot(ContentRound(i), 1.5f), Quaternion.identity);
+        {
+            PrefabRef prefab = prefabs[i % prefabs.Count];
+            string volume = ValuableVolumePrefix + prefab.PrefabName;
+            NetworkSpawn(Resources.Load<GameObject>(volume) ? volume : prefab.ResourcePath, ModuleCenter(ContentModule(i)) + GridSpot(ContentRound(i), 1.5f), Quaternion.identity);
+        }
     }
 
     void SpawnItems()

@@ -181,6 +181,7 @@ public class PlayerDeathHead : MonoBehaviour
 	public PlayerCosmetics playerCosmetics;
 	public bool setup;
 	public bool triggered;
+	public float inTruckTimer;
 
 	private void Awake()
 	{
@@ -203,6 +204,18 @@ public class PlayerDeathHead : MonoBehaviour
 		{
 			playerCosmetics.SetupCosmetics(false, true, new System.Collections.Generic.List<int>(playerAvatar.playerCosmetics.cosmeticEquippedRaw));
 			playerCosmetics.SetupColors(false, (int[])playerAvatar.playerCosmetics.colorsEquipped.Clone());
+		}
+	}
+
+	/// <summary>A head brought into the truck revives its player after a moment (host side).</summary>
+	private void Update()
+	{
+		bool inTruck = triggered && physGrabObject && physGrabObject.roomVolumeCheck && physGrabObject.roomVolumeCheck.inTruck;
+		inTruckTimer = inTruck ? inTruckTimer + Time.deltaTime : 0f;
+		if (inTruckTimer >= 1f && playerAvatar && playerAvatar.deadSet && SemiFunc.IsMasterClientOrSingleplayer())
+		{
+			inTruckTimer = 0f;
+			playerAvatar.Revive(true);
 		}
 	}
 
