@@ -97,9 +97,11 @@ namespace RepoGeral.Example
                     var target = Find(rest).GetComponentInParent<PhysGrabObject>();
                     if (!target) return "grab: " + rest + " is not an object";
                     PlayerController.instance.AimAt(target.transform.position);
-                    PlayerAvatar.instance.physGrabber.GrabObject(target); Engine.Frame(); return "";
+                    InputHost.MousePress(0); PlayerAvatar.instance.physGrabber.GrabObject(target); Engine.Frame(); return "";
                 }
-                case "drop": PlayerAvatar.instance.physGrabber.ReleaseObject(-1, 0.1f); Engine.Frame(); return "";
+                case "drop": InputHost.MouseRelease(0); PlayerAvatar.instance.physGrabber.ReleaseObject(-1, 0.1f); Engine.Frame(); return "";
+                case "mouseclick": InputHost.MouseClick(rest.Length == 0 ? 0 : int.Parse(rest)); Engine.Frame(); return "";
+                case "press": { bool done = rest.StartsWith("text ") ? MenuHost.Type(rest.Substring(5)) : MenuHost.Click(rest); Engine.Frame(); return done ? "" : "press: no enabled game-menu button or pop-up for " + rest; }
                 case "config": return File.Exists(Plugin.Config.ConfigFilePath) ? File.ReadAllText(Plugin.Config.ConfigFilePath) : "";
                 case "quit": UnityEngine.Object.Destroy(Plugin.gameObject); Engine.Frame(); return "";
                 default: return "unknown command: " + verb;

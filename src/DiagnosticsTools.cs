@@ -62,6 +62,8 @@ namespace RepoGeral
             // Captures are stored in a folder beside the configuration file.
             directory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(config.ConfigFilePath), "RepoGeral", "diagnosticos");
             clock.Restart();
+            // Deadlines measured on the previous run of the clock would lie in its future.
+            nextSample = nextAutomatic = nextUnityError = 0;
             initialized = true;
             UnityEngine.Application.logMessageReceived += UnityError;
         }

@@ -151,8 +151,8 @@ namespace RepoGeral
             int current = (int)SceneManager.GetActiveScene().handle;
             // On a scene change, the last scan's slot-to-name map becomes the restore list, but
             // only for the host with the option on. Requests are allowed for 45 seconds after the
-            // change.
-            if (current != scene)
+            // change. A scene without an inventory (the reload scene between stages) is skipped.
+            if (current != scene && Inventory.instance)
             {
                 pending.Clear();
                 if (keepBetweenStages.Value && RuntimeSupport.IsHost)

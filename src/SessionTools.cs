@@ -73,7 +73,7 @@ internal static class SessionTools {
     }
 
     static string RoomTitle() {
-        string name = RuntimeSupport.Clean(nameText).Trim();
+        string name = RuntimeSupport.Clean(nameText).TrimStart();
         // Checks the raw text first. The cleaned, prefix-stripped name is checked again below, so
         // a name that is only a tag like "[ROPE] " is rejected.
         if (string.IsNullOrWhiteSpace(nameText)) throw new ArgumentException("Digite um nome para a sala.");
@@ -82,7 +82,7 @@ internal static class SessionTools {
         if (name.StartsWith("[REPO GERAL] ", StringComparison.OrdinalIgnoreCase)) name = name.Substring("[REPO GERAL] ".Length);
         if (name.StartsWith("[ROPE] ", StringComparison.OrdinalIgnoreCase)) name = name.Substring("[ROPE] ".Length);
         if (name.StartsWith("[R.O.P.E] ", StringComparison.OrdinalIgnoreCase)) name = name.Substring("[R.O.P.E] ".Length);
-        if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("Digite um nome para a sala.");
+        name = name.Trim(); if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("Digite um nome para a sala.");
         if (prefix.Value) name = "[R.O.P.E] " + name;
         // The cut to 60 happens after the prefix is added, so with the option on the prefix uses
         // 10 of the 60 characters.
@@ -251,7 +251,7 @@ internal static class SessionTools {
         // Our lobby-type entry is restored before the patches are removed.
         RestorePublicSaving();
         if (harmony != null) harmony.UnpatchSelf();
-        saveTask = null;
+        saveTask = null; savesLoaded = false; chosenSave = confirmSave = "";
         ClosePanel = null;
     }
 

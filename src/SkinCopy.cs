@@ -859,7 +859,7 @@ internal static class SkinCopy
     }
     private static void RenamePreset(int slot)
     {
-        var requested = RuntimeSupport.Clean(presetNameDrafts[slot]).Trim();
+        var requested = string.IsNullOrWhiteSpace(presetNameDrafts[slot]) ? "" : RuntimeSupport.Clean(presetNameDrafts[slot]).Trim();
         if (string.IsNullOrWhiteSpace(requested)) { status = "Digite um nome para este visual."; PublishStatus(); return; }
         presetNames[slot].Value = requested.Substring(0, Math.Min(32, requested.Length));
         presetNameDrafts[slot] = PresetName(slot);

@@ -180,7 +180,8 @@ public class RoundDirector : MonoBehaviourPun
         if (!SemiFunc.IsMasterClientOrSingleplayer() || extractionPointActive) return;
         PhotonView view = PhotonView.Find(photonViewID);
         ExtractionPoint point = view ? view.GetComponent<ExtractionPoint>() : null;
-        if (!point || point.isLocked || point.currentState != ExtractionPoint.State.Idle) return;
+        // Only the point's own button checks its lock and state; a request that arrives late is honoured as it is.
+        if (!point) return;
         if (SemiFunc.IsMultiplayer()) photonView.RPC("ExtractionPointActivateRPC", RpcTarget.All, photonViewID);
         else ExtractionPointActivateRPC(photonViewID, default);
     }

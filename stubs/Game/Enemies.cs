@@ -295,10 +295,7 @@ public class EnemyVision : MonoBehaviour
         Vector3 delta = player.transform.position + Vector3.up - eye;
         distance = delta.magnitude;
         if (distance > visionRange || (distance > proximityRange && Vector3.Angle(transform.forward, delta) > visionAngle)) return false;
-        Transform self = Enemy && Enemy.EnemyParent ? Enemy.EnemyParent.transform : transform;
-        foreach (RaycastHit hit in Enemy.SortedHits(eye, delta.normalized, distance, self))
-            return hit.collider.GetComponentInParent<PlayerAvatar>() == player;
-        return true;
+        return SemiFunc.PlayerVisionCheckPosition(eye, eye + delta, visionRange, player, false);
     }
 }
 
@@ -468,7 +465,7 @@ public class EnemyHealth : MonoBehaviour
     }
 }
 
-/// <summary>An enemy orb (a valuable). It registers with the director when it appears, protected for a moment.</summary>
+/// <summary>An enemy orb (a valuable). It registers with the director when it appears, protected for a moment; it explodes when it breaks.</summary>
 public class EnemyValuable : MonoBehaviour
 {
     public PhysGrabObject physGrabObject;
@@ -484,6 +481,18 @@ public class EnemyValuable : MonoBehaviour
     {
         if (physGrabObject) physGrabObject.OverrideIndestructible(3f);
         if (EnemyDirector.instance && SemiFunc.IsMasterClientOrSingleplayer()) EnemyDirector.instance.AddEnemyValuable(this);
+    }
+
+    public float explosionRadius = 3f;
+    public int explosionDamage = 30;
+
+    /// <summary>A breaking orb explodes: players within explosionRadius get hurt.</summary>
+    public void Explode()
+    {
+        if (!GameDirector.instance) return;
+        foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
+            if (player && player.playerHealth && (player.transform.position - transform.position).sqrMagnitude <= explosionRadius * explosionRadius)
+                player.playerHealth.HurtOther(explosionDamage, transform.position, false, -1);
     }
 }
 

@@ -28,6 +28,10 @@ namespace GameStandIn
         public bool AvatarReported, ModulesReady, SpawnReported, Loaded, VoiceAnnounced;
         /// <summary>The guest's client sends these reports on its own (turn off to stall it at a step).</summary>
         public bool AutoReport = true;
+        /// <summary>Its look (palette index per SemiFunc.CosmeticType, accessory ids), sent once its avatar exists.</summary>
+        public int[] Colors;
+        public int[] Cosmetics;
+        internal bool lookSent;
         internal int sceneHandle = int.MinValue, deliveredMark;
         internal bool reloadReported, avatarRequested;
 
@@ -37,7 +41,7 @@ namespace GameStandIn
             LateJoiner = late;
             Avatar = null; Voice = null;
             AvatarReported = ModulesReady = SpawnReported = Loaded = VoiceAnnounced = false;
-            reloadReported = avatarRequested = false;
+            reloadReported = avatarRequested = lookSent = false;
             deliveredMark = PhotonHost.DeliveredTo(Player).Count;
         }
 
@@ -213,6 +217,10 @@ namespace GameStandIn
             PhotonHost.CreateRoom(name, isPublic, game ? game.maxPlayers : 6);
             if (game) { game.SetLobbyType(isPublic ? GameManager.LobbyTypes.Public : GameManager.LobbyTypes.Private); game.SetConnectRandom(isPublic); game.localTest = false; }
             if (DataDirector.instance) DataDirector.instance.networkServerName = name;
+            // The host's Steam lobby beside the Photon room (SteamLobbyManager keeps it; private unless the room is public).
+            SteamLobbyManager steam = SteamLobbyManager.instance;
+            Steamworks.Data.Lobby? lobby = steam ? Steamworks.SteamMatchmaking.CreateLobbyAsync(game ? game.maxPlayers : 6).Result : null;
+            if (lobby.HasValue) { steam.currentLobby = lobby.Value; steam.privateLobby = !isPublic; steam.lobbyLocked = false; }
             PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 { { "server_name", name }, { "curScn", SceneManager.GetActiveScene().name } });
             RunManager run = RunManager.instance;
@@ -235,7 +243,10 @@ namespace GameStandIn
             while (guests.Exists(g => g.SteamId == SteamIdFor(index))) index++;
             string steamId = SteamIdFor(index);
             Player player = PhotonHost.AddRemotePlayer(name, steamId);
-            var guest = new Guest { Name = name, SteamId = steamId, Player = player };
+            int palette = MetaManager.instance ? Math.Max(1, MetaManager.instance.colors.Count) : 1, accessories = MetaManager.instance ? MetaManager.instance.cosmeticAssets.Count : 0;
+            var guest = new Guest { Name = name, SteamId = steamId, Player = player, Colors = new int[MetaManager.ColorSlots],
+                Cosmetics = accessories > 0 ? new[] { index % accessories } : new int[0] };
+            for (int i = 0; i < guest.Colors.Length; i++) guest.Colors[i] = (index * 3 + i) % palette;
             guests.Add(guest);
             Scene active = SceneManager.GetActiveScene();
             guest.ResetScene(active.handle, LevelGenerator.Instance && LevelGenerator.Instance.Generated);
@@ -254,6 +265,16 @@ namespace GameStandIn
         }
 
         public static Guest FindGuest(string name) => guests.Find(g => g.Name == name);
+
+        /// <summary>The guest's client applies its look (Colors, Cosmetics) to its avatar and syncs it, as PlayerCosmetics does.</summary>
+        public static void SendLook(Guest guest)
+        {
+            if (!guest.Avatar || !guest.Avatar.playerCosmetics) return;
+            guest.lookSent = true;
+            PhotonView view = guest.Avatar.playerCosmetics.photonView;
+            PhotonHost.ReceiveRpc(guest.Player, view, "SetupCosmeticsRPC", new object[] { (int[])guest.Cosmetics.Clone() });
+            PhotonHost.ReceiveRpc(guest.Player, view, "SetupColorsRPC", new object[] { (int[])guest.Colors.Clone() });
+        }
 
         /// <summary>The guest walks: its client sends one movement update of its avatar (isMoving, new position) per frame.</summary>
         public static void MoveGuest(string name, Vector3 step, int packets = 6)
@@ -353,6 +374,7 @@ namespace GameStandIn
             }
             PlayerAvatar own = guest.Avatar;
             if (!own) return;
+            if (!guest.lookSent) SendLook(guest);
             if (!guest.AvatarReported)
             {
                 if (!GameDirector.instance || !GameDirector.instance.PlayerList.Contains(own)) return;
@@ -440,6 +462,7 @@ namespace GameStandIn
                 (i % 3 == 0 ? enemies.enemiesDifficulty1 : i % 3 == 1 ? enemies.enemiesDifficulty2 : enemies.enemiesDifficulty3).Add(enemySetups[i]);
             new GameObject("Item Manager").AddComponent<ItemManager>();
             if (SemiFunc.IsLevelShop(level)) new GameObject("Shop Manager").AddComponent<ShopManager>();
+            RenderSettings.fog = true; // the level scene's lighting
             GameObject camera = new GameObject("Main Camera");
             camera.tag = "MainCamera";
             camera.AddComponent<Camera>();
@@ -529,7 +552,8 @@ namespace GameStandIn
             if (module) root.AddComponent<Module>().mega = mega;
             GameObject floor = Node("Floor", root.transform, new Vector3(0f, -0.25f, 0f));
             floor.tag = "Walkable";
-            Shape(floor, new Vector3(size, 0.5f, size), new Color(0.35f, 0.3f, 0.25f));
+            // 2 m longer along X than the room, so the rooms LevelGenerator puts in a row (ModuleSpacing apart) join.
+            Shape(floor, new Vector3(size + 2f, 0.5f, size), new Color(0.35f, 0.3f, 0.25f));
             float corner = size * 0.3f;
             foreach (Vector3 offset in new[] { Vector3.zero, new Vector3(corner, 0f, corner), new Vector3(-corner, 0f, -corner) })
                 Node("Level Point", root.transform, offset).AddComponent<LevelPoint>().inStartRoom = truck;
@@ -541,8 +565,9 @@ namespace GameStandIn
                 point.inStartRoom = true;
                 BoxCollider inside = truckPoint.AddComponent<BoxCollider>();
                 inside.isTrigger = true;
-                inside.size = new Vector3(5f, 4f, 5f);
-                inside.center = new Vector3(0f, 2f, 0f);
+                // Reaches a little under the floor, so a player standing on it counts as inside.
+                inside.size = new Vector3(5f, 4.5f, 5f);
+                inside.center = new Vector3(0f, 1.75f, 0f);
                 Node("Truck Safety Spawn Point", root.transform, new Vector3(0f, 0.1f, -3f)).AddComponent<TruckSafetySpawnPoint>();
             }
             for (int i = 0; i < spawnPoints; i++)

@@ -243,6 +243,15 @@ public class ItemToggle : MonoBehaviour
         onToggle = ItemEvents.Owned(onToggle, gameObject);
     }
 
+    /// <summary>The local player holding the item switches it with the Interact key.</summary>
+    void Update()
+    {
+        PhysGrabber grabber = PhysGrabber.instance;
+        PhysGrabObject body = grabber ? GetComponent<PhysGrabObject>() : null;
+        if (!body || !body.playerGrabbing.Contains(grabber) || !InputManager.instance || !InputManager.instance.KeyDown(InputKey.Interact)) return;
+        ToggleItem(!toggleState, grabber.playerAvatar && grabber.playerAvatar.photonView ? grabber.playerAvatar.photonView.ViewID : -1);
+    }
+
     public void ToggleItem(bool toggle, int player = -1)
     {
         if (disabled) return;

@@ -1,5 +1,5 @@
 // Stand-in for the game's uGUI menus: MenuManager (page stack, selection, text pop-up), MenuPage, MenuPageIndex,
-// MenuPageServerList (Photon room list with search and paging), MenuPageLobby + MenuPlayerListed (lobby roster),
+// MenuPageMain, MenuPageServerList (Photon room list with search and paging), MenuPageLobby + MenuPlayerListed (lobby roster),
 // MenuPagePopUpTextInput, MenuButton, MenuSelectableElement, MenuSelectionBox, MenuLoadingGraphics, GameplayManager,
 // and the host helper GameStandIn.MenuHost (click menu buttons by label, type into the pop-up).
 using System;
@@ -140,6 +140,7 @@ public class MenuManager : MonoBehaviour
 	private void Update()
 	{
 		openPages.RemoveAll(page => !page);
+		if (openPages.Count == 0) OpenLevelPage();
 		if (currentMenuPage == null || !currentMenuPage) { if (openPages.Count > 0) SetCurrent(openPages[openPages.Count - 1]); else currentMenuPage = null; }
 		if (!currentMenuPage || Keyboard.current == null) return;
 		Keyboard keyboard = Keyboard.current;
@@ -152,6 +153,14 @@ public class MenuManager : MonoBehaviour
 			MenuButton button = currentMenuIDTransform.GetComponentInParent<MenuButton>();
 			if (button) button.OnClick();
 		}
+	}
+
+	/// <summary>A ready menu level shows its page: the main page in the main menu, the roster in the lobby menu.</summary>
+	private void OpenLevelPage()
+	{
+		if (!LevelGenerator.Instance || !LevelGenerator.Instance.Generated || !RunManager.instance || RunManager.instance.restarting) return;
+		if (SemiFunc.IsMainMenu()) PageOpen(MenuPageIndex.Main);
+		else if (SemiFunc.RunIsLobbyMenu()) PageOpen(MenuPageIndex.Lobby);
 	}
 
 	/// <summary>Keyboard navigation: an element's explicit links first, otherwise the page's list order.</summary>
@@ -275,6 +284,15 @@ public class MenuButton : MonoBehaviour
 		if (button) button.onClick.Invoke();
 		return true;
 	}
+}
+
+/// <summary>The main menu page; its public-game button opens the server list.</summary>
+public class MenuPageMain : MonoBehaviour
+{
+	/// <summary>The main menu plays offline: back from a room or the server list, the connection ends.</summary>
+	private void Start() { if (PhotonNetwork.IsConnected && !PhotonNetwork.InRoom) PhotonNetwork.Disconnect(); }
+
+	public void ButtonPublicGame() { if (MenuManager.instance) MenuManager.instance.PageOpen(MenuPageIndex.ServerList); }
 }
 
 /// <summary>The spinner of a page that waits for data.</summary>
@@ -625,12 +643,20 @@ internal static class MenuPages
 			case MenuPageIndex.ServerList: BuildServerList(root); break;
 			case MenuPageIndex.Lobby: BuildLobby(root); break;
 			case MenuPageIndex.TextInput: BuildTextInput(root); break;
+			case MenuPageIndex.Main: BuildMain(root); break;
 			default:
 				Text(root, index.ToString().ToUpperInvariant(), new Vector2(0f, 440f), new Vector2(900f, 80f), 48f);
 				MakeButton(root, "BACK", new Vector2(-760f, -460f), new Vector2(200f, 56f), page, nameof(MenuPage.ClosePage));
 				break;
 		}
 		return page;
+	}
+
+	private static void BuildMain(RectTransform root)
+	{
+		MenuPageMain main = root.gameObject.AddComponent<MenuPageMain>();
+		Text(root, "MAIN MENU", new Vector2(0f, 300f), new Vector2(800f, 70f), 48f);
+		MakeButton(root, "PUBLIC GAME", new Vector2(0f, 60f), new Vector2(320f, 56f), main, nameof(MenuPageMain.ButtonPublicGame));
 	}
 
 	private static void BuildServerList(RectTransform root)

@@ -247,6 +247,8 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public void DestroyObject(bool forced = true)
     {
         if (!forced && destroyDisable) return;
+        EnemyValuable orb = GetComponent<EnemyValuable>();
+        if (orb && SemiFunc.IsMasterClientOrSingleplayer()) orb.Explode();
         if (physGrabObject) physGrabObject.DestroyPhysGrabObject();
         else if (SemiFunc.IsMasterClientOrSingleplayer()) Destroy(gameObject);
     }

@@ -73,7 +73,9 @@ public class PhysGrabber : MonoBehaviour
 		}
 		InputManager input = InputManager.instance;
 		bool hold = input && input.KeyHold(InputKey.Grab);
-		if (grabbed && (!hold || !grabbedPhysGrabObject)) ReleaseObject(-1, 0.1f);
+		// While a menu has the game's controls disabled the beam keeps what it holds (it neither lets go nor grabs).
+		bool paused = input && input.disableControlsTimer > 0f;
+		if (grabbed && (!grabbedPhysGrabObject || (!hold && !paused))) ReleaseObject(-1, 0.1f);
 		else if (!grabbed && hold && grabDisableTimer <= 0f) RayCheck(true);
 	}
 

@@ -77,6 +77,8 @@ public class StatsManager : MonoBehaviour
     void Update()
     {
         if (!SemiFunc.MenuLevel()) timePlayed += Time.deltaTime;
+        // The master (or a single player) holds the stats itself: they are in sync once a run level is playing.
+        if (!statsSynced && !SemiFunc.MenuLevel() && SemiFunc.IsMasterClientOrSingleplayer()) statsSynced = true;
     }
 
     static IEnumerable<System.Reflection.FieldInfo> GroupFields() =>

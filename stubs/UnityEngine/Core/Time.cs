@@ -11,9 +11,11 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            s_Time = s_UnscaledTime = s_Realtime = s_FixedTime = s_FixedUnscaledTime = s_TimeSinceLevelLoadStart = 0;
+            // The clock and the frame counter belong to the process, as in Unity: a fresh game in the same process
+            // keeps them running, so static "next time"/frame marks of an earlier session never lie in the future.
+            s_TimeSinceLevelLoadStart = s_Time;
             s_DeltaTime = s_UnscaledDeltaTime = 0f;
-            s_FrameCount = 0; s_InFixed = false;
+            s_InFixed = false;
             s_TimeScale = 1f; s_FixedDeltaTime = 0.02f; s_MaximumDeltaTime = 1f / 3f;
             captureFramerate = 0;
         }

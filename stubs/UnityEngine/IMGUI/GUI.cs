@@ -271,6 +271,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
             if (image == null && Event.current != null && Event.current.type == EventType.Repaint) Debug.LogError("Texture is null");
+            GuiHost.RecordTexture(image, position);
         }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)
             => DrawTexture(position, image, scaleMode, alphaBlend, imageAspect);
@@ -278,6 +279,7 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
             if (image == null && Event.current != null && Event.current.type == EventType.Repaint) Debug.LogError("Texture is null");
+            GuiHost.RecordTexture(image, position);
         }
 
         // ---------------------------------------------------------------- groups and scroll views

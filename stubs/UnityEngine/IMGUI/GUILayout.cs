@@ -703,6 +703,8 @@ namespace UnityEngine
             if (GUILayoutUtility.InLayoutPass)
             {
                 // Sizes are unknown during Layout: keep the clip stack balanced without clamping the scroll position.
+                // GUI.BeginScrollView takes a control id in every event; so does Layout, so later ids match across passes.
+                GUIUtility.GetControlID(FocusType.Passive);
                 GuiHost.s_ScrollStack.Add(new GuiHost.ScrollState { Scroll = scrollPosition, ClipDepth = GuiHost.ClipDepth });
                 GuiHost.PushClip(new Rect(0, 0, 1, 1), -scrollPosition);
                 return scrollPosition;

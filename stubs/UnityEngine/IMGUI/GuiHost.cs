@@ -51,6 +51,11 @@ namespace UnityEngine.StandIn
         public static IReadOnlyList<string> ScreenText => s_LastText;
         /// <summary>Controls and texts drawn in the last Repaint pass, in draw order.</summary>
         public static IReadOnlyList<GuiControl> Controls => s_LastControls;
+        static List<KeyValuePair<Texture, Rect>> s_LastTextures = new List<KeyValuePair<Texture, Rect>>(), s_FrameTextures;
+        /// <summary>Textures drawn (GUI.DrawTexture, DrawTextureWithTexCoords) in the last Repaint pass, in draw order, with their screen rects.</summary>
+        public static IReadOnlyList<KeyValuePair<Texture, Rect>> Textures => s_LastTextures;
+        internal static void RecordTexture(Texture image, Rect local)
+        { if (Recording && s_FrameTextures != null && image != null) s_FrameTextures.Add(new KeyValuePair<Texture, Rect>(image, LocalToScreenRect(local))); }
         /// <summary>"" when the last queued click found and clicked its control, else the reason it did not.</summary>
         public static string LastClickResult { get; private set; } = "";
         /// <summary>"" when the last Type reached a text field, else the reason it did not.</summary>
@@ -103,6 +108,7 @@ namespace UnityEngine.StandIn
         {
             s_QueuedClick = null; s_QueuedType = null; s_QueuedSlides.Clear(); s_HoverText = null;
             s_LastControls = new List<GuiControl>(); s_LastText = new List<string>();
+            s_LastTextures = new List<KeyValuePair<Texture, Rect>>(); s_FrameTextures = null;
             LastClickResult = LastTypeResult = LastSlideResult = "";
             s_Click = null; s_TypeText = null; s_TypeFocusKey = null; s_Slides.Clear();
             s_Frame = null; InPass = false; Recording = false;
@@ -145,6 +151,7 @@ namespace UnityEngine.StandIn
             IReadOnlyList<Action> calls = onGuiCalls ?? Array.Empty<Action>();
             ResolveQueued();
             s_Frame = new List<GuiControl>();
+            s_FrameTextures = new List<KeyValuePair<Texture, Rect>>();
             try
             {
                 Vector2 mouse = s_HoverScreen ?? MouseFromInput();
@@ -181,6 +188,7 @@ namespace UnityEngine.StandIn
                 foreach (GuiControl c in s_Frame) if (!string.IsNullOrEmpty(c.Text)) texts.Add(c.Text);
                 s_LastText = texts;
                 s_Frame = null;
+                s_LastTextures = s_FrameTextures; s_FrameTextures = null;
                 FinishFrame();
             }
         }
@@ -385,6 +393,7 @@ namespace UnityEngine.StandIn
         {
             foreach (Func<GuiControl, bool> test in new Func<GuiControl, bool>[]
             {
+                c => c.Clickable && c.Text == text, c => c.Clickable && c.Tooltip == text,
                 c => c.Text == text, c => c.Tooltip == text, c => (c.Text ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0
             })
             {

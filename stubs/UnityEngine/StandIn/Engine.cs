@@ -56,7 +56,7 @@ namespace UnityEngine.StandIn
         /// <summary>Screen.width/height (default 1920x1080).</summary>
         public static void SetScreen(int width, int height) { Screen.s_Width = width; Screen.s_Height = height; }
 
-        /// <summary>Destroys every object, clears scenes, time, input, GUI, physics and navigation; then one empty active scene "Main".</summary>
+        /// <summary>Destroys every object, clears scenes, input, GUI, physics and navigation (the clock keeps running, as in one process); then one empty active scene "Main".</summary>
         public static void Reset()
         {
             if (s_InFrame) throw new InvalidOperationException("Engine.Reset cannot run inside a frame.");
