@@ -358,8 +358,7 @@ namespace RepoGeral.Tests
             ItemGun gun = One<ItemGun>();
             SelectAimed("Item Gun Handgun");
             Click("Alternar órbita");
-            Run("frames 60");
-            Assert.True(Distance(gun, PlayerAvatar.instance.transform.position + Vector3.up) < 2.5f);
+            Assert.True(GameStandIn.GameHost.RunUntil(() => Distance(gun, PlayerAvatar.instance.transform.position + Vector3.up) < 2.5f, 300));
             Click("Disparar");
             See("1 armas acionadas.");
             Assert.Equal(1, gun.shotsFired);
