@@ -96,14 +96,7 @@ namespace BepInEx
         public static string GameRootPath => root ?? Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string BepInExAssemblyDirectory => Path.Combine(BepInExRootPath, "core");
-        public static string ProcessName => "REPO";
-        public static string ExecutablePath => Path.Combine(GameRootPath, ProcessName + ".exe");
-        public static string ManagedPath => Path.Combine(GameRootPath, ProcessName + "_Data", "Managed");
 
         /// <summary>Host API: use <paramref name="gameRoot"/> as the game folder and create BepInEx/config and BepInEx/plugins.</summary>
         public static void SetRoot(string gameRoot)
