@@ -233,8 +233,6 @@ namespace BepInEx.Configuration
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             OwnerMetadata = ownerMetadata;
@@ -243,9 +241,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        /// <summary>Keys found in the file that nothing has bound yet, with their raw text.</summary>
-        public IReadOnlyDictionary<ConfigDefinition, string> OrphanedEntries => orphanedEntries;
 
         public void Reload()
         {
@@ -341,23 +336,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description, null));
 
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (ioLock)
-            {
-                if (Entries.TryGetValue(configDefinition, out ConfigEntryBase raw) && raw is ConfigEntry<T> typed)
-                {
-                    entry = typed;
-                    return true;
-                }
-                entry = null;
-                return false;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
-
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntryBase)
         {
             if (changedEntryBase == null) throw new ArgumentNullException(nameof(changedEntryBase));
@@ -381,8 +359,6 @@ namespace BepInEx.Configuration
             get { lock (ioLock) return Entries[key]; }
             set => throw new NotSupportedException("Directly setting a config entry is not supported");
         }
-
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
         public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return Entries.Keys.ToArray(); } }
         public ICollection<ConfigEntryBase> Values { get { lock (ioLock) return Entries.Values.ToArray(); } }
@@ -466,24 +442,12 @@ namespace BepInEx.Configuration
             return conv.ConvertToObject(value, valueType);
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-
         public static TypeConverter GetConverter(Type valueType)
         {
             if (valueType == null) throw new ArgumentNullException(nameof(valueType));
             if (valueType.IsEnum) return converters[typeof(Enum)];
             converters.TryGetValue(valueType, out TypeConverter result);
             return result;
-        }
-
-        public static bool AddConverter(Type type, TypeConverter converter)
-        {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            if (converter == null) throw new ArgumentNullException(nameof(converter));
-            if (CanConvert(type)) return false;
-            converters.Add(type, converter);
-            return true;
         }
 
         public static bool CanConvert(Type type) => GetConverter(type) != null;

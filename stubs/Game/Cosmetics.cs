@@ -116,22 +116,6 @@ public class MetaManager : MonoBehaviour
 		ApplyToPlayer();
 	}
 
-	/// <summary>The game's own customisation: wears or removes one accessory (one per slot), saves it and dresses the local player.</summary>
-	public void CosmeticToggle(int id)
-	{
-		if (!ValidCosmetic(id)) return;
-		if (cosmeticEquipped.Contains(id)) cosmeticEquipped.Remove(id);
-		else
-		{
-			CosmeticAsset.Slot slot = cosmeticAssets[id].type;
-			cosmeticEquipped.RemoveAll(other => other >= 0 && other < cosmeticAssets.Count && cosmeticAssets[other] && cosmeticAssets[other].type == slot);
-			cosmeticEquipped.Add(id);
-		}
-		cosmeticPreview = new List<int>(cosmeticEquipped);
-		Save();
-		ApplyToPlayer();
-	}
-
 	private void ApplyToPlayer()
 	{
 		PlayerAvatar local = PlayerAvatar.instance;
@@ -194,8 +178,6 @@ public class PlayerCosmetics : MonoBehaviour
 			return avatar && (!SemiFunc.IsMultiplayer() || (photonView && photonView.IsMine));
 		}
 	}
-
-	private bool Owned => !SemiFunc.IsMultiplayer() || (photonView && photonView.IsMine);
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void SetupCosmetics(bool _synced, bool _forced, List<int> _cosmetics)

@@ -278,12 +278,6 @@ public class ExtractionPoint : MonoBehaviourPun
         else if (currentState == State.Active) StateSet(ReadyToExtract() ? State.Success : State.Warning);
     }
 
-    /// <summary>The master cancels an active point (it goes back to Idle).</summary>
-    public void Cancel()
-    {
-        if (currentState == State.Active || currentState == State.Warning) StateSet(State.Cancel);
-    }
-
     /// <summary>Runs on every client when RoundDirector activates this point; the master sets the goal and state.</summary>
     public void ActivateLocal()
     {

@@ -75,29 +75,11 @@ public static class ES3
         return file != null && file.ContainsKey(key);
     }
 
-    public static bool FileExists(ES3Settings settings) =>
-        (settings.location == Location.Cache && cache.ContainsKey(settings.FullPath)) || File.Exists(settings.FullPath);
-
-    public static bool FileExists(string path) => FileExists(new ES3Settings(path));
-
     /// <summary>Writes the cached file to its path (creating the folder).</summary>
     public static void StoreCachedFile(ES3Settings settings)
     {
         if (!cache.TryGetValue(settings.FullPath, out JsonObject file)) throw new FileNotFoundException("No cached file for \"" + settings.FullPath + "\".");
         WriteFile(settings, file);
-    }
-
-    /// <summary>Loads a file from disk into the cache (replacing what was cached for that path).</summary>
-    public static void CacheFile(ES3Settings settings)
-    {
-        JsonObject file = ReadFile(settings) ?? throw new FileNotFoundException("File \"" + settings.FullPath + "\" could not be found.");
-        cache[settings.FullPath] = file;
-    }
-
-    public static void DeleteFile(ES3Settings settings)
-    {
-        cache.Remove(settings.FullPath);
-        if (File.Exists(settings.FullPath)) File.Delete(settings.FullPath);
     }
 
     public static void ClearCache() => cache.Clear();

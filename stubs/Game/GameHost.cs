@@ -87,7 +87,6 @@ namespace GameStandIn
         public static string DataRoot { get; private set; }
         /// <summary>Frames a level change may take before it counts as stuck.</summary>
         public static int MaxFrames { get; set; } = 3000;
-        public static IReadOnlyList<Guest> Guests => guests;
         /// <summary>The local player's avatar (null in the main menu).</summary>
         public static PlayerAvatar Local => PlayerAvatar.instance;
 

@@ -82,11 +82,8 @@ public class InputManager : MonoBehaviour
 		return disableControlsTimer <= 0f || controlsAllowed.Contains(key);
 	}
 
-	public void BindKey(InputKey key, params Key[] bound) { keys[key] = bound; }
-
 	public bool KeyDown(InputKey key) => Allowed(key) && Check(key, 0);
 	public bool KeyHold(InputKey key) => Allowed(key) && Check(key, 1);
-	public bool KeyUp(InputKey key) => Allowed(key) && Check(key, 2);
 
 	private bool Check(InputKey key, int mode)
 	{
@@ -116,9 +113,6 @@ public class InputManager : MonoBehaviour
 		float y = (keyboard[Key.W].isPressed ? 1f : 0f) - (keyboard[Key.S].isPressed ? 1f : 0f);
 		return Vector2.ClampMagnitude(new Vector2(x, y), 1f);
 	}
-
-	public float GetMovementX() => GetMovement().x;
-	public float GetMovementY() => GetMovement().y;
 
 	/// <summary>Look delta for this frame (degrees), zero while aiming is disabled.</summary>
 	public Vector2 GetAim() => Allowed(InputKey.Aim) ? aimInput : Vector2.zero;
@@ -188,14 +182,6 @@ public class ChatManager : MonoBehaviour
 
 	public void ChatActivate() { if (chatState == ChatState.Inactive) { chatState = ChatState.Active; chatMessage = ""; } }
 	public void ChatDeactivate() { chatState = ChatState.Inactive; chatMessage = ""; }
-
-	/// <summary>Another voice speaks through the chat for a while (the chat cannot be used meanwhile).</summary>
-	public void PossessChat(string message, float time)
-	{
-		chatState = ChatState.Possessed;
-		chatMessage = message ?? "";
-		possessTimer = time;
-	}
 
 	public void ChatSend()
 	{

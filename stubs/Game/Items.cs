@@ -51,7 +51,6 @@ public class Item : ScriptableObject
     public Quaternion spawnRotationOffset = Quaternion.identity;
     public Sprite icon;
     public int itemValueMin = 1, itemValueMax = 1;
-    public int maxAmount = 10, maxAmountInShop = 2;
 }
 
 /// <summary>Per-object item data: which Item it is, its price in thousands, whether it is for sale.</summary>
@@ -302,7 +301,6 @@ public class ItemManager : MonoBehaviour
 {
     public static ItemManager instance;
     public List<ItemAttributes> spawnedItems = new List<ItemAttributes>();
-    public List<Item> purchasedItems = new List<Item>();
 
     void Awake() { instance = this; }
 }

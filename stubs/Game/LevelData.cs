@@ -27,7 +27,6 @@ public class Level : ScriptableObject
     public int EnemyAmount;
     /// <summary>Priced items placed in the start room (shop levels).</summary>
     public List<string> ShopItemPaths = new List<string>();
-    public bool HasEnemies => EnemyAmount > 0;
 }
 
 /// <summary>Valuable prefabs of a level, by size class.</summary>

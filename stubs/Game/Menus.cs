@@ -28,7 +28,6 @@ public class GameplayManager : MonoBehaviour
 	public static GameplayManager instance;
 	/// <summary>Show accessories on players.</summary>
 	public bool cosmetics = true;
-	public float cameraShake = 1f;
 
 	private void Awake()
 	{
@@ -208,8 +207,6 @@ public class MenuPage : MonoBehaviour
 		foreach (MenuSelectableElement element in GetComponentsInChildren<MenuSelectableElement>(true))
 			if (!selectableElements.Contains(element)) selectableElements.Add(element);
 	}
-
-	public void PageStateSet(PageState state) { currentPageState = state; }
 
 	/// <summary>The page's own "back" button.</summary>
 	public void ClosePage()
@@ -776,20 +773,6 @@ namespace GameStandIn
 	/// <summary>Host access to the game's menus: open pages, press buttons by their label, type into the text pop-up.</summary>
 	public static class MenuHost
 	{
-		public static MenuPage Open(MenuPageIndex index) => MenuManager.instance ? MenuManager.instance.PageOpen(index) : null;
-
-		/// <summary>Labels of the visible buttons of the current page.</summary>
-		public static IReadOnlyList<string> Buttons
-		{
-			get
-			{
-				var labels = new List<string>();
-				MenuPage page = MenuManager.instance ? MenuManager.instance.currentMenuPage : null;
-				if (page) foreach (MenuButton button in page.GetComponentsInChildren<MenuButton>()) labels.Add(button.Label);
-				return labels;
-			}
-		}
-
 		/// <summary>Presses the occurrence-th visible button whose label equals the text (current page first). False if none or disabled.</summary>
 		public static bool Click(string label, int occurrence = 0)
 		{

@@ -171,7 +171,6 @@ public class GameManager : MonoBehaviour
 
     public static bool Multiplayer() => PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
 
-    public void SetGameMode(int _gameMode) { gameMode = _gameMode; }
     public void SetConnectRandom(bool _connectRandom) { connectRandom = _connectRandom; }
     public void SetLobbyType(LobbyTypes _lobbyType) { lobbyType = _lobbyType; }
 

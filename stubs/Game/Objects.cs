@@ -25,7 +25,6 @@ public class PhysGrabObject : MonoBehaviour
     float dragSaved;
 
     public bool IsIndestructible => overrideIndestructibleTimer > 0f;
-    public bool NetworkTrackerOverridden => networkTrackerOverrideTimer > 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake()
@@ -411,7 +410,6 @@ public class ValuableDirector : MonoBehaviour
 
     public static ValuableDirector instance;
     public List<CosmeticWorldObjectSetup> cosmeticWorldObjectSetups = new List<CosmeticWorldObjectSetup>();
-    public List<ValuableObject> valuableList = new List<ValuableObject>();
 
     void Awake() { instance = this; }
 }

@@ -13,7 +13,6 @@ public static class SemiFunc
     // ---- network mode ----
     public static bool IsMultiplayer() => GameManager.Multiplayer();
     public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
-    public static bool IsNotMasterClient() => IsMultiplayer() && !PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
 
     /// <summary>True when an RPC really came from the master client (always true in single player).</summary>
@@ -21,13 +20,6 @@ public static class SemiFunc
     {
         if (!IsMultiplayer()) return true;
         return _info.Sender != null && _info.Sender.IsMasterClient;
-    }
-
-    /// <summary>True when an RPC came from the owner of the given view (always true in single player).</summary>
-    public static bool OwnerOnlyRPC(PhotonMessageInfo _info, PhotonView _photonView)
-    {
-        if (!IsMultiplayer()) return true;
-        return _photonView && _info.Sender != null && _info.Sender.ActorNumber == _photonView.OwnerActorNr;
     }
 
     // ---- run / level ----
@@ -44,20 +36,11 @@ public static class SemiFunc
     public static bool IsLevelShop(Level _level) => RunManager.instance && _level && RunManager.instance.levelShop.Contains(_level);
     /// <summary>Main menu, lobby menu (waiting room) and splash screen: levels without a run in progress.</summary>
     public static bool MenuLevel() => IsMainMenu() || RunIsLobbyMenu() || IsSplashScreen();
-    public static bool LevelGenDone() => LevelGenerator.Instance && LevelGenerator.Instance.Generated;
 
     // ---- players ----
     public static List<PlayerAvatar> PlayerGetList() => GameDirector.instance ? GameDirector.instance.PlayerList : new List<PlayerAvatar>();
-    public static PlayerAvatar PlayerAvatarLocal() => PlayerAvatar.instance;
     public static string PlayerGetSteamID(PlayerAvatar _player) => _player ? _player.steamID : null;
     public static string PlayerGetName(PlayerAvatar _player) => _player ? _player.playerName : null;
-
-    public static PlayerAvatar PlayerGetFromSteamID(string _steamID)
-    {
-        foreach (PlayerAvatar player in PlayerGetList())
-            if (player && player.steamID == _steamID) return player;
-        return null;
-    }
 
     public static PlayerAvatar PlayerAvatarGetFromPhotonID(int _photonID)
     {
@@ -122,7 +105,6 @@ public static class SemiFunc
     // ---- input ----
     public static bool InputDown(InputKey _key) => InputManager.instance && InputManager.instance.KeyDown(_key);
     public static bool InputHold(InputKey _key) => InputManager.instance && InputManager.instance.KeyHold(_key);
-    public static bool InputUp(InputKey _key) => InputManager.instance && InputManager.instance.KeyUp(_key);
 
     // ---- stats and saves ----
     /// <summary>The master sends every stats dictionary to the other players.</summary>
@@ -131,7 +113,6 @@ public static class SemiFunc
         if (IsMasterClient() && PunManager.instance) PunManager.instance.SyncAllDictionaries(false);
     }
     public static int StatGetRunCurrency() => StatsManager.instance ? StatsManager.instance.GetRunStatCurrency() : 0;
-    public static void StatSetRunCurrency(int _value) { if (StatsManager.instance) StatsManager.instance.SetRunStatSet("currency", _value); }
     public static void SaveFileLoad(string _saveFileName, List<string> _saveFileBackups) { if (StatsManager.instance) StatsManager.instance.LoadGame(_saveFileName, _saveFileBackups); }
     public static void SaveFileCreate() { if (StatsManager.instance) StatsManager.instance.SaveFileCreate(); }
     public static void SaveFileSave() { if (StatsManager.instance) StatsManager.instance.SaveFileSave(); }

@@ -150,14 +150,6 @@ public class StatsManager : MonoBehaviour
         return key;
     }
 
-    /// <summary>A bought item instance is used up: it leaves the item group (and its battery entry).</summary>
-    public void ItemRemove(string _instanceName)
-    {
-        if (string.IsNullOrEmpty(_instanceName)) return;
-        item.Remove(_instanceName);
-        itemStatBattery.Remove(_instanceName);
-    }
-
     // ---- save files ----
     static string SaveRoot => Path.Combine(Application.persistentDataPath, "saves");
     static string SavePath(string name) => Path.Combine(SaveRoot, name, name + ".es3");
@@ -280,8 +272,6 @@ public class StatsManager : MonoBehaviour
         var groups = ES3.Load<Dictionary<string, Dictionary<string, int>>>("dictionaryOfDictionaries", FileSettings(SavePath(_fileName)));
         return groups.TryGetValue("runStats", out var run) && run.TryGetValue("level", out int level) ? level : 0;
     }
-
-    public string SaveFileGetDateAndTime(string _fileName) => ES3.Load<string>("dateAndTime", FileSettings(SavePath(_fileName)));
 
     /// <summary>Deletes a save folder (a lost run).</summary>
     public void SaveFileDelete(string _fileName)

@@ -35,14 +35,6 @@ namespace ExitGames.Client.Photon
             }
             return sb.Append('}').ToString();
         }
-
-        public object Clone() => new Hashtable(Count).Merged(this);
-
-        Hashtable Merged(Hashtable other)
-        {
-            foreach (var pair in (Dictionary<object, object>)other) base[pair.Key] = pair.Value;
-            return this;
-        }
     }
 
     public struct DictionaryEntryEnumerator : IEnumerator<DictionaryEntry>
@@ -53,8 +45,6 @@ namespace ExitGames.Client.Photon
         public void Reset() => enumerator.Reset();
         object IEnumerator.Current => (DictionaryEntry)enumerator.Current;
         public DictionaryEntry Current => (DictionaryEntry)enumerator.Current;
-        public object Key => enumerator.Key;
-        public object Value => enumerator.Value;
         public void Dispose() { }
     }
 
@@ -63,7 +53,6 @@ namespace ExitGames.Client.Photon
     public struct SendOptions
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
         public DeliveryMode DeliveryMode;
         public bool Encrypt;
@@ -109,11 +98,6 @@ namespace ExitGames.Client.Photon
 
     public class OperationResponse
     {
-        public byte OperationCode;
-        public short ReturnCode;
-        public string DebugMessage;
-        public Dictionary<byte, object> Parameters = new Dictionary<byte, object>();
-        public object this[byte parameterCode] => Parameters.TryGetValue(parameterCode, out object v) ? v : null;
     }
 
     public enum PeerStateValue : byte
@@ -126,26 +110,6 @@ namespace ExitGames.Client.Photon
     }
 
     public enum ConnectionProtocol : byte { Udp = 0, Tcp = 1, WebSocket = 4, WebSocketSecure = 5 }
-
-    public enum StatusCode
-    {
-        Connect = 1024,
-        Disconnect = 1025,
-        Exception = 1026,
-        ExceptionOnConnect = 1023,
-        ServerAddressInvalid = 1050,
-        DnsExceptionOnConnect = 1051,
-        SecurityExceptionOnConnect = 1022,
-        SendError = 1030,
-        ExceptionOnReceive = 1039,
-        TimeoutDisconnect = 1040,
-        DisconnectByServerTimeout = 1041,
-        DisconnectByServerUserLimit = 1042,
-        DisconnectByServerLogic = 1043,
-        DisconnectByServerReasonUnknown = 1044,
-        EncryptionEstablished = 1048,
-        EncryptionFailedToEstablish = 1049
-    }
 
     /// <summary>
     /// The connection to the server. Statistics are simulated: BytesIn/BytesOut grow with the estimated size of what
@@ -162,10 +126,6 @@ namespace ExitGames.Client.Photon
         public long BytesOut { get; set; }
         public int QueuedIncomingCommands { get; set; }
         public int ResentReliableCommands { get; set; }
-        public int SentCountAllowance { get; set; } = 7;
-        public int DisconnectTimeout { get; set; } = 10000;
-        public bool CrcEnabled { get; set; }
-        public string ServerAddress { get; set; }
 
         /// <summary>Host-settable backlog that stays queued across frames.</summary>
         public int QueuedOutgoingBacklog { get; set; }
@@ -177,16 +137,12 @@ namespace ExitGames.Client.Photon
             set { QueuedOutgoingBacklog = value; queuedThisFrame = 0; }
         }
 
-        public int ServerTimeInMilliSeconds => global::Photon.Pun.PhotonNetwork.ServerTimestamp;
-
         public bool SendOutgoingCommands()
         {
             bool had = queuedThisFrame > 0;
             queuedThisFrame = 0;
             return had;
         }
-
-        public bool DispatchIncomingCommands() => false;
 
         internal void ResetStatistics()
         {
@@ -232,7 +188,5 @@ namespace ExitGames.Client.Photon
             }
             return sb.Append('}').ToString();
         }
-
-        public static int GetTickCount() => Environment.TickCount;
     }
 }

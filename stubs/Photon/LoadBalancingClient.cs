@@ -14,7 +14,6 @@ namespace Photon.Realtime
         public LoadBalancingPeer LoadBalancingPeer { get; }
         public event Action<ClientState, ClientState> StateChanged;
         public event Action<EventData> EventReceived;
-        public event Action<OperationResponse> OpResponseReceived;
 
         public DisconnectCause DisconnectedCause { get; protected set; } = DisconnectCause.None;
         public ServerConnection Server { get; internal set; } = ServerConnection.NameServer;
@@ -22,7 +21,6 @@ namespace Photon.Realtime
         public Room CurrentRoom { get; set; }
         public TypedLobby CurrentLobby { get; internal set; } = TypedLobby.Default;
         public AuthenticationValues AuthValues { get; set; }
-        public string AppId { get; set; }
         public string AppVersion { get; set; }
         public string CloudRegion { get; internal set; }
         public int PlayersOnMasterCount { get; internal set; }
@@ -51,23 +49,6 @@ namespace Photon.Realtime
                     _ => PeerStateValue.Connected
                 };
                 StateChanged?.Invoke(previous, state);
-            }
-        }
-
-        public string NickName
-        {
-            get => LocalPlayer.NickName;
-            set => LocalPlayer.NickName = value;
-        }
-
-        public string UserId
-        {
-            get => AuthValues?.UserId ?? LocalPlayer.UserId;
-            set
-            {
-                AuthValues ??= new AuthenticationValues();
-                AuthValues.UserId = value;
-                LocalPlayer.UserId = value;
             }
         }
 
@@ -106,9 +87,6 @@ namespace Photon.Realtime
 
         public void RemoveCallbackTarget(object target) => callbackTargets.Remove(target);
 
-        /// <summary>Callback targets in registration order (stand-in helper for diagnostics).</summary>
-        public IReadOnlyList<object> CallbackTargets => callbackTargets.ToArray();
-
         /// <summary>Sends an event to the room: recorded in PhotonHost.Sent and applied to the simulated room cache.
         /// False when not in a room.</summary>
         public virtual bool OpRaiseEvent(byte eventCode, object customEventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
@@ -121,10 +99,6 @@ namespace Photon.Realtime
             }
             return Pun.StandIn.PhotonHost.Transmit(this, eventCode, customEventContent, raiseEventOptions ?? RaiseEventOptions.Default, sendOptions);
         }
-
-        /// <summary>Disconnects at once: leaves the room (OnLeftRoom) and raises OnDisconnected(cause).</summary>
-        public void Disconnect(DisconnectCause cause = DisconnectCause.DisconnectByClientLogic) =>
-            Pun.PhotonNetwork.DisconnectInternal(cause);
 
         internal void SetDisconnectedCause(DisconnectCause cause) => DisconnectedCause = cause;
 
@@ -151,8 +125,6 @@ namespace Photon.Realtime
                 catch (Exception e) { UnityEngine.Debug.LogException(e); }
             }
         }
-
-        internal void RaiseOpResponse(OperationResponse response) => OpResponseReceived?.Invoke(response);
 
         internal void OnMasterChanged(Player newMaster) => Pun.PhotonNetwork.MasterChanged(newMaster);
 

@@ -34,10 +34,8 @@ namespace Photon.Pun.StandIn
         public string Method { get; internal set; }
         public object[] Args { get; internal set; }
 
-        public EventCaching Caching => Options.CachingOption;
         public bool IsCacheRemoval => Options.CachingOption == EventCaching.RemoveFromRoomCache || Options.CachingOption == EventCaching.RemoveFromRoomCacheForActorsLeft;
         public bool IsRpc => Code == PunEvent.RPC && !IsCacheRemoval;
-        public bool IsBuffered => Options.CachingOption == EventCaching.AddToRoomCache || Options.CachingOption == EventCaching.AddToRoomCacheGlobal;
 
         public override string ToString()
         {
@@ -51,8 +49,6 @@ namespace Photon.Pun.StandIn
     {
         public int ActorNr { get; internal set; }
         public SentMessage Message { get; internal set; }
-        public byte Code => Message.Code;
-        public object Content => Message.Content;
         public override string ToString() => "actor " + ActorNr + ": " + Message;
     }
 
@@ -70,7 +66,7 @@ namespace Photon.Pun.StandIn
         static readonly Dictionary<Player, List<SentMessage>> replayed = new Dictionary<Player, List<SentMessage>>(ReferenceEqualityComparer.Instance);
         static int nextActor;
 
-        /// <summary>Rooms the lobby lists (OnRoomListUpdate after JoinLobby) and that JoinRoom / JoinRandomRoom can join.</summary>
+        /// <summary>Rooms the lobby lists (OnRoomListUpdate after JoinLobby) and that JoinRoom can join.</summary>
         public static List<RoomInfo> PublicRooms { get; } = new List<RoomInfo>();
 
         /// <summary>Whether a simulated player leaves at the next frame after receiving CloseConnection (event 203).</summary>
@@ -90,14 +86,6 @@ namespace Photon.Pun.StandIn
             PublicRooms.Clear();
             nextActor = 0;
             RemoteClientsHonorCloseConnection = true;
-        }
-
-        /// <summary>Clears <see cref="Sent"/> and the per-player delivery logs (not the room cache).</summary>
-        public static void ClearSent()
-        {
-            sent.Clear();
-            delivered.Clear();
-            replayed.Clear();
         }
 
         /// <summary>Everything a simulated player received from the local client: live sends and cache replays, in order.</summary>
@@ -132,13 +120,6 @@ namespace Photon.Pun.StandIn
             Room room = info != null ? RoomFromInfo(info) : new Room(roomName, new RoomOptions());
             var master = new Player(masterNick, 1, false);
             EnterRoom(room, new[] { master }, 1, false);
-        }
-
-        /// <summary>Leaves the current room at once (OnLeftRoom, OnConnectedToMaster).</summary>
-        public static void LeaveRoom()
-        {
-            if (PhotonNetwork.OfflineMode) PhotonNetwork.LeaveRoom();
-            else PhotonNetwork.LeaveRoomNow(true);
         }
 
         /// <summary>A simulated player joins: it gets the room cache replayed, the master sends it the ownership of
@@ -182,16 +163,6 @@ namespace Photon.Pun.StandIn
                 cache.RemoveAll(c => c.ActorNr == player.ActorNumber);
                 PhotonNetwork.DestroyPlayerObjects(player.ActorNumber, true);
             }
-            SwitchMasterIfLeaving(room, player);
-            PhotonNetwork.NetworkingClient.Dispatch<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(player));
-        }
-
-        /// <summary>A simulated player drops but stays in the room as inactive (PlayerTtl); OnPlayerLeftRoom.</summary>
-        public static void DeactivateRemotePlayer(Player player)
-        {
-            Room room = RequireOnlineRoom();
-            RequireRemote(player, room);
-            player.IsInactive = true;
             SwitchMasterIfLeaving(room, player);
             PhotonNetwork.NetworkingClient.Dispatch<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(player));
         }
@@ -242,39 +213,6 @@ namespace Photon.Pun.StandIn
                     observers = view.GetComponents<MonoBehaviour>().Where(c => c && c is IPunObservable).Cast<IPunObservable>().ToList();
                 foreach (IPunObservable observer in observers) observer.OnPhotonSerializeView(stream, info);
             });
-        }
-
-        /// <summary>A simulated player instantiates a prefab (as its event 202 would do): view ids in its range, owned by
-        /// it, cached under its actor. Returns the local copy.</summary>
-        public static GameObject InstantiateAs(Player owner, string prefabName, Vector3 position, Quaternion rotation, object[] data = null)
-        {
-            Room room = RequireOnlineRoom();
-            RequireRemote(owner, room);
-            InstantiateParameters parameters = PhotonNetwork.NewParameters(prefabName, position, rotation, 0, data, owner);
-            GameObject go = PhotonNetwork.NetworkInstantiate(parameters, false, true);
-            if (go != null)
-                cache.Add(new CachedEvent
-                {
-                    ActorNr = owner.ActorNumber,
-                    Message = new SentMessage
-                    {
-                        Code = PunEvent.Instantiation,
-                        Content = PhotonNetwork.InstantiateEventContent(parameters),
-                        Options = new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache },
-                        SendOptions = SendOptions.SendReliable,
-                        SenderActor = owner.ActorNumber,
-                        Frame = Time.frameCount,
-                        ServerTimestamp = parameters.timestamp
-                    }
-                });
-            return go;
-        }
-
-        /// <summary>Sets a view's owner locally, as if an ownership change had arrived (OnOwnershipTransfered).</summary>
-        public static void SetOwner(PhotonView view, Player owner)
-        {
-            if (view == null) throw new ArgumentNullException(nameof(view));
-            view.SetOwnerInternal(owner?.ActorNumber ?? 0);
         }
 
         /// <summary>A RoomInfo for <see cref="PublicRooms"/>.</summary>

@@ -30,7 +30,6 @@ namespace Photon.Pun
 
     public static partial class PhotonNetwork
     {
-        public const string PunVersion = "2.41 (stand-in)";
         public const int MAX_VIEW_IDS = 1000;
         public const string CurrentSceneProperty = "curScn";
 
@@ -55,11 +54,9 @@ namespace Photon.Pun
 
         public static LoadBalancingClient NetworkingClient { get; private set; }
         public static string GameVersion { get; set; }
-        public static string AppVersion => GameVersion;
         public static ConnectMethod ConnectMethod { get; private set; }
         public static PunLogLevel LogLevel { get; set; } = PunLogLevel.ErrorsOnly;
         public static bool EnableCloseConnection { get; set; }
-        public static bool UseRpcMonoBehaviourCache { get; set; }
         public static bool RunRpcCoroutines { get; set; } = true;
         public static int SendRate { get; set; } = 30;
         public static int SerializationRate { get; set; } = 10;
@@ -122,16 +119,6 @@ namespace Photon.Pun
             }
         }
 
-        public static bool AutomaticallySyncScene
-        {
-            get => automaticallySyncScene;
-            set
-            {
-                automaticallySyncScene = value;
-                if (value) SetLevelInPropsIfSynced(SceneManager.GetActiveScene().name);
-            }
-        }
-
         public static bool IsMessageQueueRunning
         {
             get => isMessageQueueRunning;
@@ -151,28 +138,18 @@ namespace Photon.Pun
             }
         }
 
-        public static ServerConnection Server => offlineMode ? ServerConnection.GameServer : NetworkingClient.Server;
         public static bool IsConnected => offlineMode || NetworkingClient.IsConnected;
         public static bool IsConnectedAndReady => offlineMode || NetworkingClient.IsConnectedAndReady;
         public static bool InRoom => NetworkClientState == ClientState.Joined;
         public static bool InLobby => NetworkingClient.InLobby;
-        public static TypedLobby CurrentLobby => NetworkingClient.CurrentLobby;
         public static Room CurrentRoom => offlineMode ? offlineModeRoom : NetworkingClient.CurrentRoom;
         public static Player LocalPlayer => NetworkingClient.LocalPlayer;
-
-        public static string NickName
-        {
-            get => NetworkingClient.NickName;
-            set => NetworkingClient.NickName = value;
-        }
 
         public static AuthenticationValues AuthValues
         {
             get => NetworkingClient.AuthValues;
             set => NetworkingClient.AuthValues = value;
         }
-
-        public static string CloudRegion => NetworkingClient.CloudRegion;
 
         public static bool IsMasterClient
         {
@@ -203,20 +180,6 @@ namespace Photon.Pun
             }
         }
 
-        public static Player[] PlayerListOthers
-        {
-            get
-            {
-                Room room = CurrentRoom;
-                return room == null ? new Player[0] : room.Players.Values.Where(p => !p.IsLocal).OrderBy(p => p.ActorNumber).ToArray();
-            }
-        }
-
-        public static int CountOfRooms => PhotonHost.PublicRooms.Count;
-        public static int CountOfPlayersInRooms => PhotonHost.PublicRooms.Sum(r => r.PlayerCount) + (InRoom && !offlineMode ? CurrentRoom.PlayerCount : 0);
-        public static int CountOfPlayersOnMaster => IsConnected && !InRoom && !offlineMode ? 1 : 0;
-        public static int CountOfPlayers => CountOfPlayersInRooms + CountOfPlayersOnMaster;
-
         /// <summary>Monotonic server time in ms, from the engine's simulated Time.realtimeSinceStartup.</summary>
         public static int ServerTimestamp
         {
@@ -233,8 +196,6 @@ namespace Photon.Pun
             }
         }
 
-        public static double Time => (uint)ServerTimestamp / 1000.0;
-
         public static float LevelLoadingProgress
         {
             get
@@ -246,8 +207,6 @@ namespace Photon.Pun
         }
 
         public static int GetPing() => NetworkingClient.LoadBalancingPeer.RoundTripTime;
-
-        public static void SendAllOutgoingCommands() => NetworkingClient.LoadBalancingPeer.SendOutgoingCommands();
 
         // ---------------------------------------------------------------- frames
 
@@ -354,13 +313,6 @@ namespace Photon.Pun
             }
             ConnectMethod = ConnectMethod.ConnectToBest;
             return StartConnecting(PhotonServerSettings.AppSettings.FixedRegion);
-        }
-
-        public static bool ConnectToRegion(string region)
-        {
-            if (NetworkingClient.LoadBalancingPeer.PeerState != PeerStateValue.Disconnected) return false;
-            ConnectMethod = ConnectMethod.ConnectToRegion;
-            return StartConnecting(region);
         }
 
         static bool StartConnecting(string region)
@@ -510,67 +462,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby, string[] expectedUsers = null)
-        {
-            if (offlineMode)
-            {
-                if (offlineModeRoom != null)
-                {
-                    Debug.LogError("JoinOrCreateRoom failed. In offline mode you still have to leave a room to enter another.");
-                    return false;
-                }
-                EnterOfflineRoom(roomName, roomOptions, true);
-                return true;
-            }
-            if (!CanMatchmake("JoinOrCreateRoom")) return false;
-            if (string.IsNullOrEmpty(roomName))
-            {
-                Debug.LogError("JoinOrCreateRoom failed. A roomname is required. If you don't know one, how will you join?");
-                return false;
-            }
-            NetworkingClient.State = ClientState.Joining;
-            Schedule(() =>
-            {
-                if (NetworkingClient.State != ClientState.Joining) return;
-                if (PhotonHost.FindPublicRoom(roomName) != null) PhotonHost.JoinListedRoom(roomName, null, false);
-                else PhotonHost.EnterRoom(new Room(roomName, roomOptions ?? new RoomOptions()), null, null, true);
-            });
-            return true;
-        }
-
-        public static bool JoinRandomRoom() => JoinRandomRoom(null, 0);
-
-        public static bool JoinRandomRoom(Hashtable expectedCustomRoomProperties, int expectedMaxPlayers)
-        {
-            if (offlineMode)
-            {
-                if (offlineModeRoom != null)
-                {
-                    Debug.LogError("JoinRandomRoom failed. In offline mode you still have to leave a room to enter another.");
-                    return false;
-                }
-                EnterOfflineRoom("offline room", null, true);
-                return true;
-            }
-            if (!CanMatchmake("JoinRandomRoom")) return false;
-            NetworkingClient.State = ClientState.Joining;
-            Schedule(() =>
-            {
-                if (NetworkingClient.State != ClientState.Joining) return;
-                RoomInfo match = PhotonHost.PublicRooms.FirstOrDefault(r => r != null && !r.RemovedFromList && r.IsOpen && r.IsVisible &&
-                    (r.MaxPlayers == 0 || r.PlayerCount < r.MaxPlayers) && (expectedMaxPlayers == 0 || r.MaxPlayers == expectedMaxPlayers) &&
-                    (expectedCustomRoomProperties == null || ((Dictionary<object, object>)expectedCustomRoomProperties).All(p => Equals(r.CustomProperties[p.Key], p.Value))));
-                if (match == null)
-                {
-                    NetworkingClient.State = ClientState.ConnectedToMasterServer;
-                    NetworkingClient.Dispatch<IMatchmakingCallbacks>(t => t.OnJoinRandomFailed(ErrorCode.NoRandomMatchFound, "No match found"));
-                    return;
-                }
-                PhotonHost.JoinListedRoom(match.Name, null, true);
-            });
-            return true;
-        }
-
         /// <summary>Leaves the room: offline at once, online at the next frame (OnLeftRoom, then OnConnectedToMaster).</summary>
         public static bool LeaveRoom(bool becomeInactive = true)
         {
@@ -670,49 +561,7 @@ namespace Photon.Pun
             if (room != null) room.IsOpen = open;
         }
 
-        public static bool SetPlayerCustomProperties(Hashtable customProperties)
-        {
-            if (customProperties == null)
-            {
-                customProperties = new Hashtable();
-                foreach (object k in LocalPlayer.CustomProperties.Keys) customProperties[(string)k] = null;
-            }
-            return LocalPlayer.SetCustomProperties(customProperties);
-        }
-
-        public static void RemovePlayerCustomProperties(string[] customPropertiesToDelete)
-        {
-            if (customPropertiesToDelete == null || customPropertiesToDelete.Length == 0) { LocalPlayer.CustomProperties = new Hashtable(); return; }
-            foreach (string key in customPropertiesToDelete) LocalPlayer.CustomProperties.Remove(key);
-        }
-
-        /// <summary>Kicks a player (master only): sends event 203 to that player.</summary>
-        public static bool CloseConnection(Player kickPlayer)
-        {
-            if (!IsConnected) return false;
-            if (!IsMasterClient)
-            {
-                Debug.LogError("CloseConnection: Only the masterclient can kick another player.");
-                return false;
-            }
-            if (kickPlayer == null)
-            {
-                Debug.LogError("CloseConnection: No such player connected!");
-                return false;
-            }
-            return RaiseEventInternal(PunEvent.CloseConnection, null, new RaiseEventOptions { TargetActors = new[] { kickPlayer.ActorNumber } }, SendOptions.SendReliable);
-        }
-
         // ---------------------------------------------------------------- scenes
-
-        public static void LoadLevel(string levelName)
-        {
-            if (AutomaticallySyncScene) SetLevelInPropsIfSynced(levelName);
-            IsMessageQueueRunning = false;
-            loadingLevelAndPausedNetwork = true;
-            levelLoadingProgress = 0;
-            _AsyncLevelLoadingOperation = SceneManager.LoadSceneAsync(levelName);
-        }
 
         static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
@@ -733,14 +582,10 @@ namespace Photon.Pun
             CurrentRoom.SetCustomProperties(new Hashtable { { CurrentSceneProperty, levelName } });
         }
 
-        public static void SetLevelPrefix(byte prefix) => currentLevelPrefix = prefix;
-
         // ---------------------------------------------------------------- view registry
 
         /// <summary>All registered views (a snapshot).</summary>
         public static IEnumerable<PhotonView> PhotonViewCollection => photonViewList.Values.ToArray();
-        public static PhotonView[] PhotonViews => photonViewList.Values.ToArray();
-        public static int ViewCount => photonViewList.Count;
 
         public static PhotonView GetPhotonView(int viewID)
         {
@@ -778,8 +623,6 @@ namespace Photon.Pun
             return photonViewList.Remove(view.ViewID);
         }
 
-        public static int AllocateViewID(bool roomObject) => AllocateViewID(roomObject ? 0 : LocalPlayer.ActorNumber);
-
         /// <summary>A free view id in the range of <paramref name="ownerId"/> (0 = room objects).</summary>
         public static int AllocateViewID(int ownerId)
         {
@@ -797,33 +640,6 @@ namespace Photon.Pun
                 }
             }
             throw new Exception(string.Format("AllocateViewID() failed. The room (user {0}) is out of 'room' viewIDs. It seems all available are in use.", ownerId));
-        }
-
-        public static bool AllocateViewID(PhotonView view)
-        {
-            if (view.ViewID != 0)
-            {
-                Debug.LogError("AllocateViewID() can't be used for PhotonViews that already have a viewID. This view is: " + view);
-                return false;
-            }
-            view.ViewID = AllocateViewID(LocalPlayer.ActorNumber);
-            return true;
-        }
-
-        public static bool AllocateRoomViewID(PhotonView view)
-        {
-            if (!IsMasterClient)
-            {
-                Debug.LogError("Only the Master Client can allocate a room view ID.");
-                return false;
-            }
-            if (view.ViewID != 0)
-            {
-                Debug.LogError("AllocateRoomViewID() can't be used for PhotonViews that already have a viewID. This view is: " + view);
-                return false;
-            }
-            view.ViewID = AllocateViewID(0);
-            return true;
         }
 
         // ---------------------------------------------------------------- events
@@ -868,15 +684,6 @@ namespace Photon.Pun
         {
             var options = targetActor == -1 ? new RaiseEventOptions() : new RaiseEventOptions { TargetActors = new[] { targetActor } };
             RaiseEventInternal(PunEvent.OwnershipUpdate, viewOwnerPairs, options, SendOptions.SendReliable);
-        }
-
-        internal static void TransferOwnership(int viewID, int playerID) =>
-            RaiseEventInternal(PunEvent.OwnershipTransfer, new[] { viewID, playerID }, new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
-
-        internal static void RequestOwnership(int viewID, int fromOwner)
-        {
-            RaiseEventInternal(PunEvent.OwnershipRequest, new[] { viewID, fromOwner }, new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
-            HandleOwnershipRequest(GetPhotonView(viewID), LocalPlayer);
         }
 
         static void HandleOwnershipRequest(PhotonView view, Player requester)
@@ -1200,28 +1007,6 @@ namespace Photon.Pun
             return RaiseEventInternal(PunEvent.RPC, filter, options, SendOptions.SendReliable);
         }
 
-        public static void RemoveRPCs(PhotonView targetPhotonView)
-        {
-            if (!targetPhotonView) return;
-            if (!IsMasterClient && !targetPhotonView.IsMine)
-            {
-                Debug.LogError("Error: Clients can only remove their own RPCs.");
-                return;
-            }
-            OpCleanRpcBuffer(targetPhotonView);
-        }
-
-        public static void RemoveRPCs(Player targetPlayer)
-        {
-            if (targetPlayer == null) return;
-            if (!IsMasterClient && !targetPlayer.IsLocal)
-            {
-                Debug.LogError("Error; Only the MasterClient can call RemoveRPCs for other players.");
-                return;
-            }
-            RaiseEventInternal(PunEvent.RPC, null, new RaiseEventOptions { CachingOption = EventCaching.RemoveFromRoomCache, TargetActors = new[] { targetPlayer.ActorNumber } }, SendOptions.SendReliable);
-        }
-
         static void OpCleanRpcBuffer(PhotonView view) =>
             RaiseEventInternal(PunEvent.RPC, new Hashtable { { (byte)0, view.ViewID } }, new RaiseEventOptions { CachingOption = EventCaching.RemoveFromRoomCache }, SendOptions.SendReliable);
 
@@ -1281,7 +1066,7 @@ namespace Photon.Pun
             bool localInstantiate = !instantiateEvent && LocalPlayer.Equals(parameters.creator);
             if (localInstantiate || parameters.viewIDs == null)
             {
-                // Local instantiation, or a simulated remote one (PhotonHost.InstantiateAs) that allocates in its range.
+                // Local instantiation, or one without view ids yet: allocates in the creator's range.
                 parameters.viewIDs = new int[views.Length];
                 for (int i = 0; i < views.Length; i++)
                     parameters.viewIDs[i] = AllocateViewID(roomObject ? 0 : parameters.creator.ActorNumber);
@@ -1359,41 +1144,9 @@ namespace Photon.Pun
 
         // ---------------------------------------------------------------- destruction
 
-        public static void Destroy(PhotonView targetView)
-        {
-            if (targetView != null) RemoveInstantiatedGO(targetView.gameObject, !InRoom);
-            else Debug.LogError("Destroy(targetPhotonView) failed, cause targetPhotonView is null.");
-        }
-
         /// <summary>Network-destroys an object this client controls: removes its instantiation and RPCs from the room
         /// cache, sends event 204 and destroys it locally.</summary>
         public static void Destroy(GameObject targetGo) => RemoveInstantiatedGO(targetGo, !InRoom);
-
-        public static void DestroyPlayerObjects(Player targetPlayer)
-        {
-            if (targetPlayer == null) Debug.LogError("DestroyPlayerObjects() failed, cause parameter 'targetPlayer' was null.");
-            else DestroyPlayerObjects(targetPlayer.ActorNumber);
-        }
-
-        public static void DestroyPlayerObjects(int targetPlayerId)
-        {
-            if (!VerifyCanUseNetwork()) return;
-            if (LocalPlayer.IsMasterClient || targetPlayerId == LocalPlayer.ActorNumber) DestroyPlayerObjects(targetPlayerId, false);
-            else Debug.LogError("DestroyPlayerObjects() failed, cause players can only destroy their own GameObjects. A Master Client can destroy anyone's. This is master: " + IsMasterClient);
-        }
-
-        public static void DestroyAll()
-        {
-            if (!IsMasterClient)
-            {
-                Debug.LogError("Couldn't call DestroyAll() as only the master client is allowed to call this.");
-                return;
-            }
-            foreach (PhotonView view in photonViewList.Values.ToArray())
-                if (view && view.isRuntimeInstantiated) RemoveInstantiatedGO(view.gameObject, true);
-            RaiseEventInternal(PunEvent.Instantiation, null, new RaiseEventOptions { CachingOption = EventCaching.RemoveFromRoomCache }, SendOptions.SendReliable);
-            RaiseEventInternal(PunEvent.DestroyPlayer, new Hashtable { { (byte)0, -1 } }, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
-        }
 
         internal static void DestroyPlayerObjects(int playerId, bool localOnly)
         {
@@ -1411,13 +1164,6 @@ namespace Photon.Pun
                 if (view.OwnerActorNr == playerId) view.SetOwnerInternal(view.CreatorActorNr);
             }
             foreach (GameObject go in gameObjects) RemoveInstantiatedGO(go, true);
-        }
-
-        static bool VerifyCanUseNetwork()
-        {
-            if (IsConnected) return true;
-            Debug.LogError("Cannot send messages when not connected. Either connect to Photon OR use offline mode!");
-            return false;
         }
 
         internal static void RemoveInstantiatedGO(GameObject go, bool localOnly)

@@ -24,7 +24,6 @@ namespace Photon.Pun
         public int InstantiationId;
         public object[] InstantiationData;
         public byte Group;
-        public ViewSynchronization Synchronization = ViewSynchronization.UnreliableOnChange;
         public OwnershipOption OwnershipTransfer = OwnershipOption.Fixed;
         public List<Component> ObservedComponents = new List<Component>();
 
@@ -83,16 +82,10 @@ namespace Photon.Pun
 
         public int ControllerActorNr => Controller?.ActorNumber ?? -1;
         public bool IsMine => ControllerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
-        public bool AmController => IsMine;
-        public bool AmOwner => ownerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
         public bool IsRoomView => CreatorActorNr == 0;
-        public bool IsSceneView => IsRoomView && !isRuntimeInstantiated;
-        public bool IsOwnerActive => Owner != null && !Owner.IsInactive;
 
         /// <summary>The components RPCs are looked up on (all MonoBehaviours of this GameObject).</summary>
         public MonoBehaviour[] RpcMonoBehaviours => gameObject.GetComponents<MonoBehaviour>();
-
-        public void RefreshRpcMonoBehaviourCache() { }
 
         /// <summary>Sets the owner locally (no event). Raises OnOwnershipTransfered when it changes.</summary>
         internal void SetOwnerInternal(int newOwnerId)
@@ -106,32 +99,7 @@ namespace Photon.Pun
         /// <summary>Back to the creator as owner (used when the room is left or the owner left).</summary>
         internal void ResetOwner() => ownerActorNr = CreatorActorNr;
 
-        public void TransferOwnership(Player newOwner)
-        {
-            if (newOwner != null) TransferOwnership(newOwner.ActorNumber);
-        }
-
-        /// <summary>Hands the view to another actor: sends event 210 and switches ownership locally at once.</summary>
-        public void TransferOwnership(int newOwnerId)
-        {
-            PhotonNetwork.TransferOwnership(ViewID, newOwnerId);
-            SetOwnerInternal(newOwnerId);
-        }
-
-        /// <summary>Asks the current owner for ownership (event 209). Takeover views switch at once; Request views
-        /// ask the local owner's IPunOwnershipCallbacks when the owner is local.</summary>
-        public void RequestOwnership()
-        {
-            if (OwnershipTransfer == OwnershipOption.Fixed)
-            {
-                Debug.LogWarning("Attempting to RequestOwnership of GameObject '" + name + "' viewId: " + ViewID + ", but PhotonView.OwnershipTransfer is set to Fixed.");
-                return;
-            }
-            PhotonNetwork.RequestOwnership(ViewID, ownerActorNr);
-        }
-
         public static PhotonView Get(Component component) => component == null ? null : component.GetComponentInParent<PhotonView>();
-        public static PhotonView Get(GameObject gameObj) => gameObj == null ? null : gameObj.GetComponentInParent<PhotonView>();
         public static PhotonView Find(int viewID) => PhotonNetwork.GetPhotonView(viewID);
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
@@ -139,12 +107,6 @@ namespace Photon.Pun
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) =>
             PhotonNetwork.RPC(this, methodName, targetPlayer, false, parameters);
-
-        public void RpcSecure(string methodName, RpcTarget target, bool encrypt, params object[] parameters) =>
-            PhotonNetwork.RPC(this, methodName, target, encrypt, parameters);
-
-        public void RpcSecure(string methodName, Player targetPlayer, bool encrypt, params object[] parameters) =>
-            PhotonNetwork.RPC(this, methodName, targetPlayer, encrypt, parameters);
 
         protected internal virtual void Awake()
         {

@@ -8,7 +8,6 @@ using UnityEngine;
 namespace Photon.Pun
 {
     public enum RpcTarget { All = 0, Others = 1, MasterClient = 2, AllBuffered = 3, OthersBuffered = 4, AllViaServer = 5, AllBufferedViaServer = 6 }
-    public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
     public enum OwnershipOption { Fixed, Takeover, Request }
     public enum PunLogLevel { ErrorsOnly, Informational, Full }
     public enum ConnectMethod { NotCalled, ConnectToMaster, ConnectToRegion, ConnectToBest }
@@ -31,14 +30,13 @@ namespace Photon.Pun
             photonView = view;
         }
 
-        public double timestamp => SentServerTime;
         public double SentServerTime => (uint)timeInt / 1000.0d;
         public int SentServerTimestamp => timeInt;
 
         public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}' Senttime={SentServerTime}]";
     }
 
-    /// <summary>The data of one OnPhotonSerializeView call: written (IsWriting) or read (IsReading) in order.</summary>
+    /// <summary>The data of one OnPhotonSerializeView call: written (IsWriting) or read, in order.</summary>
     public class PhotonStream
     {
         readonly List<object> writeData;
@@ -53,15 +51,7 @@ namespace Photon.Pun
             else writeData = new List<object>(10);
         }
 
-        public void SetReadStream(object[] incomingData, int pos = 0)
-        {
-            readData = incomingData;
-            currentItem = pos;
-        }
-
         public bool IsWriting => isWriting;
-        public bool IsReading => !isWriting;
-        public int Count => isWriting ? writeData.Count : readData?.Length ?? 0;
 
         public object ReceiveNext()
         {
@@ -70,42 +60,10 @@ namespace Photon.Pun
             return readData[currentItem++];
         }
 
-        public object PeekNext()
-        {
-            if (isWriting) { Debug.LogError("Error: you cannot read this stream that you are writing!"); return null; }
-            return readData != null && currentItem < readData.Length ? readData[currentItem] : null;
-        }
-
         public void SendNext(object obj)
         {
             if (!isWriting) { Debug.LogError("Error: you cannot write/send to this stream that you are reading!"); return; }
             writeData.Add(obj);
-        }
-
-        public object[] ToArray() => isWriting ? writeData.ToArray() : readData;
-
-        void Serialize<T>(ref T value)
-        {
-            if (isWriting) writeData.Add(value);
-            else if (readData != null && readData.Length > currentItem) value = (T)readData[currentItem++];
-        }
-
-        public void Serialize(ref bool myBool) => Serialize<bool>(ref myBool);
-        public void Serialize(ref byte myByte) => Serialize<byte>(ref myByte);
-        public void Serialize(ref short value) => Serialize<short>(ref value);
-        public void Serialize(ref int myInt) => Serialize<int>(ref myInt);
-        public void Serialize(ref float value) => Serialize<float>(ref value);
-        public void Serialize(ref string value) => Serialize<string>(ref value);
-        public void Serialize(ref char value) => Serialize<char>(ref value);
-        public void Serialize(ref Vector2 obj) => Serialize<Vector2>(ref obj);
-        public void Serialize(ref Vector3 obj) => Serialize<Vector3>(ref obj);
-        public void Serialize(ref Quaternion obj) => Serialize<Quaternion>(ref obj);
-
-        public void Serialize(ref Player obj)
-        {
-            if (isWriting) writeData.Add(obj?.ActorNumber ?? 0);
-            else if (readData != null && readData.Length > currentItem)
-                obj = PhotonNetwork.CurrentRoom?.GetPlayer((int)readData[currentItem++]);
         }
     }
 
@@ -113,11 +71,6 @@ namespace Photon.Pun
     public class ServerSettings : ScriptableObject
     {
         public AppSettings AppSettings = new AppSettings();
-        public string DevRegion;
-        public PunLogLevel PunLogging = PunLogLevel.ErrorsOnly;
-        public bool EnableSupportLogger;
-        public bool RunInBackground = true;
-        public bool StartInOfflineMode;
         public List<string> RpcList = new List<string>();
     }
 
@@ -174,16 +127,12 @@ namespace Photon.Pun
     internal static class PunEvent
     {
         public const byte RPC = 200;
-        public const byte SendSerialize = 201;
         public const byte Instantiation = 202;
         public const byte CloseConnection = 203;
         public const byte Destroy = 204;
-        public const byte RemoveCachedRPCs = 205;
-        public const byte SendSerializeReliable = 206;
         public const byte DestroyPlayer = 207;
         public const byte OwnershipRequest = 209;
         public const byte OwnershipTransfer = 210;
-        public const byte VacantViewIds = 211;
         public const byte OwnershipUpdate = 212;
     }
 }

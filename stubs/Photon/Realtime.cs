@@ -1,7 +1,6 @@
 // Stand-in for Photon Realtime: Player, Room, RoomInfo, options, lobbies, the enums and the callback interfaces.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using ExitGames.Client.Photon;
 
 namespace Photon.Realtime
@@ -75,12 +74,6 @@ namespace Photon.Realtime
 
     public enum LobbyType : byte { Default = 0, SqlLobby = 2, AsyncRandomLobby = 3 }
 
-    public enum CustomAuthenticationType : byte
-    {
-        Custom = 0, Steam = 1, Facebook = 2, Oculus = 3, PlayStation4 = 4, Xbox = 5, Viveport = 10, NintendoSwitch = 11,
-        PlayStation5 = 12, Epic = 13, FacebookGaming = 15, None = byte.MaxValue
-    }
-
     public class WebFlags
     {
         public static readonly WebFlags Default = new WebFlags(0);
@@ -96,7 +89,6 @@ namespace Photon.Realtime
         public byte InterestGroup;
         public int[] TargetActors;
         public ReceiverGroup Receivers;
-        [Obsolete] public byte SequenceChannel;
         public WebFlags Flags = WebFlags.Default;
 
         internal RaiseEventOptions Copy() => new RaiseEventOptions
@@ -118,64 +110,32 @@ namespace Photon.Realtime
         public static readonly TypedLobby Default = new TypedLobby();
         public string Name;
         public LobbyType Type;
-        public bool IsDefault => string.IsNullOrEmpty(Name);
 
         internal TypedLobby() { }
-        public TypedLobby(string name, LobbyType type) { Name = name; Type = type; }
         public override string ToString() => $"lobby '{Name}'[{Type}]";
     }
 
     public class TypedLobbyInfo : TypedLobby
     {
-        public int PlayerCount;
-        public int RoomCount;
     }
 
     public class FriendInfo
     {
-        public string UserId { get; internal set; }
-        public bool IsOnline { get; internal set; }
-        public string Room { get; internal set; }
-        public bool IsInRoom => IsOnline && !string.IsNullOrEmpty(Room);
     }
 
-    public class RegionHandler { public string SummaryToCache; }
-    public class ErrorInfo { public readonly string Info; public ErrorInfo(string info) { Info = info; } }
+    public class RegionHandler { }
+    public class ErrorInfo { }
 
     public class AuthenticationValues
     {
-        public CustomAuthenticationType AuthType { get; set; } = CustomAuthenticationType.None;
-        public string AuthGetParameters { get; set; }
-        public object AuthPostData { get; private set; }
-        public string Token { get; set; }
         public string UserId { get; set; }
 
         public AuthenticationValues() { }
-        public AuthenticationValues(string userId) { UserId = userId; }
-
-        public virtual void SetAuthPostData(string stringData) => AuthPostData = string.IsNullOrEmpty(stringData) ? null : stringData;
-        public virtual void SetAuthPostData(byte[] byteData) => AuthPostData = byteData;
-
-        public virtual void AddAuthParameter(string key, string value)
-        {
-            string ampersand = string.IsNullOrEmpty(AuthGetParameters) ? "" : "&";
-            AuthGetParameters = $"{AuthGetParameters}{ampersand}{Uri.EscapeDataString(key)}={Uri.EscapeDataString(value)}";
-        }
     }
 
     public class AppSettings
     {
-        public string AppIdRealtime;
-        public string AppIdChat;
-        public string AppIdVoice;
-        public string AppVersion;
-        public bool UseNameServer = true;
         public string FixedRegion;
-        public string Server;
-        public int Port;
-        public ConnectionProtocol Protocol = ConnectionProtocol.Udp;
-        public bool EnableLobbyStatistics;
-        public bool IsBestRegion => UseNameServer && string.IsNullOrEmpty(FixedRegion);
     }
 
     /// <summary>Options for a created room.</summary>
@@ -189,21 +149,10 @@ namespace Photon.Realtime
         public bool CleanupCacheOnLeave { get; set; } = true;
         public Hashtable CustomRoomProperties;
         public string[] CustomRoomPropertiesForLobby = new string[0];
-        public string[] Plugins;
         public bool SuppressRoomEvents { get; set; }
-        public bool SuppressPlayerInfo { get; set; }
         public bool PublishUserId { get; set; }
         public bool DeleteNullProperties { get; set; }
         public bool BroadcastPropsChangeToAll { get; set; } = true;
-    }
-
-    public class EnterRoomParams
-    {
-        public string RoomName;
-        public RoomOptions RoomOptions;
-        public TypedLobby Lobby;
-        public Hashtable PlayerProperties;
-        public string[] ExpectedUsers;
     }
 
     public static class GamePropertyKey
@@ -221,56 +170,12 @@ namespace Photon.Realtime
         public const byte EmptyRoomTtl = 245;
     }
 
-    public static class ActorProperties
-    {
-        public const byte PlayerName = 255;
-        public const byte IsInactive = 254;
-        public const byte UserId = 253;
-    }
-
-    public static class EventCode
-    {
-        public const byte GameList = 230;
-        public const byte GameListUpdate = 229;
-        public const byte AppStats = 226;
-        public const byte LobbyStats = 224;
-        public const byte Join = 255;
-        public const byte Leave = 254;
-        public const byte PropertiesChanged = 253;
-        public const byte ErrorInfo = 251;
-        public const byte CacheSliceChanged = 250;
-    }
-
-    public static class ParameterCode
-    {
-        public const byte ActorNr = 254;
-        public const byte TargetActorNr = 253;
-        public const byte ActorList = 252;
-        public const byte Properties = 251;
-        public const byte Broadcast = 250;
-        public const byte PlayerProperties = 249;
-        public const byte GameProperties = 248;
-        public const byte Cache = 247;
-        public const byte ReceiverGroup = 246;
-        public const byte Data = 245;
-        public const byte Code = 244;
-        public const byte RoomName = 255;
-        public const byte UserId = 225;
-        public const byte NickName = 202;
-        public const byte IsInactive = 233;
-        public const byte MasterClientId = 203;
-    }
-
     public static class ErrorCode
     {
-        public const int Ok = 0;
-        public const int OperationNotAllowedInCurrentState = -3;
         public const int GameFull = 32765;
         public const int GameClosed = 32764;
         public const int GameDoesNotExist = 32758;
         public const int GameIdAlreadyExists = 32766;
-        public const int NoRandomMatchFound = 32760;
-        public const int JoinFailedFoundInactiveJoiner = 32749;
     }
 
     static class PropertyHelpers
@@ -311,11 +216,9 @@ namespace Photon.Realtime
 
         public int ActorNumber => actorNumber;
         public readonly bool IsLocal;
-        public bool HasRejoined { get; internal set; }
         public string UserId { get; internal set; }
         public bool IsInactive { get; protected internal set; }
         public Hashtable CustomProperties { get; set; } = new Hashtable();
-        public object TagObject;
 
         public string NickName
         {
@@ -335,39 +238,7 @@ namespace Photon.Realtime
 
         internal void ChangeLocalID(int newID) => actorNumber = newID;
 
-        public Player Get(int id) => RoomReference?.GetPlayer(id);
-
-        public Player GetNext() => GetNextFor(ActorNumber);
-        public Player GetNextFor(Player currentPlayer) => currentPlayer == null ? null : GetNextFor(currentPlayer.ActorNumber);
-
-        public Player GetNextFor(int currentPlayerId)
-        {
-            if (RoomReference == null || RoomReference.Players.Count < 2) return null;
-            var ordered = RoomReference.Players.Keys.OrderBy(k => k).ToList();
-            int next = ordered.FirstOrDefault(k => k > currentPlayerId);
-            return RoomReference.Players[next > currentPlayerId ? next : ordered[0]];
-        }
-
-        /// <summary>Merges string-keyed properties (null removes a key) and raises OnPlayerPropertiesUpdate.
-        /// Fails when an expected value does not match.</summary>
-        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedValues = null, WebFlags webFlags = null)
-        {
-            if (propertiesToSet == null || propertiesToSet.Count == 0) return false;
-            Hashtable changes = PropertyHelpers.StringKeys(propertiesToSet);
-            if (RoomReference == null)
-            {
-                PropertyHelpers.MergeStringKeys(CustomProperties, changes);
-                return true;
-            }
-            if (changes.Count == 0 || !PropertyHelpers.ExpectedMatch(CustomProperties, expectedValues)) return false;
-            PropertyHelpers.MergeStringKeys(CustomProperties, changes);
-            var client = RoomReference.LoadBalancingClient;
-            client?.Dispatch<IInRoomCallbacks>(t => t.OnPlayerPropertiesUpdate(this, changes));
-            return true;
-        }
-
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'" + (IsInactive ? " (inactive)" : "") + (IsMasterClient ? "(master)" : "");
-        public string ToStringFull() => $"#{ActorNumber:00} '{NickName}'{(IsInactive ? " (inactive)" : "")} {CustomProperties}";
         public override bool Equals(object p) => p is Player pp && GetHashCode() == pp.GetHashCode();
         public override int GetHashCode() => ActorNumber;
     }
@@ -458,11 +329,7 @@ namespace Photon.Realtime
         public new string Name { get => name; internal set => name = value; }
         public new int PlayerCount => Players?.Count ?? 0;
         public int MasterClientId => masterClientId;
-        public string[] PropertiesListedInLobby => propertiesListedInLobby;
         public bool AutoCleanUp => autoCleanUp;
-        public int PlayerTtl { get => playerTtl; set => playerTtl = value; }
-        public int EmptyRoomTtl { get => emptyRoomTtl; set => emptyRoomTtl = value; }
-        public string[] ExpectedUsers => expectedUsers;
 
         public new bool IsOpen
         {
@@ -514,12 +381,6 @@ namespace Photon.Realtime
             if (changes.Count == 0 || !PropertyHelpers.ExpectedMatch(CustomProperties, expectedProperties)) return false;
             PropertyHelpers.MergeStringKeys(CustomProperties, changes);
             LoadBalancingClient?.Dispatch<IInRoomCallbacks>(t => t.OnRoomPropertiesUpdate(changes));
-            return true;
-        }
-
-        public bool SetPropertiesListedInLobby(string[] lobbyProps)
-        {
-            propertiesListedInLobby = lobbyProps;
             return true;
         }
 

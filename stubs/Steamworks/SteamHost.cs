@@ -1,6 +1,5 @@
 // Stand-in for the Steam back end behind Facepunch.Steamworks: the host-facing state of the local user and lobbies.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Steamworks.StandIn
 {
@@ -13,7 +12,6 @@ namespace Steamworks.StandIn
             internal ulong Owner;
             internal int MaxMembers;
             internal bool Joinable = true;
-            internal string Type = "Invisible";
             internal readonly Dictionary<string, string> Data = new Dictionary<string, string>();
             internal readonly List<ulong> Members = new List<ulong>();
         }
@@ -40,29 +38,7 @@ namespace Steamworks.StandIn
             LocalName = "Host";
         }
 
-        /// <summary>Lobbies that exist, as handles.</summary>
-        public static IReadOnlyList<Data.Lobby> Lobbies => lobbies.Keys.Select(id => new Data.Lobby(id)).ToList();
-
         public static bool IsJoinable(Data.Lobby lobby) => Find(lobby.Id)?.Joinable ?? false;
-        public static string LobbyType(Data.Lobby lobby) => Find(lobby.Id)?.Type;
-
-        /// <summary>A remote Steam user joins a lobby (raises OnLobbyMemberJoined).</summary>
-        public static void AddMember(Data.Lobby lobby, ulong steamId, string name)
-        {
-            var state = Find(lobby.Id);
-            if (state == null || state.Members.Contains(steamId)) return;
-            if (name != null) KnownNames[steamId] = name;
-            state.Members.Add(steamId);
-            SteamMatchmaking.RaiseMemberJoined(lobby, new Friend(steamId));
-        }
-
-        /// <summary>A remote Steam user leaves a lobby (raises OnLobbyMemberLeave).</summary>
-        public static void RemoveMember(Data.Lobby lobby, ulong steamId)
-        {
-            var state = Find(lobby.Id);
-            if (state == null || !state.Members.Remove(steamId)) return;
-            SteamMatchmaking.RaiseMemberLeave(lobby, new Friend(steamId));
-        }
 
         internal static LobbyState NewLobby(int maxMembers, SteamId owner)
         {
@@ -73,6 +49,5 @@ namespace Steamworks.StandIn
         }
 
         internal static LobbyState Find(SteamId id) => lobbies.TryGetValue(id.Value, out var s) ? s : null;
-        internal static void Remove(SteamId id) => lobbies.Remove(id.Value);
     }
 }

@@ -1,7 +1,5 @@
 // Stand-in for Facepunch.Steamworks: SteamClient, SteamId, Friend, Result, lobbies and a workshop item type.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Steamworks.Data;
 
@@ -13,7 +11,6 @@ namespace Steamworks
         public ulong Value;
         public SteamId(ulong value) { Value = value; }
         public bool IsValid => Value != 0;
-        public uint AccountId => (uint)(Value & 0xFFFFFFFFul);
         public static implicit operator SteamId(ulong value) => new SteamId(value);
         public static implicit operator ulong(SteamId value) => value.Value;
         public bool Equals(SteamId other) => Value == other.Value;
@@ -35,8 +32,6 @@ namespace Steamworks
     public struct Friend
     {
         public SteamId Id;
-        public Friend(SteamId steamid) { Id = steamid; }
-        public bool IsMe => Id == SteamClient.SteamId;
         public string Name => SteamClient.NameOf(Id);
         public override string ToString() => Name + " (" + Id + ")";
     }
@@ -48,10 +43,8 @@ namespace Steamworks
         static uint appId;
 
         public static bool IsValid => valid;
-        public static bool IsLoggedOn => valid;
         public static SteamId SteamId => valid ? (SteamId)StandIn.SteamHost.LocalSteamId : default;
         public static string Name => valid ? StandIn.SteamHost.LocalName : null;
-        public static uint AppId => appId;
 
         /// <summary>Starts the client. Throws like the real API when the simulated Steam is not running.</summary>
         public static void Init(uint appid, bool asyncCallbacks = true)
@@ -61,14 +54,6 @@ namespace Steamworks
                 throw new Exception("SteamApi_Init returned false. Steam isn't running, couldn't find Steam, App ID is ureleased, Don't own App ID.");
             appId = appid;
             valid = true;
-        }
-
-        public static void RunCallbacks() { }
-
-        public static void Shutdown()
-        {
-            valid = false;
-            appId = 0;
         }
 
         internal static string NameOf(SteamId id)
@@ -102,23 +87,7 @@ namespace Steamworks
             return Task.FromResult<Lobby?>(lobby);
         }
 
-        /// <summary>Joins an existing simulated lobby; null when it does not exist, is full or not joinable.</summary>
-        public static Task<Lobby?> JoinLobbyAsync(SteamId lobbyId)
-        {
-            var state = StandIn.SteamHost.Find(lobbyId);
-            if (!SteamClient.IsValid || state == null || !state.Joinable || state.Members.Count >= state.MaxMembers)
-                return Task.FromResult<Lobby?>(null);
-            var lobby = new Lobby(lobbyId);
-            if (!state.Members.Contains(SteamClient.SteamId.Value)) state.Members.Add(SteamClient.SteamId.Value);
-            OnLobbyEntered?.Invoke(lobby);
-            return Task.FromResult<Lobby?>(lobby);
-        }
-
         internal static void RaiseDataChanged(Lobby lobby) => OnLobbyDataChanged?.Invoke(lobby);
-        internal static void RaiseMemberJoined(Lobby lobby, Friend friend) => OnLobbyMemberJoined?.Invoke(lobby, friend);
-        internal static void RaiseMemberLeave(Lobby lobby, Friend friend) => OnLobbyMemberLeave?.Invoke(lobby, friend);
-        internal static void RaiseMemberDataChanged(Lobby lobby, Friend friend) => OnLobbyMemberDataChanged?.Invoke(lobby, friend);
-        internal static void RaiseInvite(Friend friend, Lobby lobby) => OnLobbyInvite?.Invoke(friend, lobby);
 
         internal static void ClearEvents()
         {
@@ -146,69 +115,12 @@ namespace Steamworks.Data
             return true;
         }
 
-        public bool SetPublic() => SetType("Public");
-        public bool SetPrivate() => SetType("Private");
-        public bool SetFriendsOnly() => SetType("FriendsOnly");
-        public bool SetInvisible() => SetType("Invisible");
-
-        bool SetType(string type)
-        {
-            if (!CanEdit) return false;
-            State.Type = type;
-            return true;
-        }
-
         public bool SetData(string key, string value)
         {
             if (!CanEdit || key == null) return false;
             State.Data[key] = value ?? "";
             SteamMatchmaking.RaiseDataChanged(this);
             return true;
-        }
-
-        public string GetData(string key)
-        {
-            var state = State;
-            return state != null && key != null && state.Data.TryGetValue(key, out string value) ? value : "";
-        }
-
-        public bool DeleteData(string key)
-        {
-            if (!CanEdit || key == null) return false;
-            bool removed = State.Data.Remove(key);
-            if (removed) SteamMatchmaking.RaiseDataChanged(this);
-            return removed;
-        }
-
-        public IEnumerable<KeyValuePair<string, string>> Data =>
-            State == null ? Enumerable.Empty<KeyValuePair<string, string>>() : State.Data.ToArray();
-
-        public int MemberCount => State?.Members.Count ?? 0;
-
-        public int MaxMembers
-        {
-            get => State?.MaxMembers ?? 0;
-            set { if (CanEdit) State.MaxMembers = value; }
-        }
-
-        public Friend Owner
-        {
-            get => new Friend(State?.Owner ?? 0);
-            set { if (CanEdit && State.Members.Contains(value.Id.Value)) State.Owner = value.Id.Value; }
-        }
-
-        public IEnumerable<Friend> Members =>
-            State == null ? Enumerable.Empty<Friend>() : State.Members.Select(m => new Friend(m)).ToArray();
-
-        public bool IsOwnedBy(SteamId k) => State != null && State.Owner == k.Value;
-
-        public void Leave()
-        {
-            var state = State;
-            if (state == null || !SteamClient.IsValid) return;
-            state.Members.Remove(SteamClient.SteamId.Value);
-            if (state.Members.Count == 0) StandIn.SteamHost.Remove(Id);
-            else if (state.Owner == SteamClient.SteamId.Value) state.Owner = state.Members[0];
         }
 
         public override string ToString() => "Lobby " + Id;
@@ -229,10 +141,8 @@ namespace Steamworks.Ugc
     /// <summary>A workshop item (only its identity and texts are simulated).</summary>
     public struct Item
     {
-        public Item(PublishedFileId id) { Id = id; Title = null; Description = null; }
         public PublishedFileId Id { get; }
         public string Title { get; set; }
-        public string Description { get; set; }
         public override string ToString() => Title ?? Id.ToString();
     }
 }

@@ -10,7 +10,6 @@ using System.Linq;
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
 
     public struct NavMeshHit
     {
@@ -21,33 +20,18 @@ namespace UnityEngine.AI
         public bool hit { get; set; }
     }
 
-    public struct NavMeshQueryFilter
-    {
-        public int areaMask { get; set; }
-        public int agentTypeID { get; set; }
-    }
-
     public sealed class NavMeshPath
     {
         internal List<Vector3> m_Corners = new List<Vector3>();
         internal NavMeshPathStatus m_Status = NavMeshPathStatus.PathInvalid;
         public NavMeshPath() { }
         public Vector3[] corners => m_Corners.ToArray();
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, m_Corners.Count);
-            for (int i = 0; i < n; i++) results[i] = m_Corners[i];
-            return n;
-        }
         public NavMeshPathStatus status => m_Status;
-        public void ClearCorners() { m_Corners.Clear(); m_Status = NavMeshPathStatus.PathInvalid; }
     }
 
     public static class NavMesh
     {
         public const int AllAreas = -1;
-        public static float avoidancePredictionTime { get; set; } = 2f;
-        public static int pathfindingIterationsPerFrame { get; set; } = 100;
         public delegate void OnNavMeshPreUpdate();
         public static OnNavMeshPreUpdate onPreUpdate;
         private const float StepHeight = 0.5f, Margin = 0.1f;
@@ -104,8 +88,6 @@ namespace UnityEngine.AI
         }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
-            => Sample(sourcePosition, maxDistance, out hit, out _);
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
             => Sample(sourcePosition, maxDistance, out hit, out _);
 
         private static bool Connected(Surface a, Surface b)
@@ -171,8 +153,6 @@ namespace UnityEngine.AI
             path.m_Status = reached && Vector3.Distance(end.position, targetPosition) <= 1f ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
         }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
-            => CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
 
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {
@@ -196,24 +176,6 @@ namespace UnityEngine.AI
             hit = new NavMeshHit { position = lastGood, normal = Vector3.up, distance = Vector3.Distance(start.position, lastGood), hit = false, mask = 1 };
             return false;
         }
-        public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = default;
-            var surfaces = Surfaces();
-            if (!Sample(sourcePosition, float.PositiveInfinity, out NavMeshHit on, out int i, surfaces)) return false;
-            var s = surfaces[i]; Vector3 p = on.position;
-            float dx0 = p.x - s.MinX, dx1 = s.MaxX - p.x, dz0 = p.z - s.MinZ, dz1 = s.MaxZ - p.z;
-            float m = Mathf.Min(dx0, dx1, dz0, dz1);
-            Vector3 e = p, n;
-            if (m == dx0) { e.x = s.MinX; n = Vector3.right; } else if (m == dx1) { e.x = s.MaxX; n = Vector3.left; }
-            else if (m == dz0) { e.z = s.MinZ; n = Vector3.forward; } else { e.z = s.MaxZ; n = Vector3.back; }
-            hit = new NavMeshHit { position = e, normal = n, distance = m, hit = true, mask = 1 };
-            return true;
-        }
-        public static int GetAreaFromName(string areaName) => areaName == "Walkable" ? 0 : areaName == "Not Walkable" ? 1 : areaName == "Jump" ? 2 : -1;
-        public static float GetAreaCost(int areaIndex) => 1f;
-        public static void SetAreaCost(int areaIndex, float cost) { }
-        public static void RemoveAllNavMeshData() { }
     }
 
     public class NavMeshAgent : Behaviour
@@ -221,7 +183,7 @@ namespace UnityEngine.AI
         internal static readonly List<NavMeshAgent> s_Agents = new List<NavMeshAgent>();
         private NavMeshPath m_Path = new NavMeshPath();
         private int m_Corner;
-        private Vector3 m_Destination, m_Velocity;
+        private Vector3 m_Velocity;
         private bool m_HasPath;
 
         internal override void OnRegistered() => s_Agents.Add(this);
@@ -230,86 +192,13 @@ namespace UnityEngine.AI
 
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
-        public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool autoTraverseOffMeshLink { get; set; } = true;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
         public float baseOffset { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
-        public int agentTypeID { get; set; }
-        public int avoidancePriority { get; set; } = 50;
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public bool isStopped { get; set; }
-        public bool pathPending => false;
-        public bool isPathStale => false;
-        public bool isOnOffMeshLink => false;
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 desiredVelocity => m_HasPath && !isStopped ? (steeringTarget - transform.position).normalized * speed : Vector3.zero;
-        public Vector3 nextPosition { get => transform.position; set { if (updatePosition) transform.position = value; } }
-        public Vector3 steeringTarget => m_HasPath && m_Corner < m_Path.m_Corners.Count ? m_Path.m_Corners[m_Corner] : transform.position;
-        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.Sample(transform.position, Mathf.Max(height, 1f), out _, out _);
-        public bool hasPath => m_HasPath;
-        public NavMeshPathStatus pathStatus => m_Path.m_Status;
-        public NavMeshPath path { get => m_Path; set => SetPath(value); }
-        public Vector3 pathEndPosition => m_Path.m_Corners.Count > 0 ? m_Path.m_Corners[m_Path.m_Corners.Count - 1] : transform.position;
-        public float remainingDistance
-        {
-            get
-            {
-                if (!m_HasPath) return 0f;
-                float d = 0f; Vector3 p = transform.position;
-                for (int i = m_Corner; i < m_Path.m_Corners.Count; i++) { d += Vector3.Distance(p, m_Path.m_Corners[i]); p = m_Path.m_Corners[i]; }
-                return d;
-            }
-        }
-        public Vector3 destination
-        {
-            get => m_HasPath ? m_Destination : transform.position;
-            set => SetDestination(value);
-        }
-        public bool SetDestination(Vector3 target)
-        {
-            if (!isOnNavMesh) { Debug.LogError("\"SetDestination\" can only be called on an active agent that has been placed on a NavMesh."); return false; }
-            var p = new NavMeshPath();
-            if (!NavMesh.CalculatePath(transform.position, target, areaMask, p)) return false;
-            m_Destination = target;
-            return SetPath(p);
-        }
-        public bool SetPath(NavMeshPath path)
-        {
-            if (path == null || path.m_Corners.Count == 0) { ResetPath(); return false; }
-            m_Path = new NavMeshPath { m_Corners = new List<Vector3>(path.m_Corners), m_Status = path.m_Status };
-            m_Destination = path.m_Corners[path.m_Corners.Count - 1];
-            m_Corner = 0; m_HasPath = true;
-            return true;
-        }
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
-        public void ResetPath() { m_HasPath = false; m_Path.ClearCorners(); m_Corner = 0; m_Velocity = Vector3.zero; }
-        [Obsolete] public void Stop() => isStopped = true;
-        [Obsolete] public void Resume() => isStopped = false;
-        public bool Warp(Vector3 newPosition)
-        {
-            if (!NavMesh.Sample(newPosition, Mathf.Max(height, 1f), out NavMeshHit hit, out _)) return false;
-            transform.position = hit.position + Vector3.up * baseOffset;
-            ResetPath();
-            return true;
-        }
-        public void Move(Vector3 offset) { if (isOnNavMesh) transform.position += offset; }
-        public bool SamplePathPosition(int areaMask, float maxDistance, out NavMeshHit hit)
-        {
-            hit = new NavMeshHit { position = transform.position, distance = Mathf.Min(maxDistance, remainingDistance), hit = false, mask = 1 };
-            return false;
-        }
         public bool Raycast(Vector3 targetPosition, out NavMeshHit hit) => NavMesh.Raycast(transform.position, targetPosition, out hit, areaMask);
-        public bool FindClosestEdge(out NavMeshHit hit) => NavMesh.FindClosestEdge(transform.position, out hit, areaMask);
-        public void CompleteOffMeshLink() { }
-        public void ActivateCurrentOffMeshLink(bool activated) { }
 
         internal static void TickAll(float dt)
         {
@@ -350,15 +239,5 @@ namespace UnityEngine.AI
             for (int i = m_Corner; i < m_Path.m_Corners.Count; i++) { d += Vector3.Distance(p, m_Path.m_Corners[i]); p = m_Path.m_Corners[i]; }
             return d;
         }
-    }
-
-    public class NavMeshObstacle : Behaviour
-    {
-        public bool carving { get; set; }
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
     }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
     public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
     public enum PersistentListenerMode { EventDefined = 0, Void = 1, Object = 2, Int = 3, Float = 4, String = 5, Bool = 6 }
@@ -38,25 +36,10 @@ namespace UnityEngine.Events
             if (index < 0 || index >= m_PersistentCalls.Count) throw new ArgumentException("Index out of bounds");
             return m_PersistentCalls[index].callState;
         }
-        public void SetPersistentListenerState(int index, UnityEventCallState state)
-        {
-            if (index >= 0 && index < m_PersistentCalls.Count) m_PersistentCalls[index].callState = state;
-        }
-        public void RemoveAllListeners() => m_RuntimeCalls.Clear();
         public override string ToString() => base.ToString() + " " + GetType().FullName;
 
         internal void AddPersistent(Object target, string methodName, UnityEventCallState state, PersistentListenerMode mode, object argument)
             => m_PersistentCalls.Add(new PersistentCall { target = target, methodName = methodName, callState = state, mode = mode, argument = argument });
-
-        public static MethodInfo GetValidMethodInfo(object obj, string functionName, Type[] argumentTypes)
-        {
-            for (Type t = obj?.GetType(); t != null && t != typeof(object); t = t.BaseType)
-            {
-                var m = t.GetMethod(functionName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, argumentTypes, null);
-                if (m != null && m.ReturnType == typeof(void)) return m;
-            }
-            return null;
-        }
 
         /// <summary>Calls persistent listeners (not Off) by reflection, then runtime listeners.</summary>
         internal void InvokePersistent(object[] args)
@@ -108,14 +91,7 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction call) { if (call != null) m_RuntimeCalls.Add(call); }
-        public void RemoveListener(UnityAction call) => RemoveDelegate(call);
         public void Invoke() { InvokePersistent(Array.Empty<object>()); foreach (var d in m_RuntimeCalls.ToArray()) ((UnityAction)d)(); }
-        internal void RemoveDelegate(Delegate call)
-        {
-            if (call == null) return;
-            int i = m_RuntimeCalls.FindLastIndex(d => Equals(d, call));
-            if (i >= 0) m_RuntimeCalls.RemoveAt(i);
-        }
     }
 
     [Serializable]
@@ -125,33 +101,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) { if (call != null) m_RuntimeCalls.Add(call); }
         public void RemoveListener(UnityAction<T0> call) { int i = m_RuntimeCalls.FindLastIndex(d => Equals(d, call)); if (i >= 0) m_RuntimeCalls.RemoveAt(i); }
         public void Invoke(T0 arg0) { InvokePersistent(new object[] { arg0 }); foreach (var d in m_RuntimeCalls.ToArray()) ((UnityAction<T0>)d)(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public UnityEvent() { }
-        public void AddListener(UnityAction<T0, T1> call) { if (call != null) m_RuntimeCalls.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { int i = m_RuntimeCalls.FindLastIndex(d => Equals(d, call)); if (i >= 0) m_RuntimeCalls.RemoveAt(i); }
-        public void Invoke(T0 arg0, T1 arg1) { InvokePersistent(new object[] { arg0, arg1 }); foreach (var d in m_RuntimeCalls.ToArray()) ((UnityAction<T0, T1>)d)(arg0, arg1); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public UnityEvent() { }
-        public void AddListener(UnityAction<T0, T1, T2> call) { if (call != null) m_RuntimeCalls.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1, T2> call) { int i = m_RuntimeCalls.FindLastIndex(d => Equals(d, call)); if (i >= 0) m_RuntimeCalls.RemoveAt(i); }
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2) { InvokePersistent(new object[] { arg0, arg1, arg2 }); foreach (var d in m_RuntimeCalls.ToArray()) ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2, T3> : UnityEventBase
-    {
-        public UnityEvent() { }
-        public void AddListener(UnityAction<T0, T1, T2, T3> call) { if (call != null) m_RuntimeCalls.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) { int i = m_RuntimeCalls.FindLastIndex(d => Equals(d, call)); if (i >= 0) m_RuntimeCalls.RemoveAt(i); }
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3) { InvokePersistent(new object[] { arg0, arg1, arg2, arg3 }); foreach (var d in m_RuntimeCalls.ToArray()) ((UnityAction<T0, T1, T2, T3>)d)(arg0, arg1, arg2, arg3); }
     }
 }
 
@@ -167,17 +116,5 @@ namespace UnityEngine.StandIn
             if (e == null) throw new ArgumentNullException(nameof(e));
             e.AddPersistent(target, methodName, state, PersistentListenerMode.EventDefined, null);
         }
-        /// <summary>A persistent listener with a fixed argument (int, float, string, bool or Object), like the inspector's argument field.</summary>
-        public static void AddPersistentListener(UnityEventBase e, Object target, string methodName, object argument, UnityEventCallState state = UnityEventCallState.RuntimeOnly)
-        {
-            if (e == null) throw new ArgumentNullException(nameof(e));
-            var mode = argument switch
-            {
-                null => PersistentListenerMode.Void, int _ => PersistentListenerMode.Int, float _ => PersistentListenerMode.Float,
-                string _ => PersistentListenerMode.String, bool _ => PersistentListenerMode.Bool, _ => PersistentListenerMode.Object
-            };
-            e.AddPersistent(target, methodName, state, mode, argument);
-        }
-        public static void RemovePersistentListeners(UnityEventBase e) => e?.m_PersistentCalls.Clear();
     }
 }

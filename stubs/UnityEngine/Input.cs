@@ -29,25 +29,18 @@ namespace UnityEngine.InputSystem
         public string displayName { get; internal set; }
         public string path => "/" + (device?.name ?? "") + "/" + name;
         public InputDevice device { get; internal set; }
-        public abstract object ReadValueAsObject();
         public override string ToString() => GetType().Name + ":" + path;
     }
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
         public TValue value => ReadValue();
-        public override object ReadValueAsObject() => ReadValue();
     }
 
     public abstract class InputDevice
     {
         public string name { get; internal set; }
-        public string displayName => name;
-        public bool enabled => true;
-        public bool added => true;
         public int deviceId { get; internal set; }
-        public double lastUpdateTime => Time.realtimeSinceStartupAsDouble;
-        public void MakeCurrent() { }
     }
 
     public class Keyboard : InputDevice
@@ -86,75 +79,13 @@ namespace UnityEngine.InputSystem
         }
         public IReadOnlyList<KeyControl> allKeys => m_Keys;
         public AnyKeyControl anyKey { get; }
-        public event Action<char> onTextInput;
-        internal void RaiseText(char c) => onTextInput?.Invoke(c);
-
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backquoteKey => this[Key.Backquote];
-        public KeyControl quoteKey => this[Key.Quote];
-        public KeyControl semicolonKey => this[Key.Semicolon];
-        public KeyControl commaKey => this[Key.Comma];
-        public KeyControl periodKey => this[Key.Period];
-        public KeyControl slashKey => this[Key.Slash];
-        public KeyControl backslashKey => this[Key.Backslash];
-        public KeyControl leftBracketKey => this[Key.LeftBracket];
-        public KeyControl rightBracketKey => this[Key.RightBracket];
-        public KeyControl minusKey => this[Key.Minus];
-        public KeyControl equalsKey => this[Key.Equals];
-        public KeyControl aKey => this[Key.A]; public KeyControl bKey => this[Key.B]; public KeyControl cKey => this[Key.C];
-        public KeyControl dKey => this[Key.D]; public KeyControl eKey => this[Key.E]; public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G]; public KeyControl hKey => this[Key.H]; public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J]; public KeyControl kKey => this[Key.K]; public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M]; public KeyControl nKey => this[Key.N]; public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P]; public KeyControl qKey => this[Key.Q]; public KeyControl rKey => this[Key.R];
-        public KeyControl sKey => this[Key.S]; public KeyControl tKey => this[Key.T]; public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V]; public KeyControl wKey => this[Key.W]; public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y]; public KeyControl zKey => this[Key.Z];
-        public KeyControl digit1Key => this[Key.Digit1]; public KeyControl digit2Key => this[Key.Digit2]; public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4]; public KeyControl digit5Key => this[Key.Digit5]; public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7]; public KeyControl digit8Key => this[Key.Digit8]; public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl digit0Key => this[Key.Digit0];
-        public KeyControl leftShiftKey => this[Key.LeftShift]; public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftAltKey => this[Key.LeftAlt]; public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl]; public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftMetaKey => this[Key.LeftMeta]; public KeyControl rightMetaKey => this[Key.RightMeta];
-        public KeyControl contextMenuKey => this[Key.ContextMenu];
+        public KeyControl eKey => this[Key.E]; public KeyControl fKey => this[Key.F];
+        public KeyControl qKey => this[Key.Q]; public KeyControl rKey => this[Key.R];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl leftArrowKey => this[Key.LeftArrow]; public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl upArrowKey => this[Key.UpArrow]; public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl backspaceKey => this[Key.Backspace];
         public KeyControl pageDownKey => this[Key.PageDown]; public KeyControl pageUpKey => this[Key.PageUp];
-        public KeyControl homeKey => this[Key.Home]; public KeyControl endKey => this[Key.End];
-        public KeyControl insertKey => this[Key.Insert]; public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl capsLockKey => this[Key.CapsLock]; public KeyControl numLockKey => this[Key.NumLock];
-        public KeyControl printScreenKey => this[Key.PrintScreen]; public KeyControl scrollLockKey => this[Key.ScrollLock];
-        public KeyControl pauseKey => this[Key.Pause];
-        public KeyControl numpadEnterKey => this[Key.NumpadEnter]; public KeyControl numpadDivideKey => this[Key.NumpadDivide];
-        public KeyControl numpadMultiplyKey => this[Key.NumpadMultiply]; public KeyControl numpadPlusKey => this[Key.NumpadPlus];
-        public KeyControl numpadMinusKey => this[Key.NumpadMinus]; public KeyControl numpadPeriodKey => this[Key.NumpadPeriod];
-        public KeyControl numpadEqualsKey => this[Key.NumpadEquals];
-        public KeyControl numpad0Key => this[Key.Numpad0]; public KeyControl numpad1Key => this[Key.Numpad1]; public KeyControl numpad2Key => this[Key.Numpad2];
-        public KeyControl numpad3Key => this[Key.Numpad3]; public KeyControl numpad4Key => this[Key.Numpad4]; public KeyControl numpad5Key => this[Key.Numpad5];
-        public KeyControl numpad6Key => this[Key.Numpad6]; public KeyControl numpad7Key => this[Key.Numpad7]; public KeyControl numpad8Key => this[Key.Numpad8];
-        public KeyControl numpad9Key => this[Key.Numpad9];
-        public KeyControl f1Key => this[Key.F1]; public KeyControl f2Key => this[Key.F2]; public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4]; public KeyControl f5Key => this[Key.F5]; public KeyControl f6Key => this[Key.F6];
-        public KeyControl f7Key => this[Key.F7]; public KeyControl f8Key => this[Key.F8]; public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10]; public KeyControl f11Key => this[Key.F11]; public KeyControl f12Key => this[Key.F12];
-        public ButtonControl shiftKey => new ModifierControl(this, Key.LeftShift, Key.RightShift, "shift");
-        public ButtonControl ctrlKey => new ModifierControl(this, Key.LeftCtrl, Key.RightCtrl, "ctrl");
-        public ButtonControl altKey => new ModifierControl(this, Key.LeftAlt, Key.RightAlt, "alt");
-
-        private sealed class ModifierControl : ButtonControl
-        {
-            private readonly Keyboard m_K; private readonly Key m_A, m_B;
-            public ModifierControl(Keyboard k, Key a, Key b, string n) { m_K = k; m_A = a; m_B = b; name = n; displayName = n; device = k; }
-            internal override bool Pressed => m_K[m_A].isPressed || m_K[m_B].isPressed;
-            internal override bool Down => m_K[m_A].wasPressedThisFrame || m_K[m_B].wasPressedThisFrame;
-            internal override bool Up => m_K[m_A].wasReleasedThisFrame || m_K[m_B].wasReleasedThisFrame;
-        }
+        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
+        public KeyControl f8Key => this[Key.F8];
     }
 
     public class Mouse : InputDevice
@@ -174,13 +105,9 @@ namespace UnityEngine.InputSystem
         internal static void ResetDevice() { s_Current = new Mouse(); }
         public ButtonControl leftButton => m_Buttons[0];
         public ButtonControl rightButton => m_Buttons[1];
-        public ButtonControl middleButton => m_Buttons[2];
-        public ButtonControl forwardButton => m_Buttons[3];
-        public ButtonControl backButton => m_Buttons[4];
         public Vector2Control position { get; }
         public Vector2Control scroll { get; }
         public Vector2Control delta { get; }
-        public void WarpCursorPosition(Vector2 position) => StandIn.InputHost.MousePosition = position;
     }
 
     /// <summary>A button whose state the host drives (used for keys and mouse buttons).</summary>
@@ -198,17 +125,12 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl : InputControl<float>
     {
-        public float pressPoint = -1f;
-        public static float s_GlobalDefaultButtonPressPoint = 0.5f;
         internal virtual bool Pressed => false;
         internal virtual bool Down => false;
         internal virtual bool Up => false;
         public bool isPressed => Pressed;
         public bool wasPressedThisFrame => Down;
         public bool wasReleasedThisFrame => Up;
-        public bool wasPerformedThisFrame => Down;
-        public bool wasReleasedThisDynamicUpdate => Up;
-        public bool IsPressed(float buttonPressPoint = 0) => Pressed;
         public override float ReadValue() => Pressed ? 1f : 0f;
     }
 
@@ -218,7 +140,6 @@ namespace UnityEngine.InputSystem.Controls
         public KeyControl() { }
         internal KeyControl(Key key) { keyCode = key; }
         public Key keyCode { get; set; }
-        public int scanCode => (int)keyCode;
         internal override bool Pressed => m_Pressed;
         internal override bool Down => m_Down;
         internal override bool Up => m_Up;
@@ -239,16 +160,6 @@ namespace UnityEngine.InputSystem.Controls
         public Vector2Control() { m_Read = () => Vector2.zero; }
         internal Vector2Control(Func<Vector2> read) { m_Read = read; }
         public override Vector2 ReadValue() => m_Read();
-        public AxisControl x => new AxisControl(() => m_Read().x) { name = "x", device = device };
-        public AxisControl y => new AxisControl(() => m_Read().y) { name = "y", device = device };
-    }
-
-    public class AxisControl : InputControl<float>
-    {
-        private readonly Func<float> m_Read;
-        public AxisControl() { m_Read = () => 0f; }
-        internal AxisControl(Func<float> read) { m_Read = read; }
-        public override float ReadValue() => m_Read();
     }
 }
 
@@ -276,15 +187,12 @@ namespace UnityEngine.StandIn
         public static void Release(Key key) { if (key != Key.None) s_KeyEvents.Add(new KeyEvent { Key = key, Down = false }); }
         /// <summary>Press now, released automatically after the next frame.</summary>
         public static void Tap(Key key) { Press(key); if (key != Key.None) s_AutoRelease.Add(key); }
-        public static bool IsHeld(Key key) => key != Key.None && Keyboard.current[key].isPressed;
 
         public static void MousePress(int button) => s_MouseEvents.Add((button, true));
         public static void MouseRelease(int button) => s_MouseEvents.Add((button, false));
         public static void MouseClick(int button) { MousePress(button); s_MouseAutoRelease.Add(button); }
         /// <summary>Screen pixels, origin bottom-left like Unity.</summary>
         public static Vector2 MousePosition { get => s_MousePosition; set => s_MousePosition = value; }
-        /// <summary>Scroll delta delivered in the next frame (then reset to zero).</summary>
-        public static Vector2 Scroll { get => s_PendingScroll; set => s_PendingScroll = value; }
         /// <summary>Keys whose wasPressedThisFrame is true in the current (last run) frame, in press order.</summary>
         public static IReadOnlyList<Key> KeysDownThisFrame => s_KeysDown;
 

@@ -37,14 +37,6 @@ namespace UnityEngine
             Populate(json, ref target, type);
             return target;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            object target = objectToOverwrite;
-            if (target.GetType().IsValueType) throw new ArgumentException("Cannot overwrite a value type");
-            Populate(json, ref target, target.GetType());
-        }
 
         private static void Populate(string json, ref object target, Type type)
         {

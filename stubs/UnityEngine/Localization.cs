@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 
 namespace UnityEngine.Localization
 {
@@ -12,7 +11,6 @@ namespace UnityEngine.Localization
         private readonly string m_Code;
         public LocaleIdentifier(string code) { m_Code = code ?? ""; }
         public LocaleIdentifier(CultureInfo culture) { m_Code = culture?.Name ?? ""; }
-        public LocaleIdentifier(SystemLanguage systemLanguage) { m_Code = systemLanguage == SystemLanguage.Portuguese ? "pt" : systemLanguage == SystemLanguage.Spanish ? "es" : "en"; }
         public string Code => m_Code ?? "";
         public CultureInfo CultureInfo { get { try { return string.IsNullOrEmpty(Code) ? null : CultureInfo.GetCultureInfo(Code); } catch { return null; } } }
         public static implicit operator LocaleIdentifier(string code) => new LocaleIdentifier(code);
@@ -34,22 +32,6 @@ namespace UnityEngine.Localization
         public LocaleIdentifier Identifier { get; set; }
         public string LocaleName { get => string.IsNullOrEmpty(m_LocaleName) ? Identifier.ToString() : m_LocaleName; set => m_LocaleName = value; }
         private string m_LocaleName;
-        public ushort SortOrder { get; set; }
-        public string CustomFormatterCode { get; set; }
-        public bool UseCustomFormatter { get; set; }
-        public Locale Fallback { get; set; }
-        public IFormatProvider Formatter { get => Identifier.CultureInfo; set { } }
-        public static Locale CreateLocale(string code) => CreateLocale(new LocaleIdentifier(code));
-        public static Locale CreateLocale(LocaleIdentifier identifier)
-        {
-            var l = CreateInstance<Locale>();
-            l.Identifier = identifier;
-            var ci = identifier.CultureInfo;
-            l.name = l.LocaleName = ci != null ? ci.EnglishName + " (" + identifier.Code + ")" : identifier.Code;
-            return l;
-        }
-        public static Locale CreateLocale(SystemLanguage language) => CreateLocale(new LocaleIdentifier(language));
-        public static Locale CreateLocale(CultureInfo cultureInfo) => CreateLocale(new LocaleIdentifier(cultureInfo));
         public int CompareTo(Locale other) => other == null ? 1 : string.Compare(LocaleName, other.LocaleName, StringComparison.Ordinal);
         public override string ToString() => LocaleName;
     }
@@ -75,8 +57,6 @@ namespace UnityEngine.Localization.Settings
             foreach (var l in m_Locales) if (l && l.Identifier == id) return l;
             return null;
         }
-        public Locale GetLocale(string code) => GetLocale(new LocaleIdentifier(code));
-        public Locale GetLocale(SystemLanguage systemLanguage) => GetLocale(new LocaleIdentifier(systemLanguage));
         public void AddLocale(Locale locale) { if (locale != null && GetLocale(locale.Identifier) == null) m_Locales.Add(locale); }
         public bool RemoveLocale(Locale locale) => m_Locales.Remove(locale);
     }
@@ -85,9 +65,6 @@ namespace UnityEngine.Localization.Settings
     {
         private static LocalesProvider s_Provider;
         private static Locale s_Selected;
-        public static event Action<Locale> SelectedLocaleChanged;
-        public static LocalizationSettings Instance { get; } = CreateInstanceNoRegister();
-        private static LocalizationSettings CreateInstanceNoRegister() => (LocalizationSettings)Activator.CreateInstance(typeof(LocalizationSettings), true);
 
         /// <summary>Default locales: pt-BR, es and en (pt-BR selected).</summary>
         internal static void ResetState()
@@ -105,20 +82,5 @@ namespace UnityEngine.Localization.Settings
         }
         private static LocalesProvider Provider { get { if (s_Provider == null) ResetState(); return s_Provider; } }
         public static LocalesProvider AvailableLocales { get => Provider; set => s_Provider = value; }
-        public static Locale SelectedLocale
-        {
-            get { var _ = Provider; return s_Selected; }
-            set
-            {
-                if (ReferenceEquals(s_Selected, value)) return;
-                s_Selected = value;
-                var h = SelectedLocaleChanged;
-                if (h != null) foreach (Action<Locale> cb in h.GetInvocationList()) try { cb(value); } catch (Exception e) { Debug.LogException(e); }
-            }
-        }
-        public static Locale ProjectLocale { get => Provider.Locales.FirstOrDefault(); set { } }
-        public static bool InitializationOperationIsDone => true;
-        public static bool HasSettings => true;
-        public static LocalizationSettings GetInstanceDontCreateDefault() => Instance;
     }
 }

@@ -7,10 +7,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
     [Flags]
     public enum RigidbodyConstraints
     {
@@ -33,30 +29,12 @@ namespace UnityEngine
             s_Names[0] = "Default"; s_Names[1] = "TransparentFX"; s_Names[2] = "Ignore Raycast"; s_Names[4] = "Water"; s_Names[5] = "UI";
             s_Names[8] = "PlayerVisualsLocal";
         }
-        public static string LayerToName(int layer) => layer < 0 || layer > 31 ? "" : s_Names[layer] ?? "";
         public static int NameToLayer(string layerName)
         {
             for (int i = 0; i < 32; i++) if (s_Names[i] != null && s_Names[i] == layerName) return i;
             return -1;
         }
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            if (layerNames != null) foreach (var n in layerNames) { int l = NameToLayer(n); if (l != -1) mask |= 1 << l; }
-            return mask;
-        }
         public override string ToString() => m_Mask.ToString();
-    }
-
-    public class PhysicsMaterial : Object
-    {
-        public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     public struct RaycastHit
@@ -65,42 +43,12 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider ? m_Collider.GetInstanceID() : 0;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
-        public Vector2 lightmapCoord => Vector2.zero;
-    }
-
-    public struct ContactPoint
-    {
-        internal Vector3 m_Point, m_Normal; internal float m_Separation; internal Collider m_This, m_Other;
-        public Vector3 point => m_Point;
-        public Vector3 normal => m_Normal;
-        public float separation => m_Separation;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
-        public Vector3 impulse => Vector3.zero;
     }
 
     public class Collision
     {
-        internal Collider m_Collider; internal Vector3 m_RelativeVelocity; internal ContactPoint[] m_Contacts = new ContactPoint[0]; internal Vector3 m_Impulse;
-        public Collider collider => m_Collider;
-        public GameObject gameObject => m_Collider ? m_Collider.gameObject : null;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
-        public Component body => rigidbody ? (Component)rigidbody : m_Collider;
-        public Vector3 relativeVelocity => m_RelativeVelocity;
-        public Vector3 impulse => m_Impulse;
-        public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => m_Contacts;
-        public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts) { int n = Math.Min(contacts.Length, m_Contacts.Length); Array.Copy(m_Contacts, contacts, n); return n; }
-        public int GetContacts(List<ContactPoint> contacts) { contacts.Clear(); contacts.AddRange(m_Contacts); return m_Contacts.Length; }
+        internal Collider m_Collider; internal Vector3 m_RelativeVelocity; 
     }
 
     public class Collider : Component
@@ -108,14 +56,6 @@ namespace UnityEngine
         private bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial("Default"); set => sharedMaterial = value; }
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public bool providesContacts { get; set; }
-        public int layerOverridePriority { get; set; }
-        public bool hasModifiableContacts { get; set; }
         public Rigidbody attachedRigidbody => m_GameObject ? m_GameObject.GetComponentInParent<Rigidbody>(true) : null;
 
         internal override void OnRegistered() => Physics.s_Colliders.Add(this);
@@ -144,13 +84,6 @@ namespace UnityEngine
             distance = t;
             return true;
         }
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            Matrix4x4 toLocal = transform.worldToLocalMatrix;
-            Vector3 lp = toLocal.MultiplyPoint3x4(position);
-            return transform.localToWorldMatrix.MultiplyPoint3x4(LocalShape.ClosestPoint(lp));
-        }
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -215,15 +148,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.None;
-        internal override Bounds LocalShape => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-    }
-    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
-
     public class Rigidbody : Component
     {
         private float m_Mass = 1f;
@@ -246,34 +170,14 @@ namespace UnityEngine
         public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
         public Vector3 linearVelocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
         public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; m_Sleeping = false; } }
-        [Obsolete("velocity has been renamed to linearVelocity")] public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        [Obsolete("drag has been renamed to linearDamping")] public float drag { get => linearDamping; set => linearDamping = value; }
-        [Obsolete("angularDrag has been renamed to angularDamping")] public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
         public float maxLinearVelocity { get; set; } = 1e16f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
-        public bool automaticCenterOfMass { get; set; } = true;
-        public bool automaticInertiaTensor { get; set; } = true;
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
         public Vector3 centerOfMass
         {
             get
@@ -287,19 +191,13 @@ namespace UnityEngine
             }
             set { m_CenterOfMass = value; m_CenterOfMassSet = true; }
         }
-        public void ResetCenterOfMass() => m_CenterOfMassSet = false;
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         internal List<Collider> ownColliders()
             => m_GameObject.GetComponentsInChildren<Collider>(false).Where(c => c.Live && !c.isTrigger && ReferenceEquals(c.attachedRigidbody, this)).ToList();
 
-        public void MovePosition(Vector3 position) { m_MovePosition = position; m_HasMovePosition = true; }
         public void MoveRotation(Quaternion rot) { m_MoveRotation = rot; m_HasMoveRotation = true; }
-        public bool IsSleeping() => m_Sleeping;
-        public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
-        public void WakeUp() => m_Sleeping = false;
 
         private void Accumulate(Vector3 force, ForceMode mode, bool angular)
         {
@@ -321,51 +219,6 @@ namespace UnityEngine
         public void AddRelativeForce(Vector3 force, ForceMode mode) => Accumulate(transform.TransformDirection(force), mode, false);
         public void AddRelativeForce(float x, float y, float z) => AddRelativeForce(new Vector3(x, y, z));
         public void AddRelativeForce(float x, float y, float z, ForceMode mode) => AddRelativeForce(new Vector3(x, y, z), mode);
-        public void AddTorque(Vector3 torque) => Accumulate(torque, ForceMode.Force, true);
-        public void AddTorque(Vector3 torque, ForceMode mode) => Accumulate(torque, mode, true);
-        public void AddTorque(float x, float y, float z) => AddTorque(new Vector3(x, y, z));
-        public void AddTorque(float x, float y, float z, ForceMode mode) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque) => AddTorque(transform.TransformDirection(torque));
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
-        {
-            Accumulate(force, mode, false);
-            Accumulate(Vector3.Cross(position - worldCenterOfMass, force), mode, true);
-        }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, 0f, ForceMode.Force);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, upwardsModifier, ForceMode.Force);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier, ForceMode mode)
-        {
-            Vector3 d = worldCenterOfMass - (explosionPosition - Vector3.up * upwardsModifier);
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            Accumulate((dist > 0 ? d / dist : Vector3.up) * explosionForce * falloff, mode, false);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            var cols = ownColliders();
-            if (cols.Count == 0) return position;
-            Bounds b = cols[0].WorldBounds;
-            foreach (var c in cols) b.Encapsulate(c.WorldBounds);
-            return b.ClosestPoint(position);
-        }
-        public void SetDensity(float density) { }
-        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            var cols = ownColliders();
-            if (cols.Count == 0) return false;
-            Bounds b = cols[0].WorldBounds;
-            foreach (var c in cols) b.Encapsulate(c.WorldBounds);
-            var hits = Physics.BoxSweep(b, direction.normalized, maxDistance, Physics.DefaultRaycastLayers, queryTriggerInteraction, cols);
-            if (hits.Count == 0) return false;
-            hitInfo = hits[0];
-            return true;
-        }
     }
 
     public class Physics
@@ -382,17 +235,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
-        public static void SyncTransforms() { }
-        public static void Simulate(float step) => Step(step);
 
         internal static void ResetState()
         {
@@ -402,20 +244,7 @@ namespace UnityEngine
             queriesHitTriggers = true;
         }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("layer numbers must be between 0 and 31");
-            s_IgnoreLayers[layer1, layer2] = s_IgnoreLayers[layer2, layer1] = ignore;
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layer1 >= 0 && layer1 <= 31 && layer2 >= 0 && layer2 <= 31 && s_IgnoreLayers[layer1, layer2];
-        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
-        {
-            if (!collider1 || !collider2) return;
-            var key = Pair(collider1, collider2);
-            if (ignore) s_IgnorePairs.Add(key); else s_IgnorePairs.Remove(key);
-        }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 && collider2 && s_IgnorePairs.Contains(Pair(collider1, collider2));
         private static (Collider, Collider) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
 
@@ -475,20 +304,7 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static bool Linecast(Vector3 start, Vector3 end) => Linecast(start, end, DefaultRaycastLayers);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Raycast(start, end - start, (end - start).magnitude, layerMask);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) => Raycast(start, end - start, (end - start).magnitude, layerMask, q);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) => Raycast(start, end - start, out hitInfo, (end - start).magnitude);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction q) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) => RayAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => RayAll(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layermask) => RayAll(origin, direction, maxDistance, layermask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layermask, QueryTriggerInteraction queryTriggerInteraction) => RayAll(origin, direction, maxDistance, layermask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray) => RaycastAll(ray.origin, ray.direction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => RaycastAll(ray.origin, ray.direction, maxDistance);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         private static int Fill(List<RaycastHit> hits, RaycastHit[] results)
@@ -498,13 +314,7 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;
         }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results) => Fill(RayAll(ray.origin, ray.direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance) => Fill(RayAll(ray.origin, ray.direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => Fill(RayAll(ray.origin, ray.direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Fill(RayAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results) => Fill(RayAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance) => Fill(RayAll(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => Fill(RayAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Fill(RayAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         // ---------------- sphere / box casts (Minkowski-expanded AABBs) ----------------
@@ -535,55 +345,8 @@ namespace UnityEngine
         private static List<RaycastHit> SphereSweep(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
             => BoxSweep(new Bounds(origin, Vector3.one * (2f * radius)), direction, maxDistance, layerMask, q);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo) => SphereCast(origin, radius, direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => SphereCast(origin, radius, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => SphereCast(origin, radius, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            // Like Unity, SphereCast ignores colliders the sphere already overlaps at the start.
-            var hits = SphereSweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).Where(h => h.distance > 0f).ToList();
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-        public static bool SphereCast(Ray ray, float radius) => SphereCast(ray.origin, radius, ray.direction, out _);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance, int layerMask) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction q) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, q);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo) => SphereCast(ray.origin, radius, ray.direction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction) => SphereSweep(origin, radius, direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance) => SphereSweep(origin, radius, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => SphereSweep(origin, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => SphereSweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius) => SphereCastAll(ray.origin, radius, ray.direction);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance, int layerMask) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction q) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results) => Fill(SphereSweep(origin, radius, direction, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance) => Fill(SphereSweep(origin, radius, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => Fill(SphereSweep(origin, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Fill(SphereSweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance, int layerMask) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, q);
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = BoxSweep(TransformBounds(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(center, orientation, Vector3.one)), direction, maxDistance, layerMask, queryTriggerInteraction).Where(h => h.distance > 0f).ToList();
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => BoxSweep(TransformBounds(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(center, orientation, Vector3.one)), direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var b = new Bounds(point1, Vector3.one * 2f * radius); b.Encapsulate(new Bounds(point2, Vector3.one * 2f * radius));
-            var hits = BoxSweep(b, direction, maxDistance, layerMask, queryTriggerInteraction).Where(h => h.distance > 0f).ToList();
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
 
         // ---------------- overlaps ----------------
         internal static List<Collider> OverlapBounds(Bounds box, int layerMask, QueryTriggerInteraction q)
@@ -597,33 +360,10 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = cols[i];
             return n;
         }
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => SphereOverlap(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => SphereOverlap(position, radius, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => SphereOverlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) => Fill(SphereOverlap(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => Fill(SphereOverlap(position, radius, layerMask, QueryTriggerInteraction.UseGlobal), results);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Fill(SphereOverlap(position, radius, layerMask, queryTriggerInteraction), results);
-        public static bool CheckSphere(Vector3 position, float radius) => SphereOverlap(position, radius, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).Count > 0;
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask) => SphereOverlap(position, radius, layerMask, QueryTriggerInteraction.UseGlobal).Count > 0;
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => SphereOverlap(position, radius, layerMask, queryTriggerInteraction).Count > 0;
         private static Bounds OrientedBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => TransformBounds(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(center, orientation, Vector3.one));
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBounds(OrientedBox(center, halfExtents, Quaternion.identity), AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => OverlapBounds(OrientedBox(center, halfExtents, orientation), AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) => OverlapBounds(OrientedBox(center, halfExtents, orientation), layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => OverlapBounds(OrientedBox(center, halfExtents, orientation), layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) => Fill(OverlapBounds(OrientedBox(center, halfExtents, Quaternion.identity), AllLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation) => Fill(OverlapBounds(OrientedBox(center, halfExtents, orientation), AllLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask) => Fill(OverlapBounds(OrientedBox(center, halfExtents, orientation), mask, QueryTriggerInteraction.UseGlobal), results);
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask, QueryTriggerInteraction queryTriggerInteraction) => Fill(OverlapBounds(OrientedBox(center, halfExtents, orientation), mask, queryTriggerInteraction), results);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapBounds(OrientedBox(center, halfExtents, orientation.w == 0 && orientation.x == 0 && orientation.y == 0 && orientation.z == 0 ? Quaternion.identity : orientation), layermask, queryTriggerInteraction).Count > 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var b = new Bounds(point0, Vector3.one * 2f * radius); b.Encapsulate(new Bounds(point1, Vector3.one * 2f * radius));
-            return OverlapBounds(b, layerMask, queryTriggerInteraction).ToArray();
-        }
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
 
         /// <summary>Minimum translation separating the two colliders' AABBs at the given poses.</summary>
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
@@ -850,22 +590,4 @@ namespace UnityEngine
 
 namespace UnityEngine.StandIn
 {
-    /// <summary>Host access to physics settings that Unity keeps in project settings.</summary>
-    public static class PhysicsHost
-    {
-        /// <summary>Names a layer (0-31) so LayerMask.NameToLayer/LayerToName know it.</summary>
-        public static void DefineLayer(int layer, string name)
-        {
-            if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer));
-            LayerMask.s_Names[layer] = name;
-        }
-        /// <summary>The index of a named layer, defining it on the first free user layer (8-31) if needed.</summary>
-        public static int EnsureLayer(string name)
-        {
-            int l = LayerMask.NameToLayer(name);
-            if (l >= 0) return l;
-            for (int i = 8; i < 32; i++) if (string.IsNullOrEmpty(LayerMask.s_Names[i])) { LayerMask.s_Names[i] = name; return i; }
-            throw new InvalidOperationException("No free layer for " + name);
-        }
-    }
 }

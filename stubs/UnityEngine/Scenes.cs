@@ -14,13 +14,7 @@ namespace UnityEngine
         private Action<AsyncOperation> m_Completed;
         public bool isDone => m_IsDone;
         public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
         public bool allowSceneActivation { get => m_AllowSceneActivation; set => m_AllowSceneActivation = value; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value?.Invoke(this); else m_Completed += value; }
-            remove => m_Completed -= value;
-        }
         internal void Complete()
         {
             if (m_IsDone) return;
@@ -81,14 +75,6 @@ namespace UnityEngine
             if (async) { req.NotBeforeFrame = Time.s_FrameCount + 1; s_Pending.Add(req); }
             else if (StandIn.Engine.InFrame) s_Pending.Add(req);
             else Execute(req);
-            return op;
-        }
-        internal static AsyncOperation Unload(int handle)
-        {
-            var op = new AsyncOperation { m_Progress = 0.9f };
-            if (Get(handle) == null || !Get(handle).Loaded) return null;
-            var req = new UnloadRequest { Handle = handle, Op = op };
-            if (StandIn.Engine.InFrame) s_PendingUnloads.Add(req); else { DoUnload(handle); op.Complete(); }
             return op;
         }
 
@@ -157,22 +143,12 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-    }
 
     /// <summary>Opaque scene handle (Unity 6.3 shape: converts to and from int).</summary>
     public struct SceneHandle : IEquatable<SceneHandle>
     {
         internal int m_Value;
         internal SceneHandle(int value) { m_Value = value; }
-        public static SceneHandle None => default;
         public static implicit operator int(SceneHandle handle) => handle.m_Value;
         public static implicit operator SceneHandle(int value) => new SceneHandle(value);
         public static bool operator ==(SceneHandle a, SceneHandle b) => a.m_Value == b.m_Value;
@@ -194,19 +170,7 @@ namespace UnityEngine.SceneManagement
         public SceneHandle handle => m_Handle;
         public bool IsValid() => Data != null;
         public string name => Data?.Name;
-        public string path => Data == null ? null : Data.Ddol ? "" : "Assets/Scenes/" + Data.Name + ".unity";
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => SceneRegistry.Get(m_Handle.m_Value)?.Loaded ?? false;
-        public bool isDirty => false;
-        public bool isSubScene => false;
-        public int rootCount => RootObjects().Count();
-        private IEnumerable<GameObject> RootObjects()
-        {
-            int h = m_Handle.m_Value;
-            return ObjectRegistry.GameObjects.Where(g => !g.m_Destroyed && !g.m_IsAsset && g.m_Scene.m_Value == h && g.m_Transform.m_Parent == null).ToList();
-        }
-        public GameObject[] GetRootGameObjects() => isLoaded ? RootObjects().ToArray() : new GameObject[0];
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); if (isLoaded) rootGameObjects.AddRange(RootObjects()); }
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
         public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
@@ -221,66 +185,9 @@ namespace UnityEngine.SceneManagement
         public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
         public static event UnityEngine.Events.UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => SceneRegistry.Scenes.Values.Count(s => s.Loaded && !s.Ddol);
-        public static int loadedSceneCount => sceneCount;
-        public static int sceneCountInBuildSettings => 64;
         public static Scene GetActiveScene() => new Scene(new SceneHandle(SceneRegistry.ActiveHandle));
-        public static bool SetActiveScene(Scene scene)
-        {
-            var d = SceneRegistry.Get(scene.handle.m_Value);
-            if (d == null || !d.Loaded || d.Ddol) return false;
-            if (SceneRegistry.ActiveHandle == d.Handle) return true;
-            var prev = GetActiveScene();
-            SceneRegistry.ActiveHandle = d.Handle;
-            RaiseActiveChanged(prev, scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index)
-        {
-            var list = SceneRegistry.Scenes.Values.Where(s => s.Loaded && !s.Ddol).OrderBy(s => s.Handle).ToList();
-            if (index < 0 || index >= list.Count) throw new ArgumentException("Invalid index");
-            return new Scene(new SceneHandle(list[index].Handle));
-        }
-        public static Scene GetSceneByName(string name)
-        {
-            var d = SceneRegistry.Scenes.Values.FirstOrDefault(s => s.Loaded && s.Name == name);
-            return d == null ? default : new Scene(new SceneHandle(d.Handle));
-        }
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            var d = SceneRegistry.Scenes.Values.FirstOrDefault(s => s.Loaded && s.BuildIndex == buildIndex);
-            return d == null ? default : new Scene(new SceneHandle(d.Handle));
-        }
-        public static Scene GetSceneByHandle(SceneHandle handle) => SceneRegistry.Get(handle.m_Value) != null ? new Scene(handle) : default;
 
         public static void LoadScene(string sceneName) => SceneRegistry.Load(sceneName, LoadSceneMode.Single, false);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => SceneRegistry.Load(sceneName, mode, false);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { SceneRegistry.Load(sceneName, parameters.loadSceneMode, false); return GetSceneByName(sceneName); }
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => SceneRegistry.Load(NameForIndex(sceneBuildIndex), mode, false, sceneBuildIndex);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => SceneRegistry.Load(sceneName, LoadSceneMode.Single, true);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => SceneRegistry.Load(sceneName, mode, true);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => SceneRegistry.Load(sceneName, parameters.loadSceneMode, true);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => SceneRegistry.Load(NameForIndex(sceneBuildIndex), mode, true, sceneBuildIndex);
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => SceneRegistry.Unload(scene.handle.m_Value);
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneRegistry.Load(sceneName, LoadSceneMode.Additive, false);
-            return GetSceneByName(sceneName);
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (!go || go.transform.parent != null || !scene.isLoaded) throw new ArgumentException("Only root GameObjects can be moved to a loaded scene.");
-            go.transform.SetSceneRecursive(scene.handle, false);
-        }
-        private static string NameForIndex(int index)
-        {
-            var d = SceneRegistry.Scenes.Values.FirstOrDefault(s => s.BuildIndex == index);
-            return d?.Name ?? ("Scene" + index);
-        }
 
         internal static void RaiseLoaded(Scene s, LoadSceneMode m) => Raise(sceneLoaded, h => h(s, m));
         internal static void RaiseUnloaded(Scene s) => Raise(sceneUnloaded, h => h(s));

@@ -23,7 +23,6 @@ namespace UnityEngine
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 
     public class Texture : Object
     {
@@ -35,15 +34,7 @@ namespace UnityEngine
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
-        public virtual bool isReadable => false;
-        public TextureDimension dimension => TextureDimension.Tex2D;
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
         public uint updateCount { get; internal set; }
-        public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
-        public void IncrementUpdateCount() => updateCount++;
         internal virtual Color32[] PixelData => null;
 
         internal static Color32[] Resample(Color32[] src, int sw, int sh, int dw, int dh)
@@ -68,9 +59,8 @@ namespace UnityEngine
         internal Color32[] m_Pixels;
         private bool m_Readable = true;
         private bool m_MipChain;
-        private static Texture2D s_White, s_Black, s_Gray, s_Red, s_Normal, s_LinearGray;
+        private static Texture2D s_White;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -79,14 +69,10 @@ namespace UnityEngine
             m_Pixels = new Color32[width * height];
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(205, 205, 205, 205);
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
 
         public TextureFormat format { get; private set; }
         public override int width { get => m_Width; set => throw new NotSupportedException("Texture2D width is read-only; use Reinitialize."); }
         public override int height { get => m_Height; set => throw new NotSupportedException("Texture2D height is read-only; use Reinitialize."); }
-        public override bool isReadable => m_Readable;
-        public override int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_Width, m_Height)), 2)) : 1;
-        public bool alphaIsTransparency { get; set; }
         internal override Color32[] PixelData => m_Pixels;
 
         private static Texture2D Solid(ref Texture2D cache, Color32 c, string name)
@@ -97,102 +83,27 @@ namespace UnityEngine
             return cache;
         }
         public static Texture2D whiteTexture => Solid(ref s_White, new Color32(255, 255, 255, 255), "UnityWhite");
-        public static Texture2D blackTexture => Solid(ref s_Black, new Color32(0, 0, 0, 255), "UnityBlack");
-        public static Texture2D grayTexture => Solid(ref s_Gray, new Color32(128, 128, 128, 255), "UnityGrey");
-        public static Texture2D redTexture => Solid(ref s_Red, new Color32(255, 0, 0, 255), "UnityRed");
-        public static Texture2D normalTexture => Solid(ref s_Normal, new Color32(128, 128, 255, 255), "UnityNormalMap");
-        public static Texture2D linearGrayTexture => Solid(ref s_LinearGray, new Color32(128, 128, 128, 255), "UnityLinearGrey");
 
         private void CheckReadable()
         {
             if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
         }
-        private int Index(int x, int y)
-        {
-            x = Wrap(x, m_Width, wrapModeU); y = Wrap(y, m_Height, wrapModeV);
-            return y * m_Width + x;
-        }
-        private static int Wrap(int v, int size, TextureWrapMode mode)
-        {
-            if (size <= 0) return 0;
-            if (mode == TextureWrapMode.Clamp || mode == TextureWrapMode.MirrorOnce) return Math.Max(0, Math.Min(size - 1, v));
-            int m = ((v % size) + size) % size;
-            if (mode == TextureWrapMode.Mirror && ((v < 0 ? -v - 1 : v) / size) % 2 == 1) m = size - 1 - m;
-            return m;
-        }
         public void SetPixel(int x, int y, Color color) { CheckReadable(); if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color; }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
-        public Color GetPixel(int x, int y) { CheckReadable(); return m_Pixels.Length == 0 ? Color.clear : (Color)m_Pixels[Index(x, y)]; }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            float x = u * m_Width - 0.5f, y = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            Color a = GetPixel(x0, y0), b = GetPixel(x0 + 1, y0), c = GetPixel(x0, y0 + 1), d = GetPixel(x0 + 1, y0 + 1);
-            return Color.LerpUnclamped(Color.LerpUnclamped(a, b, fx), Color.LerpUnclamped(c, d, fx), fy);
-        }
-        public void SetPixels(Color[] colors) => SetPixels(0, 0, m_Width, m_Height, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckReadable();
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixelRaw(x + i, y + j, colors[j * blockWidth + i]);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
         public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, m_Width, m_Height, colors);
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
             CheckReadable();
             if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixelRaw(x + i, y + j, colors[j * blockWidth + i]);
         }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel) => SetPixels32(x, y, blockWidth, blockHeight, colors);
         private void SetPixelRaw(int x, int y, Color32 c) { if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = c; }
-        public Color[] GetPixels() { CheckReadable(); var r = new Color[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = m_Pixels[Index(x + i, y + j)];
-            return r;
-        }
-        public Color32[] GetPixels32() { CheckReadable(); return (Color32[])m_Pixels.Clone(); }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
-        public byte[] GetRawTextureData()
-        {
-            CheckReadable();
-            var bytes = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++) { bytes[i * 4] = m_Pixels[i].r; bytes[i * 4 + 1] = m_Pixels[i].g; bytes[i * 4 + 2] = m_Pixels[i].b; bytes[i * 4 + 3] = m_Pixels[i].a; }
-            return bytes;
-        }
-        public void LoadRawTextureData(byte[] data)
-        {
-            if (data == null || data.Length < m_Pixels.Length * 4) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
-            for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
-        }
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
             updateCount++;
             if (makeNoLongerReadable) m_Readable = false;
         }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, m_MipChain);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            CheckReadable();
-            m_Width = width; m_Height = height; this.format = format; m_MipChain = hasMipMap;
-            m_Pixels = new Color32[width * height];
-            return true;
-        }
-        [Obsolete] public bool Resize(int width, int height) => Reinitialize(width, height);
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             CheckReadable();
@@ -224,13 +135,10 @@ namespace UnityEngine
         private Color32[] m_Pixels;
         private bool m_Created;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             m_Width = width; m_Height = height; this.depth = depth; this.format = format; this.readWrite = readWrite;
         }
-        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format, textureToCopy.readWrite) { }
 
         public static RenderTexture active { get => s_Active != null && s_Active.m_Destroyed ? null : s_Active; set => s_Active = value; }
         public override int width { get => m_Width; set { m_Width = value; m_Pixels = null; } }
@@ -238,12 +146,7 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public RenderTextureReadWrite readWrite { get; }
-        public bool sRGB => readWrite == RenderTextureReadWrite.sRGB || (readWrite == RenderTextureReadWrite.Default && QualitySettings.activeColorSpace == ColorSpace.Linear);
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool isPowerOfTwo { get; set; }
         internal Color32[] Pixels
         {
             get
@@ -257,13 +160,6 @@ namespace UnityEngine
 
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; m_Pixels = null; }
-        public bool IsCreated() => m_Created;
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format, readWrite, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
         {
@@ -280,7 +176,6 @@ namespace UnityEngine
             temp.Release();
             Destroy(temp);
         }
-        internal static int TemporaryCount => s_Temporary.Count;
     }
 
     public static class Graphics
@@ -292,77 +187,21 @@ namespace UnityEngine
             dest.Pixels = Texture.Resample(src, source?.width ?? 0, source?.height ?? 0, dest.width, dest.height);
             dest.Create();
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
-        public static void Blit(Texture source, Material mat) { }
-        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Blit(source, dest);
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src == null || dst == null) return;
-            var data = Texture.Resample(src.PixelData, src.width, src.height, dst.width, dst.height);
-            if (dst is Texture2D t2) t2.SetDecoded(dst.width, dst.height, data);
-            else if (dst is RenderTexture rt) rt.Pixels = data;
-        }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer)
-            => DrawMesh(mesh, Matrix4x4.TRS(position, rotation, Vector3.one), material, layer, null, 0, null, ShadowCastingMode.On, true);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer)
-            => DrawMesh(mesh, matrix, material, layer, null, 0, null, ShadowCastingMode.On, true);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera)
-            => DrawMesh(mesh, matrix, material, layer, camera, 0, null, ShadowCastingMode.On, true);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex)
-            => DrawMesh(mesh, matrix, material, layer, camera, submeshIndex, null, ShadowCastingMode.On, true);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties)
-            => DrawMesh(mesh, matrix, material, layer, camera, submeshIndex, properties, ShadowCastingMode.On, true);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, bool castShadows)
-            => DrawMesh(mesh, matrix, material, layer, camera, submeshIndex, properties, castShadows ? ShadowCastingMode.On : ShadowCastingMode.Off, true);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, bool castShadows, bool receiveShadows)
-            => DrawMesh(mesh, matrix, material, layer, camera, submeshIndex, properties, castShadows ? ShadowCastingMode.On : ShadowCastingMode.Off, receiveShadows);
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true)
         {
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
             StandIn.RenderHost.s_DrawMeshes.Add(new StandIn.RenderHost.DrawMeshCall { Mesh = mesh, Matrix = matrix, Material = material, Layer = layer, Camera = camera, Submesh = submeshIndex, Frame = Time.frameCount });
             if (StandIn.RenderHost.s_DrawMeshes.Count > 1000) StandIn.RenderHost.s_DrawMeshes.RemoveRange(0, 400);
         }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
-        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
-        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
-        public static ColorSpace activeColorSpace => QualitySettings.activeColorSpace;
     }
 
     public sealed class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
         public static bool sRGBWrite { get; set; }
-        public static bool invertCulling { get; set; }
-        public static bool wireframe { get; set; }
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
-        {
-            var rt = RenderTexture.active;
-            if (clearColor && rt != null) { var px = rt.Pixels; Color32 c = backgroundColor; for (int i = 0; i < px.Length; i++) px[i] = c; }
-        }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadProjectionMatrix(Matrix4x4 mat) { }
-        public static void MultMatrix(Matrix4x4 m) { }
-        public static void Begin(int mode) { }
-        public static void End() { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void Vertex(Vector3 v) { }
-        public static void TexCoord2(float x, float y) { }
-        public static void Color(Color c) { }
-        public static void Viewport(Rect pixelRect) { }
-        public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 
     public static class ImageConversion
     {
-        /// <summary>Decodes PNG data into the texture (JPEG etc. are rejected). Returns false for data that is not a PNG.</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null) throw new ArgumentNullException(nameof(tex));
@@ -371,12 +210,6 @@ namespace UnityEngine
             if (markNonReadable) tex.Apply(false, true);
             return true;
         }
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            return Png.Encode(tex.width, tex.height, tex.GetPixels32());
-        }
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75) => EncodeToPNG(tex);
     }
 
     /// <summary>Minimal PNG codec: 8/16-bit greyscale, RGB, palette, grey+alpha, RGBA; non-interlaced and Adam7.</summary>
@@ -506,62 +339,15 @@ namespace UnityEngine
                 default: return new Color32((byte)Sample(row, x * 4, bitDepth), (byte)Sample(row, x * 4 + 1, bitDepth), (byte)Sample(row, x * 4 + 2, bitDepth), (byte)Sample(row, x * 4 + 3, bitDepth));
             }
         }
-
-        internal static byte[] Encode(int width, int height, Color32[] pixels)
-        {
-            var raw = new MemoryStream();
-            for (int y = height - 1; y >= 0; y--)
-            {
-                raw.WriteByte(0);
-                for (int x = 0; x < width; x++) { var c = pixels[y * width + x]; raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
-            }
-            byte[] compressed;
-            using (var ms = new MemoryStream())
-            {
-                using (var z = new ZLibStream(ms, CompressionLevel.Fastest, true)) { raw.Position = 0; raw.CopyTo(z); }
-                compressed = ms.ToArray();
-            }
-            var png = new MemoryStream();
-            png.Write(Signature, 0, 8);
-            var ihdr = new byte[13];
-            WriteBE(ihdr, 0, width); WriteBE(ihdr, 4, height); ihdr[8] = 8; ihdr[9] = 6;
-            Chunk(png, "IHDR", ihdr); Chunk(png, "IDAT", compressed); Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-        private static void WriteBE(byte[] d, int o, int v) { d[o] = (byte)(v >> 24); d[o + 1] = (byte)(v >> 16); d[o + 2] = (byte)(v >> 8); d[o + 3] = (byte)v; }
-        private static void Chunk(Stream s, string type, byte[] data)
-        {
-            var len = new byte[4]; WriteBE(len, 0, data.Length); s.Write(len, 0, 4);
-            var typeBytes = System.Text.Encoding.ASCII.GetBytes(type);
-            s.Write(typeBytes, 0, 4); s.Write(data, 0, data.Length);
-            uint crc = Crc(typeBytes, 0xFFFFFFFFu); crc = Crc(data, crc) ^ 0xFFFFFFFFu;
-            var c = new byte[4]; WriteBE(c, 0, (int)crc); s.Write(c, 0, 4);
-        }
-        private static uint[] s_CrcTable;
-        private static uint Crc(byte[] data, uint crc)
-        {
-            if (s_CrcTable == null)
-            {
-                var t = new uint[256];
-                for (uint n = 0; n < 256; n++) { uint c = n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1; t[n] = c; }
-                s_CrcTable = t;
-            }
-            foreach (byte b in data) crc = s_CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            return crc;
-        }
     }
 
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SpritePackingMode { Tight = 0, Rectangle = 1 }
 
     public sealed class Sprite : Object
     {
         private Texture2D m_Texture; private Rect m_Rect; private Vector2 m_Pivot; private float m_PixelsPerUnit; private Vector4 m_Border;
         private Sprite() { }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
@@ -570,19 +356,5 @@ namespace UnityEngine
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
         public Rect textureRect => m_Rect;
-        public Vector2 textureRectOffset => Vector2.zero;
-        public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
-        public Vector4 border => m_Border;
-        public bool packed => false;
-        public Bounds bounds => new Bounds(new Vector3((m_Rect.width / 2f - m_Pivot.x) / m_PixelsPerUnit, (m_Rect.height / 2f - m_Pivot.y) / m_PixelsPerUnit, 0f), new Vector3(m_Rect.width / m_PixelsPerUnit, m_Rect.height / m_PixelsPerUnit, 0.2f));
-        public Vector2[] uv
-        {
-            get
-            {
-                float w = m_Texture ? m_Texture.width : 1, h = m_Texture ? m_Texture.height : 1;
-                return new[] { new Vector2(m_Rect.xMin / w, m_Rect.yMax / h), new Vector2(m_Rect.xMax / w, m_Rect.yMax / h), new Vector2(m_Rect.xMin / w, m_Rect.yMin / h), new Vector2(m_Rect.xMax / w, m_Rect.yMin / h) };
-            }
-        }
     }
 }

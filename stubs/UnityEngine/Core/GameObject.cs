@@ -7,9 +7,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-
     public sealed class GameObject : Object
     {
         internal Transform m_Transform;
@@ -21,7 +18,6 @@ namespace UnityEngine
         internal bool m_IsAsset;
         internal bool m_BeingDestroyed;
         internal long m_Seq;
-        private bool m_IsStatic;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -41,7 +37,6 @@ namespace UnityEngine
 
         internal void OnClonedInternal() { m_BeingDestroyed = false; }
 
-        public GameObject gameObject => this;
         public Transform transform => m_Transform;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -54,14 +49,12 @@ namespace UnityEngine
                 return p == null || p.gameObject.activeInHierarchy;
             }
         }
-        [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
         public void SetActive(bool value)
         {
             if (m_Destroyed || m_ActiveSelf == value) return;
             m_ActiveSelf = value;
             Lifecycle.RefreshHierarchy(m_Transform);
         }
-        public bool isStatic { get => m_IsStatic; set => m_IsStatic = value; }
         public string tag
         {
             get => m_Tag;
@@ -74,7 +67,6 @@ namespace UnityEngine
             set { if (value < 0 || value > 31) throw new ArgumentException("A game object can only be in one layer. The layer needs to be in the range [0...31]"); m_Layer = value; }
         }
         public Scene scene => m_IsAsset ? default : new Scene(m_Scene);
-        public ulong sceneCullingMask => ulong.MaxValue;
 
         // ---------------- components ----------------
         internal void AttachComponent(Component c)
@@ -141,16 +133,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in m_Components) if (!c.m_Destroyed && c is T t) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in m_Components) if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(m_Components.Where(c => !c.m_Destroyed).OfType<T>()); }
-        public Component[] GetComponents(Type type) => m_Components.Where(c => !c.m_Destroyed && type.IsInstanceOfType(c)).ToArray();
-        public void GetComponents(Type type, List<Component> results) { results.Clear(); results.AddRange(GetComponents(type)); }
-        public int GetComponentCount() => m_Components.Count(c => !c.m_Destroyed);
-        public Component GetComponentAtIndex(int index) => m_Components.Where(c => !c.m_Destroyed).ElementAt(index);
-        public int GetComponentIndex(Component component) => m_Components.Where(c => !c.m_Destroyed).ToList().IndexOf(component);
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -172,18 +155,9 @@ namespace UnityEngine
             foreach (var g in SelfAndDescendants(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (var g in SelfAndDescendants(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -191,37 +165,7 @@ namespace UnityEngine
             foreach (var g in SelfAndAncestors(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            foreach (var g in SelfAndAncestors(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => SelfAndAncestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => SelfAndAncestors(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-
-        // ---------------- messages ----------------
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = false;
-            foreach (var c in m_Components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_Destroyed) any |= Messages.SendWithArgument(mb, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in SelfAndDescendants(false).ToArray()) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-        }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in SelfAndAncestors(false).ToArray()) g.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
 
         // ---------------- static finds ----------------
         public static GameObject Find(string name)
@@ -243,31 +187,6 @@ namespace UnityEngine
             }
             foreach (var g in ObjectRegistry.LiveSceneGameObjects()) if (g.activeInHierarchy && g.name == name) return g;
             return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var g in ObjectRegistry.LiveSceneGameObjects()) if (g.activeInHierarchy && g.m_Tag == tag) return g;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => ObjectRegistry.LiveSceneGameObjects().Where(g => g.activeInHierarchy && g.m_Tag == tag).ToArray();
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            var filter = go.AddComponent<MeshFilter>();
-            filter.sharedMesh = Mesh.CreatePrimitiveMesh(type);
-            go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Plane:
-                case PrimitiveType.Quad: go.AddComponent<MeshCollider>().sharedMesh = filter.sharedMesh; break;
-                default: go.AddComponent<BoxCollider>(); break;
-            }
-            return go;
         }
     }
 }

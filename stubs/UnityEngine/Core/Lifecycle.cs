@@ -184,7 +184,6 @@ namespace UnityEngine
     /// <summary>Awake/OnEnable/OnDisable/OnDestroy bookkeeping, deferred destruction and Invoke timers.</summary>
     internal static class Lifecycle
     {
-        internal sealed class InvokeEntry { public string Method; public double Due; public float Repeat; }
         private struct PendingDestroy { public Object Target; public double Due; }
         private static readonly List<PendingDestroy> s_Pending = new List<PendingDestroy>();
 
@@ -284,12 +283,10 @@ namespace UnityEngine
                 if (b.m_EnabledCalled) { b.m_EnabledCalled = false; Messages.Send(b, "OnDisable"); }
                 CoroutineScheduler.Stop(b, x => true);
                 if (b.m_Awoken) Messages.Send(b, "OnDestroy");
-                b.m_Invokes?.Clear();
             }
             if (c.m_Destroyed) return;
             c.m_Destroyed = true;
             c.m_GameObject?.m_Components.Remove(c);
-            if (c is MonoBehaviour mb) mb.CancelDestroyToken();
             try { c.OnUnregistered(); } catch (Exception e) { Debug.LogException(e); }
             ObjectRegistry.NoteDead();
         }
@@ -314,7 +311,6 @@ namespace UnityEngine
                 {
                     if (c.m_Destroyed) continue;
                     c.m_Destroyed = true;
-                    if (c is MonoBehaviour mb) { mb.m_Invokes?.Clear(); mb.CancelDestroyToken(); }
                     try { c.OnUnregistered(); } catch (Exception e) { Debug.LogException(e); }
                 }
                 g.m_Destroyed = true;
@@ -322,35 +318,11 @@ namespace UnityEngine
                 ObjectRegistry.NoteDead();
             }
         }
+
         private static void CollectGameObjects(Transform t, List<GameObject> list)
         {
             list.Add(t.gameObject);
             foreach (var c in t.m_Children.ToArray()) CollectGameObjects(c, list);
-        }
-
-        // ---------------- Invoke / InvokeRepeating ----------------
-        internal static void AddInvoke(MonoBehaviour b, string method, float time, float repeat)
-        {
-            b.m_Invokes ??= new List<InvokeEntry>();
-            b.m_Invokes.Add(new InvokeEntry { Method = method, Due = Time.s_Time + Math.Max(0f, time), Repeat = repeat });
-        }
-        internal static void RunInvokes()
-        {
-            foreach (var b in ObjectRegistry.Behaviours.ToArray())
-            {
-                if (b.m_Destroyed || b.m_Invokes == null || b.m_Invokes.Count == 0) continue;
-                foreach (var entry in b.m_Invokes.ToArray())
-                {
-                    if (entry.Due > Time.s_Time + 1e-9 || b.m_Destroyed) continue;
-                    // Unity does not run invokes of inactive objects (but keeps them scheduled).
-                    if (!b.gameObject.activeInHierarchy) continue;
-                    if (entry.Repeat > 0f) entry.Due += entry.Repeat; else b.m_Invokes.Remove(entry);
-                    var m = Messages.FindAnyArity(b.GetType(), entry.Method, null);
-                    if (m == null) { Debug.LogError("Trying to Invoke method: " + b.GetType().Name + "." + entry.Method + " couldn't be called."); continue; }
-                    try { m.Invoke(b, BindingFlags.DoNotWrapExceptions, null, m.GetParameters().Length == 0 ? null : new object[] { null }, null); }
-                    catch (Exception e) { Debug.LogException(e, b); }
-                }
-            }
         }
     }
 }

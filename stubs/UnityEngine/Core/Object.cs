@@ -41,7 +41,6 @@ namespace UnityEngine
         }
         public override string ToString() => m_Destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
-        internal bool IsAlive => !m_Destroyed;
         private static bool CompareBaseObjects(Object lhs, Object rhs)
         {
             bool lhsNull = (object)lhs == null, rhsNull = (object)rhs == null;
@@ -77,7 +76,6 @@ namespace UnityEngine
             CheckNull(original);
             return Cloner.Instantiate(original, null, false, false, default, default);
         }
-        public static Object Instantiate(Object original, Transform parent) => Instantiate(original, parent, false);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
         {
             CheckNull(original);
@@ -88,16 +86,9 @@ namespace UnityEngine
             CheckNull(original);
             return Cloner.Instantiate(original, null, true, true, position, rotation);
         }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            CheckNull(original);
-            return Cloner.Instantiate(original, parent, true, true, position, rotation);
-        }
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
 
         // ---------------- Destroy ----------------
         public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -127,26 +118,9 @@ namespace UnityEngine
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Sort(ObjectRegistry.FindSceneObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>(), sortMode).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => Sort(ObjectRegistry.FindSceneObjects(type, findObjectsInactive == FindObjectsInactive.Include), sortMode).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
             => (T)ObjectRegistry.FindSceneObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
-        public static Object FindFirstObjectByType(Type type) => ObjectRegistry.FindSceneObjects(type, false).FirstOrDefault();
-        public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive) => ObjectRegistry.FindSceneObjects(type, findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static Object FindAnyObjectByType(Type type) => FindFirstObjectByType(type);
-        public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindFirstObjectByType(type, findObjectsInactive);
-        [Obsolete] public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        [Obsolete] public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        [Obsolete] public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-        [Obsolete] public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        [Obsolete] public static Object FindObjectOfType(Type type) => FindFirstObjectByType(type);
-        [Obsolete] public static Object[] FindObjectsOfType(Type type) => FindObjectsByType(type, FindObjectsSortMode.InstanceID);
-        [Obsolete] public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindObjectsByType(type, includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
 
         private static IEnumerable<T> Sort<T>(IEnumerable<T> items, FindObjectsSortMode mode) where T : Object
             => mode == FindObjectsSortMode.InstanceID ? items.OrderBy(o => o.m_InstanceID) : items;

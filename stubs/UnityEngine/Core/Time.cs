@@ -21,33 +21,19 @@ namespace UnityEngine
         }
 
         public static float time => s_InFixed ? (float)s_FixedTime : (float)s_Time;
-        public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float unscaledTime => s_InFixed ? (float)s_FixedUnscaledTime : (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_InFixed ? s_FixedUnscaledTime : s_UnscaledTime;
         public static float deltaTime => s_InFixed ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_InFixed ? s_FixedDeltaTime : s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value < 0.0001f ? 0.0001f : value; }
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static double fixedUnscaledTimeAsDouble => s_FixedUnscaledTime;
         public static float maximumDeltaTime { get => s_MaximumDeltaTime; set => s_MaximumDeltaTime = value; }
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static float timeScale
         {
             get => s_TimeScale;
             set { if (value < 0f) { Debug.LogError("Time.timeScale can't be negative"); return; } s_TimeScale = value; }
         }
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Realtime;
         public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_TimeSinceLevelLoadStart);
-        public static double timeSinceLevelLoadAsDouble => s_Time - s_TimeSinceLevelLoadStart;
-        public static bool inFixedTimeStep => s_InFixed;
         public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
     }
 }

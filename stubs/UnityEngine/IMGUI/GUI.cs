@@ -8,7 +8,6 @@ namespace UnityEngine
     public sealed class ExitGUIException : Exception
     {
         public ExitGUIException() { }
-        internal ExitGUIException(string message) : base(message) { }
     }
 
     public class GUI
@@ -40,37 +39,14 @@ namespace UnityEngine
             enabled = true; changed = false; depth = 0; s_Tooltip = ""; s_Skin = null;
         }
 
-        // ---------------------------------------------------------------- labels and boxes
+        // ---------------------------------------------------------------- labels
 
-        public static void Label(Rect position, string text) => Label(position, GUIContent.Temp(text), skin.label);
-        public static void Label(Rect position, Texture image) => Label(position, GUIContent.Temp(image), skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, GUIContent.Temp(text), style);
-        public static void Label(Rect position, Texture image, GUIStyle style) => Label(position, GUIContent.Temp(image), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => GuiHost.RecordDraw("Label", position, content, false);
 
-        public static void Box(Rect position, string text) => Box(position, GUIContent.Temp(text), skin.box);
-        public static void Box(Rect position, Texture image) => Box(position, GUIContent.Temp(image), skin.box);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, GUIContent.Temp(text), style);
-        public static void Box(Rect position, Texture image, GUIStyle style) => Box(position, GUIContent.Temp(image), style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => GuiHost.RecordDraw("Box", position, content, false);
+        // ---------------------------------------------------------------- buttons
 
-        // ---------------------------------------------------------------- buttons and toggles
-
-        public static bool Button(Rect position, string text) => Button(position, GUIContent.Temp(text), skin.button);
-        public static bool Button(Rect position, Texture image) => Button(position, GUIContent.Temp(image), skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, GUIContent.Temp(text), style);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Button(position, GUIContent.Temp(image), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton("Button", position, content);
-
-        public static bool RepeatButton(Rect position, string text) => RepeatButton(position, GUIContent.Temp(text), skin.button);
-        public static bool RepeatButton(Rect position, Texture image) => RepeatButton(position, GUIContent.Temp(image), skin.button);
-        public static bool RepeatButton(Rect position, GUIContent content) => RepeatButton(position, content, skin.button);
-        public static bool RepeatButton(Rect position, string text, GUIStyle style) => RepeatButton(position, GUIContent.Temp(text), style);
-        public static bool RepeatButton(Rect position, Texture image, GUIStyle style) => RepeatButton(position, GUIContent.Temp(image), style);
-        public static bool RepeatButton(Rect position, GUIContent content, GUIStyle style) => DoButton("RepeatButton", position, content);
 
         static string Key(string kind, GUIContent content) => kind + "|" + (content?.text ?? "") + "|" + (content?.tooltip ?? "");
 
@@ -89,42 +65,8 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, GUIContent.Temp(text), skin.toggle);
-        public static bool Toggle(Rect position, bool value, Texture image) => Toggle(position, value, GUIContent.Temp(image), skin.toggle);
-        public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, GUIContent.Temp(text), style);
-        public static bool Toggle(Rect position, bool value, Texture image, GUIStyle style) => Toggle(position, value, GUIContent.Temp(image), style);
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
-            => Toggle(position, GUIUtility.GetControlID(FocusType.Passive, position), value, content, style);
-        public static bool Toggle(Rect position, int id, bool value, GUIContent content, GUIStyle style)
-        {
-            if (!GuiHost.InPass) return value;
-            content = content ?? GUIContent.none;
-            string key = Key("Toggle", content);
-            int occurrence = GuiHost.NextOccurrence(key);
-            bool on = enabled;
-            GuiHost.CheckTooltip(position, content.tooltip);
-            GuiHost.Record("Toggle", content.text, content.tooltip, position, on, id, true, key, occurrence, 0, value);
-            if (GuiHost.Interact(key, occurrence, on, id) != GuiHost.Phase.Up) return value;
-            changed = true;
-            return !value;
-        }
+        // ---------------------------------------------------------------- selection grids
 
-        // ---------------------------------------------------------------- toolbars and selection grids
-
-        public static int Toolbar(Rect position, int selected, string[] texts) => Toolbar(position, selected, GUIContent.Temp(texts), skin.button);
-        public static int Toolbar(Rect position, int selected, Texture[] images) => Toolbar(position, selected, GUIContent.Temp(images), skin.button);
-        public static int Toolbar(Rect position, int selected, GUIContent[] contents) => Toolbar(position, selected, contents, skin.button);
-        public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => Toolbar(position, selected, GUIContent.Temp(texts), style);
-        public static int Toolbar(Rect position, int selected, Texture[] images, GUIStyle style) => Toolbar(position, selected, GUIContent.Temp(images), style);
-        public static int Toolbar(Rect position, int selected, GUIContent[] contents, GUIStyle style)
-            => DoGrid("Toolbar", position, selected, contents, contents == null ? 1 : contents.Length, style);
-
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => SelectionGrid(position, selected, GUIContent.Temp(texts), xCount, skin.button);
-        public static int SelectionGrid(Rect position, int selected, Texture[] images, int xCount) => SelectionGrid(position, selected, GUIContent.Temp(images), xCount, skin.button);
-        public static int SelectionGrid(Rect position, int selected, GUIContent[] content, int xCount) => SelectionGrid(position, selected, content, xCount, skin.button);
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount, GUIStyle style) => SelectionGrid(position, selected, GUIContent.Temp(texts), xCount, style);
-        public static int SelectionGrid(Rect position, int selected, Texture[] images, int xCount, GUIStyle style) => SelectionGrid(position, selected, GUIContent.Temp(images), xCount, style);
         public static int SelectionGrid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style)
             => DoGrid("SelectionGrid", position, selected, contents, xCount, style);
 
@@ -162,21 +104,8 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- text fields
 
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
         public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => DoTextField("TextField", position, text, maxLength, false, '\0');
-
-        public static string PasswordField(Rect position, string password, char maskChar) => PasswordField(position, password, maskChar, -1, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength) => PasswordField(position, password, maskChar, maxLength, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style) => PasswordField(position, password, maskChar, -1, style);
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength, GUIStyle style)
-            => DoTextField("PasswordField", position, password, maxLength, false, maskChar == '\0' ? '*' : maskChar);
-
-        public static string TextArea(Rect position, string text) => TextArea(position, text, -1, skin.textArea);
-        public static string TextArea(Rect position, string text, int maxLength) => TextArea(position, text, maxLength, skin.textArea);
-        public static string TextArea(Rect position, string text, GUIStyle style) => TextArea(position, text, -1, style);
-        public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) => DoTextField("TextArea", position, text, maxLength, true, '\0');
 
         static string Cut(string text, int maxLength) => maxLength > 0 && text.Length > maxLength ? text.Substring(0, maxLength) : text;
 
@@ -232,10 +161,6 @@ namespace UnityEngine
             => HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
             => DoSlider(position, value, leftValue, rightValue);
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue)
-            => VerticalSlider(position, value, topValue, bottomValue, skin.verticalSlider, skin.verticalSliderThumb);
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue, GUIStyle slider, GUIStyle thumb)
-            => DoSlider(position, value, topValue, bottomValue);
 
         static float DoSlider(Rect position, float value, float start, float end)
         {
@@ -254,27 +179,15 @@ namespace UnityEngine
             return value;
         }
 
-        public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue)
-            => HorizontalScrollbar(position, value, size, leftValue, rightValue, skin.horizontalScrollbar);
-        public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue, GUIStyle style)
-        { GUIUtility.GetControlID(FocusType.Passive, position); return value; }
-        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue)
-            => VerticalScrollbar(position, value, size, topValue, bottomValue, skin.verticalScrollbar);
-        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue, GUIStyle style)
-        { GUIUtility.GetControlID(FocusType.Passive, position); return value; }
-
         // ---------------------------------------------------------------- textures
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
             if (image == null && Event.current != null && Event.current.type == EventType.Repaint) Debug.LogError("Texture is null");
             GuiHost.RecordTexture(image, position);
         }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)
-            => DrawTexture(position, image, scaleMode, alphaBlend, imageAspect);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTextureWithTexCoords(position, image, texCoords, true);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
@@ -285,12 +198,6 @@ namespace UnityEngine
         // ---------------------------------------------------------------- groups and scroll views
 
         public static void BeginGroup(Rect position) => BeginGroup(position, GUIContent.none, GUIStyle.none);
-        public static void BeginGroup(Rect position, string text) => BeginGroup(position, GUIContent.Temp(text), GUIStyle.none);
-        public static void BeginGroup(Rect position, Texture image) => BeginGroup(position, GUIContent.Temp(image), GUIStyle.none);
-        public static void BeginGroup(Rect position, GUIContent content) => BeginGroup(position, content, GUIStyle.none);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position, GUIContent.none, style);
-        public static void BeginGroup(Rect position, string text, GUIStyle style) => BeginGroup(position, GUIContent.Temp(text), style);
-        public static void BeginGroup(Rect position, Texture image, GUIStyle style) => BeginGroup(position, GUIContent.Temp(image), style);
         public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)
         {
             GUIUtility.GetControlID(FocusType.Passive);
@@ -303,8 +210,6 @@ namespace UnityEngine
             => BeginScrollView(position, scrollPosition, viewRect, false, false, skin.horizontalScrollbar, skin.verticalScrollbar, skin.scrollView);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
             => BeginScrollView(position, scrollPosition, viewRect, alwaysShowHorizontal, alwaysShowVertical, skin.horizontalScrollbar, skin.verticalScrollbar, skin.scrollView);
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
-            => BeginScrollView(position, scrollPosition, viewRect, false, false, horizontalScrollbar, verticalScrollbar, skin.scrollView);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
             => BeginScrollView(position, scrollPosition, viewRect, alwaysShowHorizontal, alwaysShowVertical, horizontalScrollbar, verticalScrollbar, skin.scrollView);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical,
@@ -348,11 +253,7 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- windows
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, GUIContent.Temp(text), skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, Texture image) => Window(id, clientRect, func, GUIContent.Temp(image), skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, GUIContent.Temp(text), style);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, Texture image, GUIStyle style) => Window(id, clientRect, func, GUIContent.Temp(image), style);
 
         // The window function runs right away, inside the window's clip region and its own layout root.
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style)
@@ -381,13 +282,7 @@ namespace UnityEngine
             return clientRect;
         }
 
-        // Dragging is not simulated: a window stays where its code puts it.
-        public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
-        public static void FocusWindow(int windowID) { }
-        public static void UnfocusWindow() { }
-        public static void BringWindowToFront(int windowID) { }
-        public static void BringWindowToBack(int windowID) { }
 
         // ---------------------------------------------------------------- focus
 
@@ -400,44 +295,23 @@ namespace UnityEngine
     {
         internal static int s_HotControl, s_KeyboardControl;
 
-        public static int hotControl { get => s_HotControl; set => s_HotControl = value; }
         public static int keyboardControl { get => s_KeyboardControl; set => s_KeyboardControl = value; }
-        public static string systemCopyBuffer { get; set; } = "";
-        public static bool hasModalWindow => false;
 
         public static int GetControlID(FocusType focus) => GuiHost.NewControlId(0, focus);
         public static int GetControlID(FocusType focus, Rect position) => GuiHost.NewControlId(0, focus);
-        public static int GetControlID(int hint, FocusType focus) => GuiHost.NewControlId(hint, focus);
         public static int GetControlID(int hint, FocusType focus, Rect position) => GuiHost.NewControlId(hint, focus);
-        public static int GetControlID(GUIContent contents, FocusType focus) => GuiHost.NewControlId(contents?.text?.GetHashCode() ?? 0, focus);
-        public static int GetControlID(GUIContent contents, FocusType focus, Rect position) => GuiHost.NewControlId(contents?.text?.GetHashCode() ?? 0, focus);
 
         public static object GetStateObject(Type t, int controlID) => GuiHost.StateObject(t, controlID, true);
         public static object QueryStateObject(Type t, int controlID) => GuiHost.StateObject(t, controlID, false);
 
         public static void ExitGUI() => throw new ExitGUIException();
 
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GuiHost.LocalToScreen(guiPoint);
         public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GuiHost.ScreenToLocal(screenPoint);
-        public static Rect GUIToScreenRect(Rect guiRect) => GuiHost.LocalToScreenRect(guiRect);
-        public static Rect ScreenToGUIRect(Rect screenRect)
-        {
-            Vector2 a = ScreenToGUIPoint(new Vector2(screenRect.xMin, screenRect.yMin)), b = ScreenToGUIPoint(new Vector2(screenRect.xMax, screenRect.yMax));
-            return Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        }
 
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             Vector2 p = GuiHost.Unclip(pivotPoint);
             Matrix4x4 around = Matrix4x4.TRS(new Vector3(p.x, p.y, 0f), Quaternion.Euler(0f, 0f, angle), Vector3.one)
-                * Matrix4x4.TRS(new Vector3(-p.x, -p.y, 0f), Quaternion.identity, Vector3.one);
-            GUI.matrix = around * GUI.matrix;
-        }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            Vector2 p = GuiHost.Unclip(pivotPoint);
-            Matrix4x4 around = Matrix4x4.TRS(new Vector3(p.x, p.y, 0f), Quaternion.identity, new Vector3(scale.x, scale.y, 1f))
                 * Matrix4x4.TRS(new Vector3(-p.x, -p.y, 0f), Quaternion.identity, Vector3.one);
             GUI.matrix = around * GUI.matrix;
         }
@@ -448,16 +322,13 @@ namespace UnityEngine
     {
         string m_Text = "";
         public string text { get => m_Text; set { m_Text = value ?? ""; ClampIndexes(); } }
-        public GUIContent content { get => new GUIContent(m_Text); set => text = value?.text; }
         public int cursorIndex { get; set; }
         public int selectIndex { get; set; }
         public int controlID;
         public Rect position { get; set; }
-        public GUIStyle style { get; set; } = GUIStyle.none;
         public bool multiline;
         public bool isPasswordField;
         internal bool m_HasFocus;
-        public Vector2 scrollOffset;
 
         public bool hasSelection => cursorIndex != selectIndex;
         public string SelectedText
@@ -476,7 +347,6 @@ namespace UnityEngine
         }
 
         public void SelectAll() { selectIndex = 0; cursorIndex = m_Text.Length; }
-        public void SelectNone() { selectIndex = cursorIndex; }
         public void MoveTextEnd() { cursorIndex = selectIndex = m_Text.Length; }
         public void MoveTextStart() { cursorIndex = selectIndex = 0; }
         public void MoveLeft() { if (hasSelection) cursorIndex = selectIndex = Math.Min(cursorIndex, selectIndex); else if (cursorIndex > 0) cursorIndex = selectIndex = cursorIndex - 1; }
@@ -515,17 +385,6 @@ namespace UnityEngine
             if (DeleteSelection()) return true;
             if (cursorIndex >= m_Text.Length) return false;
             m_Text = m_Text.Remove(cursorIndex, 1);
-            return true;
-        }
-
-        public void Copy() { if (hasSelection && !isPasswordField) GUIUtility.systemCopyBuffer = SelectedText; }
-        public bool Cut() { if (!hasSelection) return false; Copy(); return DeleteSelection(); }
-        public bool Paste()
-        {
-            string clip = GUIUtility.systemCopyBuffer;
-            if (string.IsNullOrEmpty(clip)) return false;
-            if (!multiline) clip = clip.Replace("\r", "").Replace("\n", " ");
-            ReplaceSelection(clip);
             return true;
         }
 

@@ -12,25 +12,13 @@ namespace UnityEngine
 
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text; this.image = image; this.tooltip = tooltip; }
-        public GUIContent(GUIContent src) { if (src != null) { text = src.text; image = src.image; tooltip = src.tooltip; } }
 
         internal static GUIContent Temp(string t) => new GUIContent(t);
-        internal static GUIContent Temp(Texture i) => new GUIContent(i);
         internal static GUIContent[] Temp(string[] texts)
         {
             var result = new GUIContent[texts == null ? 0 : texts.Length];
             for (int i = 0; i < result.Length; i++) result[i] = new GUIContent(texts[i]);
-            return result;
-        }
-        internal static GUIContent[] Temp(Texture[] images)
-        {
-            var result = new GUIContent[images == null ? 0 : images.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = new GUIContent(images[i]);
             return result;
         }
 
@@ -44,14 +32,11 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
         internal void CopyFrom(RectOffset other)
         {
             if (other == null) { left = right = top = bottom = 0; return; }
             left = other.left; right = other.right; top = other.top; bottom = other.bottom;
         }
-        internal RectOffset Clone() => new RectOffset(left, right, top, bottom);
         public override string ToString() => "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
     }
 

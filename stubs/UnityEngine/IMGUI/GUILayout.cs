@@ -464,30 +464,11 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- public API
 
-        public static Rect GetRect(GUIContent content, GUIStyle style) => GetRect(content, style, null);
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
             => DoGetRect(() => LayoutEntry.ForContent(content, style, options));
-        public static Rect GetRect(float width, float height) => GetRect(width, width, height, height, GUIStyle.none, null);
-        public static Rect GetRect(float width, float height, GUIStyle style) => GetRect(width, width, height, height, style, null);
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GetRect(width, width, height, height, GUIStyle.none, options);
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GetRect(width, width, height, height, style, options);
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight) => GetRect(minWidth, maxWidth, minHeight, maxHeight, GUIStyle.none, null);
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, GUIStyle style) => GetRect(minWidth, maxWidth, minHeight, maxHeight, style, null);
-        public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, params GUILayoutOption[] options)
-            => GetRect(minWidth, maxWidth, minHeight, maxHeight, GUIStyle.none, options);
         public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, GUIStyle style, params GUILayoutOption[] options)
             => DoGetRect(() => LayoutEntry.ForSize(minWidth, maxWidth, minHeight, maxHeight, style, options));
-
-        public static Rect GetLastRect() => s_LastRect;
-
-        public static Rect GetAspectRect(float aspect) => GetAspectRect(aspect, GUIStyle.none, null);
-        public static Rect GetAspectRect(float aspect, params GUILayoutOption[] options) => GetAspectRect(aspect, GUIStyle.none, options);
-        public static Rect GetAspectRect(float aspect, GUIStyle style, params GUILayoutOption[] options)
-        {
-            Rect r = DoGetRect(() => LayoutEntry.ForSize(0, 10000, 0, 10000, style, options));
-            if (!s_Layout && aspect > 0) r.height = r.width / aspect;
-            return r;
-        }
     }
 
     public class GUILayout
@@ -497,92 +478,32 @@ namespace UnityEngine
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Type.fixedWidth, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Type.fixedHeight, height);
         public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption(GUILayoutOption.Type.minWidth, minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption(GUILayoutOption.Type.maxWidth, maxWidth);
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Type.minHeight, minHeight);
         public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption(GUILayoutOption.Type.maxHeight, maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Type.stretchWidth, expand ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Type.stretchHeight, expand ? 1 : 0);
 
-        // ---------------------------------------------------------------- labels, boxes, buttons
+        // ---------------------------------------------------------------- labels and buttons
 
-        public static void Label(Texture image, params GUILayoutOption[] options) => Label(GUIContent.Temp(image), GUI.skin.label, options);
         public static void Label(string text, params GUILayoutOption[] options) => Label(GUIContent.Temp(text), GUI.skin.label, options);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) => Label(GUIContent.Temp(image), style, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(GUIContent.Temp(text), style, options);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
             => GUI.Label(GUILayoutUtility.GetRect(content, style, options), content, style);
 
-        public static void Box(Texture image, params GUILayoutOption[] options) => Box(GUIContent.Temp(image), GUI.skin.box, options);
-        public static void Box(string text, params GUILayoutOption[] options) => Box(GUIContent.Temp(text), GUI.skin.box, options);
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => Box(content, GUI.skin.box, options);
-        public static void Box(Texture image, GUIStyle style, params GUILayoutOption[] options) => Box(GUIContent.Temp(image), style, options);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Box(GUIContent.Temp(text), style, options);
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.Box(GUILayoutUtility.GetRect(content, style, options), content, style);
-
-        public static bool Button(Texture image, params GUILayoutOption[] options) => Button(GUIContent.Temp(image), GUI.skin.button, options);
         public static bool Button(string text, params GUILayoutOption[] options) => Button(GUIContent.Temp(text), GUI.skin.button, options);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => Button(GUIContent.Temp(image), style, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(GUIContent.Temp(text), style, options);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
             => GUI.Button(GUILayoutUtility.GetRect(content, style, options), content, style);
 
-        public static bool RepeatButton(Texture image, params GUILayoutOption[] options) => RepeatButton(GUIContent.Temp(image), GUI.skin.button, options);
-        public static bool RepeatButton(string text, params GUILayoutOption[] options) => RepeatButton(GUIContent.Temp(text), GUI.skin.button, options);
-        public static bool RepeatButton(GUIContent content, params GUILayoutOption[] options) => RepeatButton(content, GUI.skin.button, options);
-        public static bool RepeatButton(Texture image, GUIStyle style, params GUILayoutOption[] options) => RepeatButton(GUIContent.Temp(image), style, options);
-        public static bool RepeatButton(string text, GUIStyle style, params GUILayoutOption[] options) => RepeatButton(GUIContent.Temp(text), style, options);
-        public static bool RepeatButton(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.RepeatButton(GUILayoutUtility.GetRect(content, style, options), content, style);
-
         // ---------------------------------------------------------------- text fields
 
-        public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
             => GUI.TextField(GUILayoutUtility.GetRect(GUIContent.Temp(text ?? ""), style, options), text, maxLength, style);
 
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => PasswordField(password, maskChar, -1, GUI.skin.textField, options);
-        public static string PasswordField(string password, char maskChar, int maxLength, params GUILayoutOption[] options) => PasswordField(password, maskChar, maxLength, GUI.skin.textField, options);
-        public static string PasswordField(string password, char maskChar, GUIStyle style, params GUILayoutOption[] options) => PasswordField(password, maskChar, -1, style, options);
-        public static string PasswordField(string password, char maskChar, int maxLength, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.PasswordField(GUILayoutUtility.GetRect(GUIContent.Temp(new string(maskChar, (password ?? "").Length)), style, options), password, maskChar, maxLength, style);
-
-        public static string TextArea(string text, params GUILayoutOption[] options) => TextArea(text, -1, GUI.skin.textArea, options);
-        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => TextArea(text, maxLength, GUI.skin.textArea, options);
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => TextArea(text, -1, style, options);
-        public static string TextArea(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.TextArea(GUILayoutUtility.GetRect(GUIContent.Temp(text ?? ""), style, options), text, maxLength, style);
-
-        // ---------------------------------------------------------------- toggles, toolbars, grids
-
-        public static bool Toggle(bool value, Texture image, params GUILayoutOption[] options) => Toggle(value, GUIContent.Temp(image), GUI.skin.toggle, options);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, GUIContent.Temp(text), GUI.skin.toggle, options);
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => Toggle(value, content, GUI.skin.toggle, options);
-        public static bool Toggle(bool value, Texture image, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, GUIContent.Temp(image), style, options);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, GUIContent.Temp(text), style, options);
-        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.Toggle(GUILayoutUtility.GetRect(content, style, options), value, content, style);
-
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => Toolbar(selected, GUIContent.Temp(texts), GUI.skin.button, options);
-        public static int Toolbar(int selected, Texture[] images, params GUILayoutOption[] options) => Toolbar(selected, GUIContent.Temp(images), GUI.skin.button, options);
-        public static int Toolbar(int selected, GUIContent[] contents, params GUILayoutOption[] options) => Toolbar(selected, contents, GUI.skin.button, options);
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => Toolbar(selected, GUIContent.Temp(texts), style, options);
-        public static int Toolbar(int selected, Texture[] images, GUIStyle style, params GUILayoutOption[] options) => Toolbar(selected, GUIContent.Temp(images), style, options);
-        public static int Toolbar(int selected, GUIContent[] contents, GUIStyle style, params GUILayoutOption[] options)
-        {
-            contents = contents ?? new GUIContent[0];
-            return GUI.Toolbar(GridRect(contents, Math.Max(1, contents.Length), style, options), selected, contents, style);
-        }
+        // ---------------------------------------------------------------- grids
 
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => SelectionGrid(selected, GUIContent.Temp(texts), xCount, GUI.skin.button, options);
-        public static int SelectionGrid(int selected, Texture[] images, int xCount, params GUILayoutOption[] options) => SelectionGrid(selected, GUIContent.Temp(images), xCount, GUI.skin.button, options);
-        public static int SelectionGrid(int selected, GUIContent[] content, int xCount, params GUILayoutOption[] options) => SelectionGrid(selected, content, xCount, GUI.skin.button, options);
-        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => SelectionGrid(selected, GUIContent.Temp(texts), xCount, style, options);
-        public static int SelectionGrid(int selected, Texture[] images, int xCount, GUIStyle style, params GUILayoutOption[] options) => SelectionGrid(selected, GUIContent.Temp(images), xCount, style, options);
         public static int SelectionGrid(int selected, GUIContent[] contents, int xCount, GUIStyle style, params GUILayoutOption[] options)
         {
             contents = contents ?? new GUIContent[0];
@@ -614,18 +535,6 @@ namespace UnityEngine
             => HorizontalSlider(value, leftValue, rightValue, GUI.skin.horizontalSlider, GUI.skin.horizontalSliderThumb, options);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options)
             => GUI.HorizontalSlider(GUILayoutUtility.GetRect(GUIContent.Temp("mmmm"), slider, options), value, leftValue, rightValue, slider, thumb);
-        public static float VerticalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
-            => VerticalSlider(value, leftValue, rightValue, GUI.skin.verticalSlider, GUI.skin.verticalSliderThumb, options);
-        public static float VerticalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options)
-            => GUI.VerticalSlider(GUILayoutUtility.GetRect(GUIContent.Temp("\n\n\n\n\n"), slider, options), value, leftValue, rightValue, slider, thumb);
-        public static float HorizontalScrollbar(float value, float size, float leftValue, float rightValue, params GUILayoutOption[] options)
-            => HorizontalScrollbar(value, size, leftValue, rightValue, GUI.skin.horizontalScrollbar, options);
-        public static float HorizontalScrollbar(float value, float size, float leftValue, float rightValue, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.HorizontalScrollbar(GUILayoutUtility.GetRect(GUIContent.Temp("mmmm"), style, options), value, size, leftValue, rightValue, style);
-        public static float VerticalScrollbar(float value, float size, float topValue, float bottomValue, params GUILayoutOption[] options)
-            => VerticalScrollbar(value, size, topValue, bottomValue, GUI.skin.verticalScrollbar, options);
-        public static float VerticalScrollbar(float value, float size, float topValue, float bottomValue, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.VerticalScrollbar(GUILayoutUtility.GetRect(GUIContent.Temp("\n\n\n\n"), style, options), value, size, topValue, bottomValue, style);
 
         // ---------------------------------------------------------------- spacing
 
@@ -637,27 +546,14 @@ namespace UnityEngine
                 : new LayoutEntry(GUIStyle.none, null) { minW = pixels, maxW = pixels });
         }
 
-        public static void FlexibleSpace()
-        {
-            bool vertical = GUILayoutUtility.IsVertical;
-            GUILayoutUtility.DoGetRect(() => vertical
-                ? new LayoutEntry(GUIStyle.none, null) { stretchH = true }
-                : new LayoutEntry(GUIStyle.none, null) { stretchW = true });
-        }
-
         // ---------------------------------------------------------------- groups
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => BeginHorizontal(GUIContent.none, GUIStyle.none, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => BeginHorizontal(GUIContent.none, style, options);
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) => BeginHorizontal(GUIContent.Temp(text), style, options);
-        public static void BeginHorizontal(Texture image, GUIStyle style, params GUILayoutOption[] options) => BeginHorizontal(GUIContent.Temp(image), style, options);
         public static void BeginHorizontal(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => DoBeginGroup(false, content, style, options);
         public static void EndHorizontal() => GUILayoutUtility.EndGroup();
 
         public static void BeginVertical(params GUILayoutOption[] options) => BeginVertical(GUIContent.none, GUIStyle.none, options);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => BeginVertical(GUIContent.none, style, options);
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => BeginVertical(GUIContent.Temp(text), style, options);
-        public static void BeginVertical(Texture image, GUIStyle style, params GUILayoutOption[] options) => BeginVertical(GUIContent.Temp(image), style, options);
         public static void BeginVertical(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => DoBeginGroup(true, content, style, options);
         public static void EndVertical() => GUILayoutUtility.EndGroup();
 
@@ -668,12 +564,6 @@ namespace UnityEngine
         }
 
         public static void BeginArea(Rect screenRect) => BeginArea(screenRect, GUIContent.none, GUIStyle.none);
-        public static void BeginArea(Rect screenRect, string text) => BeginArea(screenRect, GUIContent.Temp(text), GUIStyle.none);
-        public static void BeginArea(Rect screenRect, Texture image) => BeginArea(screenRect, GUIContent.Temp(image), GUIStyle.none);
-        public static void BeginArea(Rect screenRect, GUIContent content) => BeginArea(screenRect, content, GUIStyle.none);
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect, GUIContent.none, style);
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => BeginArea(screenRect, GUIContent.Temp(text), style);
-        public static void BeginArea(Rect screenRect, Texture image, GUIStyle style) => BeginArea(screenRect, GUIContent.Temp(image), style);
         public static void BeginArea(Rect screenRect, GUIContent content, GUIStyle style)
         {
             GUI.BeginGroup(screenRect, content, style);
@@ -687,16 +577,6 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
             => BeginScrollView(scrollPosition, false, false, GUI.skin.horizontalScrollbar, GUI.skin.verticalScrollbar, GUI.skin.scrollView, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, alwaysShowHorizontal, alwaysShowVertical, GUI.skin.horizontalScrollbar, GUI.skin.verticalScrollbar, GUI.skin.scrollView, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, false, false, horizontalScrollbar, verticalScrollbar, GUI.skin.scrollView, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style)
-            => BeginScrollView(scrollPosition, false, false, GUI.skin.horizontalScrollbar, GUI.skin.verticalScrollbar, style, null);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, false, false, GUI.skin.horizontalScrollbar, GUI.skin.verticalScrollbar, style, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options)
-            => BeginScrollView(scrollPosition, alwaysShowHorizontal, alwaysShowVertical, horizontalScrollbar, verticalScrollbar, GUI.skin.scrollView, options);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options)
         {
             var g = (ScrollGroup)GUILayoutUtility.BeginGroup(() => new ScrollGroup(alwaysShowHorizontal, alwaysShowVertical, horizontalScrollbar, verticalScrollbar, background, options));
@@ -719,18 +599,5 @@ namespace UnityEngine
             GUILayoutUtility.EndGroup();
             GUI.EndScrollView(handleScrollWheel);
         }
-
-        // ---------------------------------------------------------------- windows
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
-            => GUI.Window(id, screenRect, func, GUIContent.Temp(text), GUI.skin.window);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, Texture image, params GUILayoutOption[] options)
-            => GUI.Window(id, screenRect, func, GUIContent.Temp(image), GUI.skin.window);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, params GUILayoutOption[] options)
-            => GUI.Window(id, screenRect, func, content, GUI.skin.window);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.Window(id, screenRect, func, GUIContent.Temp(text), style);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-            => GUI.Window(id, screenRect, func, content, style);
     }
 }

@@ -7,11 +7,6 @@ namespace UnityEngine
     [Serializable]
     public sealed class GUISettings
     {
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
-        public Color cursorColor { get; set; } = Color.white;
-        public float cursorFlashSpeed { get; set; } = -1f;
-        public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f, 1f);
         internal GUISettings Clone() => (GUISettings)MemberwiseClone();
     }
 

@@ -60,7 +60,6 @@ namespace UnityEngine
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
         public float lineHeight => EffectiveFontSize * LineHeightFactor;
-        public bool isHeightDependantOnWidth => fixedHeight == 0 && wordWrap && imagePosition != ImagePosition.ImageOnly;
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -180,20 +179,8 @@ namespace UnityEngine
             return lines;
         }
 
-        // Drawing records the text (during the recorded Repaint pass); nothing is rasterised.
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
-        public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-            => Draw(position, GUIContent.Temp(text), isHover, isActive, on, hasKeyboardFocus);
-        public void Draw(Rect position, Texture image, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-            => Draw(position, GUIContent.Temp(image), isHover, isActive, on, hasKeyboardFocus);
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
             => GuiHost.RecordDraw("Draw", position, content, on);
-        public void Draw(Rect position, GUIContent content, int controlID) => Draw(position, content, controlID, false, false);
-        public void Draw(Rect position, GUIContent content, int controlID, bool on) => Draw(position, content, controlID, on, false);
-        public void Draw(Rect position, GUIContent content, int controlID, bool on, bool hover) => GuiHost.RecordDraw("Draw", position, content, on);
-        public void DrawCursor(Rect position, GUIContent content, int controlID, int character) { }
-        public void DrawWithTextSelection(Rect position, GUIContent content, int controlID, int firstSelectedCharacter, int lastSelectedCharacter)
-            => GuiHost.RecordDraw("Draw", position, content, false);
 
         public override string ToString() => "GUIStyle '" + name + "'";
     }

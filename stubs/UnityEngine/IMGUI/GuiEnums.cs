@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI enums: EventType, EventModifiers, KeyCode, FocusType, ScaleMode, TextAnchor, FontStyle, TextClipping, ImagePosition.
+// Stand-in for Unity's IMGUI enums: EventType, KeyCode, FocusType, ScaleMode, TextAnchor, FontStyle, TextClipping, ImagePosition.
 using System;
 
 namespace UnityEngine
@@ -10,9 +10,6 @@ namespace UnityEngine
         ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21,
         TouchDown = 30, TouchUp = 31, TouchMove = 32, TouchEnter = 33, TouchLeave = 34, TouchStationary = 35
     }
-
-    [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
 
     public enum FocusType { [Obsolete("FocusType.Native now behaves the same as FocusType.Passive in all OS cases.")] Native = 0, Keyboard = 1, Passive = 2 }
     public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }

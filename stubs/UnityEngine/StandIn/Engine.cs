@@ -53,8 +53,6 @@ namespace UnityEngine.StandIn
         }
         /// <summary>SystemInfo.graphicsDeviceType.</summary>
         public static Rendering.GraphicsDeviceType GraphicsDevice { get; set; } = Rendering.GraphicsDeviceType.Direct3D11;
-        /// <summary>Screen.width/height (default 1920x1080).</summary>
-        public static void SetScreen(int width, int height) { Screen.s_Width = width; Screen.s_Height = height; }
 
         /// <summary>Destroys every object, clears scenes, input, GUI, physics and navigation (the clock keeps running, as in one process); then one empty active scene "Main".</summary>
         public static void Reset()
@@ -107,7 +105,6 @@ namespace UnityEngine.StandIn
                 RunStarts();
                 Call("Update");
                 AI.NavMeshAgent.TickAll(Time.deltaTime);
-                Lifecycle.RunInvokes();
                 CoroutineScheduler.Run(CoroutineScheduler.Wait.NextFrame);
                 Call("LateUpdate");
                 Camera.RenderAll();
@@ -120,13 +117,6 @@ namespace UnityEngine.StandIn
                 Safe(AfterFrame);
             }
             finally { s_InFrame = false; }
-        }
-
-        /// <summary>Calls OnApplicationQuit on every live behaviour and raises Application.quitting.</summary>
-        public static void Quit()
-        {
-            foreach (var b in Behaviours()) if (!b.m_Destroyed && b.m_Awoken) Messages.Send(b, "OnApplicationQuit");
-            Application.RaiseQuitting();
         }
 
         private static void Safe(Action a)
