@@ -88,7 +88,12 @@ namespace RepoGeral.Example
                 case "level": GameHost.Level(); return "";
                 case "shop": GameHost.Shop(); return "";
                 case "arena": GameHost.Arena(); return "";
-                case "host": GameHost.HostRoom(rest.Replace(" public", "").Trim().Length == 0 ? "Sala" : rest.Replace(" public", "").Trim(), rest.EndsWith("public")); return "";
+                case "host":
+                {
+                    bool isPublic = rest == "public" || rest.EndsWith(" public");
+                    string name = isPublic ? rest.Substring(0, rest.Length - "public".Length).Trim() : rest;
+                    GameHost.HostRoom(name.Length == 0 ? "Sala" : name, isPublic); return "";
+                }
                 case "guest": GameHost.AddGuest(rest); Engine.Frame(); return "";
                 case "leave": GameHost.RemoveGuest(rest); Engine.Frame(); return "";
                 case "look": PlayerController.instance.AimAt(Find(rest).position); Engine.Frame(); return "";

@@ -226,7 +226,7 @@ namespace RepoGeral
             status = value ? "Seguindo você; não garante imunidade a contato ou ataques especiais." : "Seguir desligado.";
         }
 
-        private static bool IsChasing(Enemy enemy) => enemy.CurrentState == EnemyState.Chase ||
+        internal static bool IsChasing(Enemy enemy) => enemy.CurrentState == EnemyState.Chase ||
             enemy.CurrentState == EnemyState.ChaseBegin || enemy.CurrentState == EnemyState.ChaseSlow ||
             enemy.CurrentState == EnemyState.LookUnder;
 

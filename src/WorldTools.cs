@@ -85,7 +85,7 @@ namespace RepoGeral
                 {
                     if (!e || !e.gameObject.activeInHierarchy) continue;
                     e.DisableChase(0.35f); EnemyVision vision = e.GetComponent<EnemyVision>(); if (vision) vision.DisableVision(0.35f);
-                    if (Chasing(e)) e.CurrentState = EnemyState.Roaming;
+                    if (TargetTools.IsChasing(e)) e.CurrentState = EnemyState.Roaming;
                 }
             }
             if ((pauseSpawns || keepActive) && now >= nextSpawnPass) { nextSpawnPass = now + 0.5f; HoldSpawns(); }
@@ -106,7 +106,6 @@ namespace RepoGeral
             freezeAll = pacifyAll = revealing = false; revealQueue.Clear(); confirm = ""; mapIndex = -1; phaseText = null;
             enemies = new Enemy[0]; objects = new PhysGrabObject[0]; nextScan = 0f;
         }
-        private static bool Chasing(Enemy e) { return e.CurrentState == EnemyState.Chase || e.CurrentState == EnemyState.ChaseBegin || e.CurrentState == EnemyState.ChaseSlow || e.CurrentState == EnemyState.LookUnder; }
         /// <summary>
         /// Loose objects only: no player bodies and nothing belonging to a monster.
         /// </summary>
