@@ -69,7 +69,7 @@ namespace RepoGeral
             "mapa mundo sala late join entrada entradas nome público voltar lobby saldo extração extrações",
             "câmera terceira pessoa marcadores trilha voltar caminhão norte orientação mapa visual filtros caídos bateria valor equipe painel",
             "compras comprar planejar cesta orçamento loja comparar",
-            "campanha continuidade progresso continuar anfitrião host original saves salvar salvamentos diagnóstico sistema perfis atalhos teclas favoritos sons animação aviso entrada interface idioma",
+            "campanha continuidade progresso continuar anfitrião host original saves salvar salvamentos diagnóstico sistema perfil perfis atalhos teclas favoritos sons animação aviso entrada interface idioma",
             "carrinho caminhão extração carregar",
             "inimigo alvo poderes órbita arma seguir orbe barreira"
         };
@@ -762,9 +762,9 @@ namespace RepoGeral
             if (page == 9)
             {
                 systemTab = 0;
-                if (SearchContains(query, "perfil") || SearchContains(query, "favorit") || SearchContains(query, "som") || SearchContains(query, "sons") ||
+                if (SearchContains(query, "perfi") || SearchContains(query, "favorit") || SearchContains(query, "som") || SearchContains(query, "sons") ||
                     SearchContains(query, "anima") || SearchContains(query, "aviso") || SearchContains(query, "interface") ||
-                    SearchContains(query, "interfaz") || SearchContains(query, "sonido") || SearchContains(query, "idioma")) { systemTab = 1; preferencesTab = SearchContains(query, "perfil") ? 1 : SearchContains(query, "favorit") ? 2 : 0; }
+                    SearchContains(query, "interfaz") || SearchContains(query, "sonido") || SearchContains(query, "idioma")) { systemTab = 1; preferencesTab = SearchContains(query, "perfi") ? 1 : SearchContains(query, "favorit") ? 2 : 0; }
                 else if (SearchContains(query, "atalho") || SearchContains(query, "atajo") || SearchContains(query, "tecla")) systemTab = 2;
                 else if (SearchContains(query, "diagn")) { systemTab = 3; helpTab = 0; }
             }

@@ -570,7 +570,7 @@ namespace RepoGeral
             foreach (EnemyParent enemy in enemies)
             {
                 if (!enemy) continue;
-                AddMarker(enemy, Localize(enemy.enemyNameLocalized, "Inimigo"), 1);
+                AddMarker(enemy.Enemy ? (Component)enemy.Enemy : enemy, Localize(enemy.enemyNameLocalized, "Inimigo"), 1);
             }
             foreach (ExtractionPoint extraction in extractions)
             {

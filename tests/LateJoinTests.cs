@@ -46,15 +46,15 @@ namespace RepoGeral.Tests
         [Fact]
         public void WaitingRoomTakesTheCapacityAndTheOpenSwitch()
         {
-            Run("host Sala", "lobbymenu", "frames 120");
+            Run("host Sala", "guest Ana", "frames 120");   // hosting goes on to the waiting room, open to others
             OpenEntries();
             Steamworks.Data.Lobby lobby = SteamLobbyManager.instance.currentLobby;
-            Assert.Contains("Sala de espera aberta: 1/6 jogadores.", Screen);
+            Assert.Contains("Sala de espera aberta: 2/6 jogadores.", Screen);
             Do("slide Lotação 3");
             Click("Aplicar lotação");
             Run("frames 40");
             Assert.Equal(3, Room.MaxPlayers);
-            Assert.Contains("Sala de espera aberta: 1/3 jogadores.", Screen);
+            Assert.Contains("Sala de espera aberta: 2/3 jogadores.", Screen);
             Assert.True(SteamHost.IsJoinable(lobby));
             Click("Deixar o lobby aberto");
             Run("frames 40");
@@ -64,6 +64,8 @@ namespace RepoGeral.Tests
             string config = Run("config");
             Assert.Contains("Capacidade = 3", config);
             Assert.Contains("EntradaNaSalaDeEspera = false", config);
+            Run("menu");                                   // the host leaves: the room ends
+            Assert.False(PhotonNetwork.InRoom);
         }
 
         [Fact]

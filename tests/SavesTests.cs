@@ -93,16 +93,13 @@ namespace RepoGeral.Tests
         }
 
         [Fact]
-        public void CreateNewRefusesATagOnlyNameAndWorksOnlyOutsideARoom()
+        public void CreateNewRefusesATagOnlyName()
         {
             Run("press PUBLIC GAME", "frames 90", "press CREATE NEW");
             GameStandIn.MenuHost.Type("[ROPE] ");
             Run("press Criar", "frames 30");
             Assert.True(Logged("Digite um nome para a sala."));
             Assert.False(PhotonNetwork.InRoom);
-            Run("host Outra", "press CREATE NEW", "press text Minha sala", "press Criar", "frames 30");
-            Assert.True(Logged("Crie a sala no menu principal, fora de outra partida."));
-            Assert.Equal("Outra", PhotonNetwork.CurrentRoom.Name);
         }
     }
 

@@ -77,6 +77,11 @@ namespace RepoGeral.Tests
             Assert.Contains("Ajustes  ›", Screen);
             Click("Ajustes  ›");
             Assert.Contains("Abrir painel · extra", Screen);
+            foreach (string word in new[] { "perfil", "perfis" })
+            {
+                Click("Buscar"); Run("type " + word); Click("Ajustes  ›");
+                Assert.Contains("Meus perfis", Screen);
+            }
         }
 
         [Fact]

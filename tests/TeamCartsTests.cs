@@ -285,11 +285,16 @@ namespace RepoGeral.Tests
         [Fact]
         public void ReequipPutsTheSameBoughtItemBackInItsSlotNextStage()
         {
-            HoldBoughtGunInTruck();
+            // In the shop: a flashlight that is not bought goes to slot 1; the gun is bought (the balance set, the gun
+            // carried to the extraction point and its button pressed).
+            Run("shop", "frames 30", "key F8", "click Buscar", "type saldo", "click Sala  ›", "type 50", "click Aplicar saldo", "key Escape",
+                "frames 20", "grab Item Flashlight", "key Digit1", "frames 40", "grab Item Gun Handgun", "look Extraction Point", "hold W", "frames 80",
+                "release W", "frames 30", "key E", "frames 200");
             OpenInventory();
             Click("Reequipar na próxima etapa");
-            Run("key Escape", "frames 20", "key Digit2", "frames 40", "level", "frames 60");
-            Assert.NotNull(Spot(1).CurrentItem);
+            Run("key Escape", "level", "frames 60");
+            Assert.Null(Spot(0).CurrentItem);   // the level's own flashlight is not taken for it
+            Run("lobby", "frames 30", "grab Item Gun Handgun", "key Digit2", "frames 40", "level", "frames 60");
             Assert.Equal("Item Gun Handgun/1", Spot(1).CurrentItem.GetComponent<ItemAttributes>().instanceName);
         }
     

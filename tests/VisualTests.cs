@@ -34,6 +34,17 @@ namespace RepoGeral.Tests
         }
 
         [Fact]
+        public void MonsterMarkersFollowTheMonster()
+        {
+            Run("level");
+            Open("Você", "Minha visão", "Marcadores", "Na tela", "Inimigos", "Mostrar inimigos");
+            Run("key Escape", "look Enemy", "key F");
+            Click("Seguir você");
+            Run("frames 1000", "look Enemy", "frames 30");
+            Assert.Matches(@"Caçador · [1-4] m", Screen);
+        }
+
+        [Fact]
         public void MarkersHideValuablesWithoutAValueAndBadNumbersAndKeepTheirRange()
         {
             Run("level");

@@ -335,6 +335,9 @@ public class ExtractionPoint : MonoBehaviourPun
     void Update()
     {
         if (stateTimer > 0f) stateTimer = Mathf.Max(0f, stateTimer - Time.deltaTime);
+        // The local player presses the point's button (Interact) while standing by it.
+        PlayerAvatar local = PlayerAvatar.instance;
+        if (local && InputManager.instance && InputManager.instance.KeyDown(InputKey.Interact) && Vector3.Distance(local.transform.position, transform.position) <= areaRadius + 1.5f) OnClick();
         bool master = SemiFunc.IsMasterClientOrSingleplayer();
         switch (currentState)
         {

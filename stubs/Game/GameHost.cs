@@ -138,7 +138,13 @@ namespace GameStandIn
 
         // ------------------------------------------------------------------ level changes
 
-        public static void MainMenu() => Go(RunManager.ChangeLevelType.MainMenu, RunManager.instance.levelMainMenu);
+        /// <summary>The main menu; in a room, the player leaves it first (a host's room ends), as the game's quit does.</summary>
+        public static void MainMenu()
+        {
+            if (!PhotonNetwork.InRoom || !NetworkManager.instance) { Go(RunManager.ChangeLevelType.MainMenu, RunManager.instance.levelMainMenu); return; }
+            NetworkManager.instance.LeavePhotonRoom();
+            WaitLevel(RunManager.instance.levelMainMenu);
+        }
         public static void LobbyMenu() => Go(RunManager.ChangeLevelType.LobbyMenu, RunManager.instance.levelLobbyMenu);
         /// <summary>The truck between levels (the run's lobby level).</summary>
         public static void Truck() => Go(RunManager.ChangeLevelType.Lobby, RunManager.instance.levelLobby);
@@ -206,8 +212,8 @@ namespace GameStandIn
         // ------------------------------------------------------------------ multiplayer
 
         /// <summary>
-        /// Hosts a Photon room as master (actor 1) named <paramref name="name"/>. A level already loaded (other than the
-        /// main menu) is played again so that it runs networked.
+        /// Hosts a Photon room as master (actor 1) named <paramref name="name"/>. From the main menu the game goes on to the
+        /// lobby menu; a level already loaded is played again so that it runs networked.
         /// </summary>
         public static void HostRoom(string name, bool isPublic)
         {
@@ -223,7 +229,9 @@ namespace GameStandIn
             PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
                 { { "server_name", name }, { "curScn", SceneManager.GetActiveScene().name } });
             RunManager run = RunManager.instance;
-            if (run && run.levelCurrent && run.levelCurrent != run.levelMainMenu && LevelGenerator.Instance) Restart();
+            // The lobby menu is ready for others once its room admits them (a closed room is left as it is).
+            if (run && run.levelCurrent == run.levelMainMenu) { LobbyMenu(); RunUntil(() => PhotonNetwork.CurrentRoom.IsOpen, 300); }
+            else if (run && run.levelCurrent && LevelGenerator.Instance) Restart();
         }
 
         /// <summary>

@@ -72,11 +72,12 @@ public class ItemAttributes : MonoBehaviour
     void Start()
     {
         Wire();
-        if (string.IsNullOrEmpty(instanceName) && item) instanceName = shopItem ? item.itemAssetName : ClaimInstanceName();
+        if (string.IsNullOrEmpty(instanceName) && item && !shopItem) instanceName = ClaimInstanceName();
         if (value <= 0 && item) GetValue();
     }
 
-    /// <summary>A bought item takes the first purchase record ("Item Name/n" in StatsManager.item) no other item holds.</summary>
+    /// <summary>A bought item takes the first purchase record ("Item Name/n" in StatsManager.item) no other item holds;
+    /// an item that was not bought has no instance name.</summary>
     string ClaimInstanceName()
     {
         StatsManager stats = StatsManager.instance;
@@ -88,7 +89,7 @@ public class ItemAttributes : MonoBehaviour
             foreach (string key in stats.item.Keys)
                 if (key.StartsWith(item.itemAssetName + "/", System.StringComparison.Ordinal) && !used.Contains(key)) return key;
         }
-        return item.itemAssetName;
+        return null;
     }
 
     void Wire()
