@@ -9,6 +9,8 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using GameStandIn;
+using Photon.Pun;
+using Photon.Pun.StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -107,6 +109,29 @@ namespace RepoGeral.Example
                 case "drop": InputHost.MouseRelease(0); PlayerAvatar.instance.physGrabber.ReleaseObject(-1, 0.1f); Engine.Frame(); return "";
                 case "mouseclick": InputHost.MouseClick(rest.Length == 0 ? 0 : int.Parse(rest)); Engine.Frame(); return "";
                 case "press": { bool done = rest.StartsWith("text ") ? MenuHost.Type(rest.Substring(5)) : MenuHost.Click(rest); Engine.Frame(); return done ? "" : "press: no enabled game-menu button or pop-up for " + rest; }
+                case "menutext": return string.Join(Environment.NewLine, MenuHost.Texts());
+                case "room":
+                {
+                    string[] parts = rest.Split(' ');
+                    PhotonHost.PublicRooms.Add(PhotonHost.MakeRoomInfo(string.Join(" ", parts, 0, parts.Length - 2), int.Parse(parts[parts.Length - 2]), int.Parse(parts[parts.Length - 1])));
+                    return "";
+                }
+                case "master":
+                {
+                    RunManager run = RunManager.instance;
+                    if (rest.StartsWith("stats"))
+                    {
+                        // The master's statistics: the local groups, with its runStats values as given.
+                        var groups = StatsManager.instance.dictionaryOfDictionaries.ToDictionary(g => g.Key, g => new Dictionary<string, int>(g.Value));
+                        string[] pairs = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        for (int i = 1; i + 1 < pairs.Length; i += 2) groups["runStats"][pairs[i]] = int.Parse(pairs[i + 1]);
+                        GameHost.ReceiveStatsFromMaster(groups); Engine.Frame(); return "";
+                    }
+                    global::Level level = rest == "lobbymenu" ? run.levelLobbyMenu : rest == "lobby" ? run.levelLobby : rest == "shop" ? run.levelShop[0]
+                        : rest == "arena" ? run.levelArena[0] : rest == "level" ? run.levels[run.levelsCompleted % run.levels.Count] : throw new ArgumentException("no level " + rest);
+                    GameHost.FollowMaster(level); return "";
+                }
+                case "kickby": PhotonHost.ReceiveEvent(PhotonNetwork.CurrentRoom.Players.Values.First(p => !p.IsLocal && p.NickName == rest), NetworkManager.KickEventCode, null); Engine.Frame(); return "";
                 case "config": return File.Exists(Plugin.Config.ConfigFilePath) ? File.ReadAllText(Plugin.Config.ConfigFilePath) : "";
                 case "quit": UnityEngine.Object.Destroy(Plugin.gameObject); Engine.Frame(); return "";
                 default: return "unknown command: " + verb;

@@ -116,8 +116,8 @@ namespace RepoGeral.Tests
         [Fact]
         public void AGuestNeitherSeesNorGetsTheRoomPowers()
         {
-            Run("level"); RoomPowers(); Click("Superforça"); Run("key Escape");
-            GameHost.JoinAsGuest("Sala da Ana", "Ana");
+            Run("level"); RoomPowers(); Click("Superforça"); Run("key Escape", "menu");
+            JoinAsGuest();
             OpenPowers();
             Assert.DoesNotContain("Poderes da sua sala", Screen);
             Run("key Escape", "frames 20");
@@ -423,7 +423,7 @@ namespace RepoGeral.Tests
         [Fact]
         public void AGuestLogsOnlyTheGeneration()
         {
-            GameHost.JoinAsGuest("Sala da Ana", "Ana"); Run("frames 60");
+            JoinAsGuest(); Run("frames 60");
             Assert.True(Logged("Geração observada"));
             Assert.False(Logged("Partida observada"));
             Assert.False(Logged("Extração observada"));

@@ -52,10 +52,9 @@ namespace RepoGeral.Tests
         [Fact]
         public void RefreshButtonReloadsTheServerListInPlace()
         {
-            PhotonHost.PublicRooms.Add(PhotonHost.MakeRoomInfo("a", 1, 6, customProperties: new Hashtable { { "server_name", "Velha" } }));
-            Run("press PUBLIC GAME", "frames 90");
+            Run("room Velha 1 6", "press PUBLIC GAME", "frames 90");
             Assert.Equal(new[] { "Velha  1/6" }, ServerRows);
-            PhotonHost.PublicRooms.Add(PhotonHost.MakeRoomInfo("b", 3, 6, customProperties: new Hashtable { { "server_name", "Nova" } }));
+            Run("room Nova 3 6");
             Press("ATUALIZAR");
             Assert.Equal("ATUALIZANDO...", RefreshLabel);
             Run("frames 30");
@@ -66,14 +65,12 @@ namespace RepoGeral.Tests
         [Fact]
         public void RefreshWaitsForTheFirstListKeepsTheSearchAndCoolsDown()
         {
-            PhotonHost.PublicRooms.Add(PhotonHost.MakeRoomInfo("a", 1, 6, customProperties: new Hashtable { { "server_name", "Velha" } }));
-            Run("press PUBLIC GAME", "frames 30");
+            Run("room Velha 1 6", "press PUBLIC GAME", "frames 30");
             Assert.Equal("AGUARDE...", RefreshLabel);
             Assert.StartsWith("press:", S.Run("press AGUARDE..."));
             Run("frames 60", "press SEARCH", "press text nov", "press Search", "frames 5");
             Assert.Empty(ServerRows);
-            PhotonHost.PublicRooms.Add(PhotonHost.MakeRoomInfo("b", 3, 6, customProperties: new Hashtable { { "server_name", "Nova" } }));
-            Run("press ATUALIZAR", "frames 10");
+            Run("room Nova 3 6", "press ATUALIZAR", "frames 10");
             Assert.Equal(new[] { "Nova  3/6" }, ServerRows);
             Assert.StartsWith("press:", S.Run("press ATUALIZAR"));
             Run("frames 60");
@@ -216,35 +213,26 @@ namespace RepoGeral.Tests
     {
         void OpenHelp() => Run("key F8", "click Ajustes", "click Ajuda", "click Conexão e desempenho");
 
-        static Photon.Realtime.Player GuestWithIntruder()
-        {
-            GameStandIn.GameHost.JoinAsGuest("Sala", "Mestre");
-            return PhotonHost.AddRemotePlayer("Intruso", "76561199000000077");
-        }
-
         [Fact]
         public void FakeKickFromANonMasterIsIgnoredAndCounted()
         {
-            var intruder = GuestWithIntruder();
-            PhotonHost.ReceiveEvent(intruder, 199, null);
-            Run("frames 30");
+            JoinAsGuest();
+            Run("kickby Player 2", "frames 30");
             Assert.True(PhotonNetwork.InRoom);
             OpenHelp();
             Run("click Proteção contra avisos falsos");
             Assert.Contains("1 avisos ignorados neste computador.", Screen);
-            PhotonHost.ReceiveEvent(PhotonNetwork.MasterClient, 199, null);
-            Run("frames 30");
+            Run("key Escape", "kickby Host", "frames 30");
             Assert.False(PhotonNetwork.InRoom);
         }
 
         [Fact]
         public void FakeKickPassesWithTheFilterOff()
         {
-            var intruder = GuestWithIntruder();
+            JoinAsGuest();
             OpenHelp();
             Run("click Proteção contra avisos falsos", "click Filtrar expulsões falsas", "key Escape");
-            PhotonHost.ReceiveEvent(intruder, 199, null);
-            Run("frames 30");
+            Run("kickby Player 2", "frames 30");
             Assert.False(PhotonNetwork.InRoom);
         }
 
@@ -381,14 +369,14 @@ namespace RepoGeral.Tests
         static void Until(System.Func<bool> done) => Assert.True(GameStandIn.GameHost.RunUntil(done, 900));
 
         /// <summary>As a guest, the master sends its run (level 3, $250, a bought handgun) as the game syncs it.</summary>
-        static void GuestReceivingTheRun()
+        void GuestReceivingTheRun()
         {
-            GameStandIn.GameHost.JoinAsGuest("Sala", "Mestre");
-            StatsManager.instance.runStats["level"] = 3;
-            StatsManager.instance.runStats["currency"] = 250;
+            JoinAsGuest();
             StatsManager.instance.ItemPurchase("Item Gun Handgun");
-            GameStandIn.GameHost.ReceiveStatsFromMaster();
+            Run("master stats level 3 currency 250");
         }
+        /// <summary>Back in the lobby menu, the player leaves the room with the game's own button.</summary>
+        void Leave() { Run("master lobbymenu", "press LEAVE"); GameStandIn.GameHost.WaitLevel(RunManager.instance.levelMainMenu); }
 
         [Fact]
         public void GuestCapturesTheReceivedProgress()
@@ -408,8 +396,7 @@ namespace RepoGeral.Tests
         {
             GuestReceivingTheRun();
             Until(() => Captures.Length == 1);
-            NetworkManager.instance.LeavePhotonRoom();
-            GameStandIn.GameHost.WaitLevel(RunManager.instance.levelMainMenu);
+            Leave();
             OpenSaves();
             Run("click Atualizar capturas", "frames 40", "click Arquivo ·", "click Preparar continuidade", "click Confirmar criação do novo slot");
             Until(() => Screen.Contains("● R.O.P.E · continuidade · nível 3"));
@@ -463,13 +450,10 @@ namespace RepoGeral.Tests
             GuestReceivingTheRun();
             Until(() => Captures.Length == 1);
             OpenSaves();
-            StatsManager.instance.runStats["currency"] = 900;
-            GameStandIn.GameHost.ReceiveStatsFromMaster();
-            Run("frames 40", "click Capturar agora");
+            Run("master stats currency 900", "frames 40", "click Capturar agora");
             Until(() => File.Exists(Captures.Single() + ".bak"));
             Run("frames 40", "key Escape");
-            NetworkManager.instance.LeavePhotonRoom();
-            GameStandIn.GameHost.WaitLevel(RunManager.instance.levelMainMenu);
+            Leave();
             OpenSaves();
             Run("click Atualizar capturas", "frames 40", "click Arquivo ·", "click Preparar continuidade");
             string capture = Captures.Single();
@@ -489,15 +473,14 @@ namespace RepoGeral.Tests
         {
             GuestReceivingTheRun();
             StatsManager.instance.itemsPurchased["Item Laser"] = 1;
-            GameStandIn.GameHost.ReceiveStatsFromMaster();
+            Run("master stats");
             Until(() => Captures.Length == 1);
             OpenSaves();
             Run("click Atualizar capturas", "frames 40", "click Arquivo ·");
             Assert.False(Enabled("Preparar continuidade"));
             Assert.Contains("Saia da sala e volte ao menu principal desconectado para importar.", Screen);
             Run("key Escape");
-            NetworkManager.instance.LeavePhotonRoom();
-            GameStandIn.GameHost.WaitLevel(RunManager.instance.levelMainMenu);
+            Leave();
             OpenSaves();
             Run("click Atualizar capturas", "frames 40", "click Arquivo ·", "click Preparar continuidade", "click Confirmar criação do novo slot");
             Assert.True(Logged("A captura contém um item ausente nesta instalação: Item Laser"));

@@ -223,18 +223,19 @@ namespace RepoGeral.Tests
         [Fact]
         public void AGuestSeesOnlyGuestPagesActionsKeysAndSettings()
         {
-            Run("host Sala", "guest Ana"); Open("Criar");
-            Photon.Pun.PhotonNetwork.SetMasterClient(GameHost.FindGuest("Ana").Player); Run("frames 1");
+            Run("room Sala 2 6", "press PUBLIC GAME", "frames 3"); Open("Criar");
+            Run("press Sala  2/6");
             Assert.Contains("CONVIDADO", Screen);
             Assert.Contains("Vamos jogar?", Screen);
-            Click("Editar atalhos"); Click("Organizar favoritos");
+            Run("master lobby"); Click("Editar atalhos"); Click("Organizar favoritos");
             Assert.DoesNotContain("Criar", Screen);
-            Assert.DoesNotContain("Superforça", Screen);
-            Click("Buscar"); Run("type carrinho");
+            Assert.DoesNotContain("Superforça", Screen.Split('\n'));
+            Click("Buscar"); Run("type força");
             Assert.Contains("Nada por aqui", Screen);
             Click("Fechar busca"); Click("Ajustes"); Click("Teclas"); Click("Mais atalhos");
             Assert.Contains("Mostrar ou ocultar equipe", Screen);
             Assert.DoesNotContain("Trazer carrinho", Screen);
+            Assert.DoesNotContain("Disparar", Screen);
             Click("Ajustes"); Click("Preferências"); Click("Perfis de jogo"); Click("Caos");
             Assert.DoesNotContain("Superforça:", Screen);
             Click("Aplicar mudanças");

@@ -24,5 +24,7 @@ namespace RepoGeral.Tests
             Assert.True(result.Length == 0, result);
         }
         protected bool Logged(string text) => S.Log.Any(l => l.Contains(text));
+        /// <summary>Joins another host's public room through the game's server list and follows its master ("Host", with "Player 2") to the truck.</summary>
+        protected void JoinAsGuest() => Run("room Sala 2 6", "press PUBLIC GAME", "frames 3", "press Sala  2/6", "master lobby");
     }
 }

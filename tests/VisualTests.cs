@@ -536,7 +536,7 @@ namespace RepoGeral.Tests
         [Fact]
         public void AGuestsFMenuOnlyAimsAtPlayers()
         {
-            GameHost.JoinAsGuest("Sala", "Bia");
+            JoinAsGuest();
             PlayerController.instance.AimAt(new Vector3(0f, 5f, 10f));
             Run("frames 1", "key F", "frames 1");
             See("Mire em um jogador e aperte F para copiar a aparência.");

@@ -290,17 +290,6 @@ namespace GameStandIn
             }
         }
 
-        /// <summary>
-        /// The local player joins, as a guest, a room whose master client is simulated (PhotonHost.JoinRoomAsGuest), and
-        /// plays the level the master announces (default: the truck). Returns the master.
-        /// </summary>
-        public static Player JoinAsGuest(string roomName, string masterName, global::Level level = null)
-        {
-            PhotonHost.JoinRoomAsGuest(roomName, masterName);
-            FollowMaster(level ? level : RunManager.instance.levelLobby);
-            return PhotonNetwork.MasterClient;
-        }
-
         /// <summary>As a guest: the master announces the level (UpdateLevelRPC) and the level scene loads; the local
         /// client builds it as the master's messages would (nothing is sent but the client's own reports).</summary>
         public static void FollowMaster(global::Level level)

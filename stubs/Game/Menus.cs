@@ -1,7 +1,7 @@
 // Stand-in for the game's uGUI menus: MenuManager (page stack, selection, text pop-up), MenuPage, MenuPageIndex,
 // MenuPageMain, MenuPageServerList (Photon room list with search and paging), MenuPageLobby + MenuPlayerListed (lobby roster),
 // MenuPagePopUpTextInput, MenuButton, MenuSelectableElement, MenuSelectionBox, MenuLoadingGraphics, GameplayManager,
-// and the host helper GameStandIn.MenuHost (click menu buttons by label, type into the pop-up).
+// and the host helper GameStandIn.MenuHost (click menu buttons by label, type into the pop-up, read the pages' text).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -785,6 +785,16 @@ namespace GameStandIn
 				foreach (MenuButton button in page.GetComponentsInChildren<MenuButton>())
 					if (string.Equals(button.Label, label, StringComparison.OrdinalIgnoreCase) && occurrence-- == 0) return button.OnClick();
 			return false;
+		}
+
+		/// <summary>The texts shown on the open pages (bottom page first), e.g. the server list's rows.</summary>
+		public static List<string> Texts()
+		{
+			var texts = new List<string>();
+			if (MenuManager.instance)
+				foreach (MenuPage page in MenuManager.instance.openPages)
+					if (page) foreach (TextMeshProUGUI label in page.GetComponentsInChildren<TextMeshProUGUI>()) if (!string.IsNullOrEmpty(label.text)) texts.Add(label.text);
+			return texts;
 		}
 
 		/// <summary>The open text pop-up, if any.</summary>

@@ -111,17 +111,6 @@ namespace Photon.Pun.StandIn
             EnterRoom(new Room(name, new RoomOptions { IsVisible = isVisible, MaxPlayers = maxPlayers }), null, null, true);
         }
 
-        /// <summary>The local player joins a room whose master client (actor 1) is the simulated player
-        /// <paramref name="masterNick"/>; uses the PublicRooms entry of that name when there is one. OnJoinedRoom.</summary>
-        public static void JoinRoomAsGuest(string roomName, string masterNick)
-        {
-            EnsureOnMaster();
-            RoomInfo info = FindPublicRoom(roomName);
-            Room room = info != null ? RoomFromInfo(info) : new Room(roomName, new RoomOptions());
-            var master = new Player(masterNick, 1, false);
-            EnterRoom(room, new[] { master }, 1, false);
-        }
-
         /// <summary>A simulated player joins: it gets the room cache replayed, the master sends it the ownership of
         /// transferred views, and OnPlayerEnteredRoom is raised. Throws when the server would refuse the join
         /// (room closed or full).</summary>
@@ -328,7 +317,7 @@ namespace Photon.Pun.StandIn
         {
             Room room = PhotonNetwork.NetworkingClient.CurrentRoom;
             if (PhotonNetwork.OfflineMode || room == null || !PhotonNetwork.InRoom)
-                throw new InvalidOperationException("PhotonHost: not in an online room (use PhotonHost.CreateRoom or JoinRoomAsGuest first).");
+                throw new InvalidOperationException("PhotonHost: not in an online room (create or join one first).");
             return room;
         }
 
