@@ -1,6 +1,7 @@
 // The start: does BepInEx's and the game's part for the plug-in. It boots the game stand-in, creates the Plugin
-// component as BepInEx's chain-loader does, runs frames and passes on a player's keys, clicks and typed text,
-// read one command a line from standard input. The tests drive the plug-in through the same Session.
+// component as BepInEx's chain-loader does, runs frames and passes on a player's keys, clicks and typed text, and
+// plays the other players' and the world's part, read one command a line from standard input. The tests drive the
+// plug-in through the same Session.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +10,9 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using GameStandIn;
+using Photon.Pun;
+using Photon.Pun.StandIn;
+using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -96,6 +100,48 @@ namespace RepoGeral.Example
                 }
                 case "guest": GameHost.AddGuest(rest); Engine.Frame(); return "";
                 case "leave": GameHost.RemoveGuest(rest); Engine.Frame(); return "";
+                case "walk":
+                {
+                    string[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float At(int i, float otherwise) => w.Length > i ? float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture) : otherwise;
+                    GameHost.MoveGuest(w[0], new Vector3(At(1, 0.1f), At(2, 0f), At(3, 0f)), (int)At(4, 6)); return "";
+                }
+                case "mute": GuestNamed(rest).LinksVoice = false; return "";
+                case "extract":
+                {
+                    int n = TakeNumber(ref rest) ?? 1;
+                    GameObject point = RoundDirector.instance.extractionPointList[n - 1];
+                    PhotonHost.ReceiveRpc(GuestNamed(rest).Player, RoundDirector.instance.photonView, "RequestExtractionPointActivationRPC", point.GetComponent<PhotonView>().ViewID);
+                    Engine.Frame(); return "";
+                }
+                case "equip":
+                {
+                    int spot = TakeNumber(ref rest) ?? 1, cut = rest.IndexOf(' ');
+                    Guest guest = GuestNamed(rest.Substring(0, cut));
+                    var item = Find(rest.Substring(cut + 1)).GetComponentInParent<ItemEquippable>();
+                    if (!item) return "equip: " + rest.Substring(cut + 1) + " is not an item for a slot";
+                    PhotonHost.ReceiveRpc(guest.Player, item.photonView, "RequestEquipRPC", spot - 1, guest.Avatar.physGrabber.photonView.ViewID);
+                    Engine.Frame(); return "";
+                }
+                case "hit":
+                {
+                    int? amount = TakeNumber(ref rest);
+                    Transform target = rest == "me" ? PlayerAvatar.instance.transform : Find(rest);
+                    PlayerAvatar player = target.GetComponentInParent<PlayerAvatar>();
+                    EnemyParent enemy = target.GetComponentInParent<EnemyParent>();
+                    var impacts = target.GetComponentInParent<PhysGrabObjectImpactDetector>();
+                    if (player)
+                    {
+                        player.playerHealth.HurtOther(amount ?? 10, player.transform.position, false, -1);
+                        player.tumble.TumbleSet(true, false, false);
+                    }
+                    else if (enemy) enemy.GetComponentInChildren<EnemyHealth>(true).Hurt(amount ?? 10, target.position - PlayerAvatar.instance.transform.position);
+                    else if (impacts && impacts.valuableObject) impacts.Break(amount ?? impacts.valuableObject.dollarValueCurrent, target.position, 3);
+                    else return "hit: " + rest + " is neither a player, a monster nor a valuable";
+                    Engine.Frame(); return "";
+                }
+                case "disconnect": PhotonHost.DropConnection(rest.Length == 0 ? DisconnectCause.ClientTimeout : Enum.Parse<DisconnectCause>(rest, true)); Engine.Frame(); return "";
+                case "plugin": LoadPlugin(rest); Engine.Frame(); return "";
                 case "look": PlayerController.instance.AimAt(Find(rest).position); Engine.Frame(); return "";
                 case "grab":
                 {
@@ -111,6 +157,29 @@ namespace RepoGeral.Example
                 case "quit": UnityEngine.Object.Destroy(Plugin.gameObject); Engine.Frame(); return "";
                 default: return "unknown command: " + verb;
             }
+        }
+
+        /// <summary>As BepInEx's chain-loader does for each plug-in of its folder: a BaseUnityPlugin type with its
+        /// [BepInPlugin] (here made at run time, named <paramref name="name"/>) added to the manager object and registered.</summary>
+        static void LoadPlugin(string name)
+        {
+            var module = System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new System.Reflection.AssemblyName("Plugin " + name),
+                System.Reflection.Emit.AssemblyBuilderAccess.Run).DefineDynamicModule("Plugin");
+            var type = module.DefineType("OtherPlugin", System.Reflection.TypeAttributes.Public, typeof(BaseUnityPlugin));
+            type.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder(typeof(BepInPlugin).GetConstructors()[0], new object[] { name, name, "1.0.0" }));
+            type.DefineDefaultConstructor(System.Reflection.MethodAttributes.Public);
+            Chainloader.Register((BaseUnityPlugin)Chainloader.ManagerObject.AddComponent(type.CreateType()));
+        }
+
+        static Guest GuestNamed(string name) => GameHost.FindGuest(name) ?? throw new ArgumentException("No guest named " + name);
+
+        /// <summary>Takes a whole number off the end of the text, if it ends with one.</summary>
+        static int? TakeNumber(ref string text)
+        {
+            int cut = text.LastIndexOf(' ');
+            if (cut < 0 || !int.TryParse(text.Substring(cut + 1), out int n)) return null;
+            text = text.Substring(0, cut);
+            return n;
         }
 
         static Key ParseKey(string name) => (Key)Enum.Parse(typeof(Key), name, true);

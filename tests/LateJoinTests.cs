@@ -106,7 +106,7 @@ namespace RepoGeral.Tests
         [Fact]
         public void AnotherLateJoinModKeepsTheRoomClosed()
         {
-            BepInEx.Bootstrap.Chainloader.Register("outro.mod", "Better LateJoin", "1.0.0");
+            Run("plugin Better LateJoin");
             try
             {
                 HostLevel();
@@ -119,7 +119,7 @@ namespace RepoGeral.Tests
             finally
             {
                 // The plug-in list is checked every 10 s: let the next game start without the other mod on record.
-                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("outro.mod");
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("Better LateJoin");
                 Run("frames 660");
             }
         }
@@ -275,15 +275,18 @@ namespace RepoGeral.Tests
         public void LateActivationOfAFinishedExtractionIsRefused()
         {
             HostLevel();
-            Guest ana = JoinAna();
+            JoinAna();
             ExtractionPoint point = Point(0);
-            Request(ana, point.photonView.ViewID);
-            Run("frames 5");
+            Run("extract Ana 1", "frames 5");
             Assert.Equal(ExtractionPoint.State.Active, point.currentState);
-            point.StateSet(ExtractionPoint.State.Complete);
-            Run("frames 5");
-            Request(ana, point.photonView.ViewID);
-            Run("frames 5");
+            // The host fills it: a vase worth 3000 and the one beside it, carried there by the cart.
+            Run("look Valuable Small Vase", "key F", "frames 2");
+            Click("Ajustar valor"); Click("Valor"); Run("type 3000"); Click("Aplicar · Enter");
+            Run("key Escape", "key F8");
+            Click("Sala"); Click("Ferramentas"); Click("Carrinhos"); Click("Selecionar próximo"); Click("À extração");
+            Run("frames 600"); Click("Carregar valores"); Run("frames 30"); Click("Descarregar na extração");
+            Assert.True(GameHost.RunUntil(() => point.currentState == ExtractionPoint.State.Complete, 900));
+            Run("extract Ana 1", "frames 5");
             Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
             Assert.False(RoundDirector.instance.extractionPointActive);
         }
@@ -298,14 +301,12 @@ namespace RepoGeral.Tests
             Run("frames 5");
             Assert.False(RoundDirector.instance.extractionPointActive);
             ExtractionPoint point = Point(0);
-            Request(ana, point.photonView.ViewID);
-            Run("frames 5");
+            Run("extract Ana 1", "frames 5");
             point.StateSet(ExtractionPoint.State.Complete);
             Run("frames 5");
             OpenEntries();
             Click("Permitir entrada depois do início");
-            Request(ana, point.photonView.ViewID);
-            Run("frames 5");
+            Run("extract Ana 1", "frames 5");
             Assert.Equal(ExtractionPoint.State.Active, point.currentState);
         }
 
@@ -336,8 +337,7 @@ namespace RepoGeral.Tests
         {
             HostLevel();
             JoinAna();
-            GameHost.MoveGuest("Ana", new Vector3(0.1f, 0f, 0f));
-            GameHost.MoveGuest("Ana", new Vector3(0f, 0f, 0.1f));
+            Run("walk Ana 0.1 0 0", "walk Ana 0 0 0.1");
             Assert.Equal(1, Lines("ator=2; comando de movimento em pacote nativo aceito"));
             Assert.Equal(1, Lines("ator=2; deslocamento horizontal recebido"));
         }
@@ -347,9 +347,7 @@ namespace RepoGeral.Tests
         {
             HostLevel();
             JoinAna();
-            GameHost.MoveGuest("Ana", Vector3.zero, 3);
-            GameHost.MoveGuest("Ana", new Vector3(5f, 0f, 0f), 3);
-            GameHost.MoveGuest("Ana", new Vector3(0f, 0.2f, 0f), 3);
+            Run("walk Ana 0 0 0 3", "walk Ana 5 0 0 3", "walk Ana 0 0.2 0 3");
             Assert.True(Logged("ator=2; comando de movimento em pacote nativo aceito"));
             Assert.False(Logged("deslocamento horizontal recebido"));
             OpenEntries("Quem está entrando");

@@ -18,7 +18,7 @@ namespace RepoGeral.Tests
         public void InvencivelKeepsTheLocalPlayerFromBeingHurt()
         {
             Run("level"); OpenPowers(); Click("Invencível"); Run("frames 2");
-            Local.playerHealth.Hurt(30, false, -1);
+            Run("hit me 30");
             Assert.Equal(100, Local.playerHealth.health);
             Assert.Contains("Invencivel = true", Run("config"));
         }
@@ -61,9 +61,8 @@ namespace RepoGeral.Tests
         public void EvitarQuedasKeepsOnlyTheLocalPlayerStanding()
         {
             Run("host Sala", "guest Bob", "level"); OpenPowers(); Click("Evitar quedas"); Run("frames 2");
-            Local.tumble.TumbleSet(true, false, false);
+            Run("hit me", "hit Bob");
             PlayerAvatar bob = GameHost.FindGuest("Bob").Avatar;
-            bob.tumble.TumbleSet(true, false, false);
             Assert.False(Local.isTumbling);
             Assert.True(bob.isTumbling);
         }
@@ -238,7 +237,7 @@ namespace RepoGeral.Tests
             OpenBob("Atributos", bobLoading: true);
             Click("Vida"); Click("RepoGeral_Text_melhoria"); Run("type 2"); Click("Aplicar melhoria");
             Assert.Contains("Aguarde o jogador terminar a carga e começar a se mover.", Screen);
-            GameHost.MoveGuest("Bob", new Vector3(0.1f, 0f, 0f));
+            Run("walk Bob");
             foreach (string amount in new[] { "101", "abc" })
             {
                 Click("RepoGeral_Text_melhoria"); Run("type " + amount); Click("Aplicar melhoria");
@@ -388,25 +387,21 @@ namespace RepoGeral.Tests
         }
 
         [Fact]
-        public void AnErrorFloodIsSavedOnceAutomatically()
+        public void AnAbnormalDisconnectIsSavedAutomatically()
         {
-            OpenDiagnostics();
-            Click("Coletar diagnóstico"); Run("frames 2");
-            for (int i = 0; i < 5; i++) Debug.LogError("falha simulada " + i);
+            Run("host Sala"); OpenDiagnostics();
+            Click("Coletar diagnóstico"); Run("frames 2", "disconnect");
             GameHost.RunUntil(() => Directory.Exists(Folder) && Directory.GetFiles(Folder, "falha-*.json").Length > 0, 3000);
             string json = Wait(Directory.GetFiles(Folder, "falha-*.json").Single());
-            Assert.Contains("\"reason\":\"erro-Unity\"", json);
-            Assert.Single(System.Text.RegularExpressions.Regex.Matches(json, "\"category\":\"Unity\""));
-            Assert.DoesNotContain("falha simulada", json);
+            Assert.Contains("\"reason\":\"desconexão-ClientTimeout\"", json);
+            Assert.Contains("\"category\":\"desconexão\",\"detail\":\"ClientTimeout\"", json);
         }
 
         [Fact]
-        public void WithoutAutomaticSavingAnErrorWritesNothing()
+        public void WithoutAutomaticSavingADisconnectWritesNothing()
         {
-            OpenDiagnostics();
-            Click("Coletar diagnóstico"); Click("Mais detalhes"); Click("Salvar ao detectar falha"); Run("frames 2");
-            Debug.LogError("falha simulada");
-            Run("frames 30");
+            Run("host Sala"); OpenDiagnostics();
+            Click("Coletar diagnóstico"); Click("Mais detalhes"); Click("Salvar ao detectar falha"); Run("frames 2", "disconnect", "frames 30");
             Assert.False(Directory.Exists(Folder) && Directory.GetFiles(Folder, "falha-*.json").Length > 0);
             Assert.Contains("SalvarAoFalhar = false", Run("config"));
         }

@@ -254,9 +254,8 @@ namespace RepoGeral.Tests
             OpenHelp();
             Run("click Mods carregados neste perfil", "click Conferir mods locais");
             Assert.Contains("Somente R.O.P.E carregado neste perfil.", Screen);
-            BepInEx.Bootstrap.Chainloader.Register("outro.mod", "Outro Mod", "1.2.0");
-            Run("click Conferir mods locais");
-            Assert.Contains("Outros mods: Outro Mod 1.2.0", Screen);
+            Run("plugin Outro Mod", "click Conferir mods locais");
+            Assert.Contains("Outros mods: Outro Mod 1.0.0", Screen);
         }
 
         [Fact]

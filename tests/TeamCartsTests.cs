@@ -206,10 +206,7 @@ namespace RepoGeral.Tests
         [Fact]
         public void TeamInventoriesListEachPlayersNativeSlots()
         {
-            Run("host Sala", "guest Ana", "level", "frames 30");
-            Guest ana = GameHost.FindGuest("Ana");   // Ana's client stores the gun in her first slot
-            PhotonHost.ReceiveRpc(ana.Player, Gun.photonView, "RequestEquipRPC", 0, ana.Avatar.physGrabber.photonView.ViewID);
-            Run("key F8");
+            Run("host Sala", "guest Ana", "level", "frames 30", "equip Ana Item Gun Handgun 1", "key F8");
             Click("Sala");
             Click("Pessoas");
             Click("Inventários");
@@ -218,6 +215,9 @@ namespace RepoGeral.Tests
             Assert.Contains("Quem está levando o quê?", screen);
             Assert.Contains("Pistola", screen.Substring(screen.IndexOf("Ana"), screen.IndexOf("Host (você)") - screen.IndexOf("Ana")));
             Click("Buscar jogador");
+            Run("type ana", "frames 2");
+            Assert.Contains("Pistola", Screen);
+            Assert.DoesNotContain("Host (você)", Screen);
             Run("type zzz", "frames 2");
             Assert.Contains("Nenhum nome encontrado", Screen);
         }
@@ -357,14 +357,15 @@ namespace RepoGeral.Tests
             OpenPowers();
             Click("Derrotar com um golpe");
             EnemyHealth enemy = First<EnemyHealth>();
-            enemy.Hurt(0, Vector3.forward);       // a teammate's hits land on the enemy
+            Run("hit Enemy 0");
             Assert.False(enemy.dead);
             enemy.damageResistance = 1f;
-            enemy.Hurt(10, Vector3.forward);
+            Run("hit Enemy 10");
             Assert.Equal(100, enemy.healthCurrent);
             enemy.damageResistance = 0.5f;
-            enemy.Hurt(10, Vector3.forward);
+            Run("hit Enemy 10");
             Assert.True(enemy.healthCurrent <= 0);
+            Assert.NotEmpty(Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None));   // it dropped its orb
             Assert.Contains("InimigosUmGolpe = true", Config);
         }
 

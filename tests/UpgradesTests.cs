@@ -77,10 +77,8 @@ namespace RepoGeral.Tests
         [Fact]
         public void APlayerWhoHasNotMovedWaitsForTheGainUntilHerOwnMove()
         {
-            Run("host Sala", "guest Ana", "level", "frames 150", "guest Bia");
+            Run("host Sala", "guest Ana", "level", "frames 150", "guest Bia", "mute Bia", "frames 100");
             Guest ana = GameHost.FindGuest("Ana"), bia = GameHost.FindGuest("Bia");
-            bia.VoiceAnnounced = true; // her client never links its voice: only a move can prove she is ready
-            Run("frames 100");
             UseHealthUpgrade();
             OpenUpgrades("Regra da equipe");
             Assert.Contains("1 participante(s) aguardam terminar a carga e começar a se mover; o ganho está guardado.", Screen);
@@ -90,8 +88,7 @@ namespace RepoGeral.Tests
             PhotonHost.ReceiveSerialize(ana.Player, bia.Avatar.photonView, bia.Avatar.transform.position + Vector3.right, Quaternion.identity, true, Vector3.right, 1f, false, false, 40);
             Run("frames 30");
             Assert.Equal(0, Health(bia.SteamId));
-            GameHost.MoveGuest("Bia", new Vector3(0.2f, 0f, 0f));
-            Run("frames 30");
+            Run("walk Bia 0.2 0 0", "frames 30");
             Assert.True(Logged("Melhorias: prontidão nativa observada por movimento; ator=" + bia.Player.ActorNumber + "."));
             Assert.Equal(1, Health(bia.SteamId));
             Assert.DoesNotContain("Aguarde terminar o carregamento", Screen);
@@ -209,9 +206,8 @@ namespace RepoGeral.Tests
         public void ABrokenObjectStaysBrokenForALateJoinerUntilTheLevelChanges()
         {
             Run("host Sala", "level", "frames 150");
-            PhotonView vase = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First().GetComponent<PhotonView>();
-            vase.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject(); // the game breaks it
-            Run("frames 30", "guest Bia", "frames 200");
+            PhotonView vase = Session.Find("Valuable Small Vase").GetComponent<PhotonView>();
+            Run("hit Valuable Small Vase", "frames 30", "guest Bia", "frames 200");
             Assert.Contains(PhotonHost.CacheReplayedTo(GameHost.FindGuest("Bia").Player), m => m.Method == "DestroyPhysGrabObjectRPC" && m.ViewId == vase.ViewID);
             SentMessage destroy = PhotonHost.RoomCache.Single(c => c.Message.Method == "DestroyPhysGrabObjectRPC").Message;
             Assert.True(((Hashtable)destroy.Content).ContainsKey("rope.native-destruction.v1"));

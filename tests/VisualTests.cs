@@ -404,15 +404,17 @@ namespace RepoGeral.Tests
         [Fact]
         public void OrbsNearbyMergeIntoOneWithTheSummedValueAndStayProtected()
         {
-            Run("level");
-            DropOrbs(3, 0f);
-            Run("frames 5");
-            float sum = Orbs().Sum(o => o.valuableObject.dollarValueCurrent);
+            Run("level", "frames 30", "key F8", "frames 2");   // two monsters made in front of you, then every monster killed
+            Click("Criar"); Run("frames 30"); Click("Monstros"); Click("Catálogo"); Run("type Monstro", "frames 2"); Click("+"); Click("Criar aqui agora");
+            Run("frames 30", "key Escape", "frames 2", "hit Enemy 100", "hit Enemy 100", "hit Enemy 100", "frames 5");
+            EnemyValuable[] near = Orbs().Where(o => Vector3.Distance(o.transform.position, PlayerAvatar.instance.transform.position) < 7f).ToArray();
+            Assert.Equal(2, near.Length);
+            float sum = near.Sum(o => o.valuableObject.dollarValueCurrent);
             Targets("Orbes");
             Click("Fundir orbes próximos");
             Run("frames 2");
-            See("3 orbes fundidos");
-            Assert.Equal(sum, Assert.Single(Orbs()).valuableObject.dollarValueCurrent);
+            See("2 orbes fundidos");
+            Assert.Equal(sum, Assert.Single(near, o => o).valuableObject.dollarValueCurrent);
             Click("Proteger orbes");
             Run("frames 200");
             Assert.True(Orbs()[0].physGrabObject.IsIndestructible);
@@ -427,13 +429,11 @@ namespace RepoGeral.Tests
             PlayerHealth health = PlayerAvatar.instance.playerHealth;
             DropOrbs(2, -1f);
             Run("frames 5");
-            Orbs()[0].GetComponent<PhysGrabObjectImpactDetector>().DestroyObject(false); // the game breaks one
-            Run("frames 2");
+            Run("hit Enemy Valuable", "frames 2");   // the game breaks one
             Assert.Equal(70, health.health);
             Targets("Orbes");
             Click("Quebra sem explosão"); Click("Remover limite de 10 orbes");
-            Orbs()[0].GetComponent<PhysGrabObjectImpactDetector>().DestroyObject(false);
-            Run("frames 2");
+            Run("hit Enemy Valuable", "frames 2");
             Assert.Empty(Orbs());
             Assert.Equal(70, health.health);
             DropOrbs(12, 20f);

@@ -28,6 +28,8 @@ namespace GameStandIn
         public bool AvatarReported, ModulesReady, SpawnReported, Loaded, VoiceAnnounced;
         /// <summary>The guest's client sends these reports on its own (turn off to stall it at a step).</summary>
         public bool AutoReport = true;
+        /// <summary>Its client links its voice object once loaded (off: it never does, so only its moves show it loaded).</summary>
+        public bool LinksVoice = true;
         /// <summary>Its look (palette index per SemiFunc.CosmeticType, accessory ids), sent once its avatar exists.</summary>
         public int[] Colors;
         public int[] Cosmetics;
@@ -185,7 +187,7 @@ namespace GameStandIn
                 if (!GameDirector.instance || GameDirector.instance.currentState != GameDirector.gameState.Main) return false;
                 if (LoadingUI.instance && LoadingUI.instance.gameObject.activeInHierarchy) return false;
                 if (NetworkManager.instance && NetworkManager.instance.SpawnsAvatars && (!PlayerAvatar.instance || !PlayerAvatar.instance.levelAnimationCompleted)) return false;
-                foreach (Guest guest in guests) if (guest.AutoReport && !guest.LateJoiner && !guest.VoiceAnnounced && InRoom(guest)) return false;
+                foreach (Guest guest in guests) if (guest.AutoReport && !guest.LateJoiner && !(guest.LinksVoice ? guest.VoiceAnnounced : guest.Loaded) && InRoom(guest)) return false;
                 return true;
             }
         }
@@ -405,7 +407,7 @@ namespace GameStandIn
                 PhotonHost.ReceiveRpc(guest.Player, own.photonView, "LoadingLevelAnimationCompletedRPC");
                 return;
             }
-            if (!guest.VoiceAnnounced && guest.Voice)
+            if (!guest.VoiceAnnounced && guest.Voice && guest.LinksVoice)
             {
                 guest.VoiceAnnounced = true;
                 PhotonHost.ReceiveRpc(guest.Player, own.photonView, "UpdateMyPlayerVoiceChat", guest.Voice.photonView.ViewID);

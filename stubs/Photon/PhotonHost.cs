@@ -215,6 +215,10 @@ namespace Photon.Pun.StandIn
             });
         }
 
+        /// <summary>The connection to the server drops (not by the client's wish): the client leaves its room and is
+        /// Disconnected with that cause (OnLeftRoom, OnDisconnected).</summary>
+        public static void DropConnection(DisconnectCause cause) => PhotonNetwork.DisconnectInternal(cause);
+
         /// <summary>A RoomInfo for <see cref="PublicRooms"/>.</summary>
         public static RoomInfo MakeRoomInfo(string name, int playerCount, int maxPlayers, bool isOpen = true, bool isVisible = true, Hashtable customProperties = null)
         {
