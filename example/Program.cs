@@ -172,7 +172,7 @@ namespace RepoGeral.Example
                         GameHost.ReceiveStatsFromMaster(groups); Engine.Frame(); return "";
                     }
                     global::Level level = rest == "lobbymenu" ? run.levelLobbyMenu : rest == "lobby" ? run.levelLobby : rest == "shop" ? run.levelShop[0]
-                        : rest == "arena" ? run.levelArena[0] : rest == "level" ? run.levels[run.levelsCompleted % run.levels.Count] : throw new ArgumentException("no level " + rest);
+                        : rest == "arena" ? run.levelArena[0] : rest == "level" ? run.PickRunLevel() : throw new ArgumentException("no level " + rest);
                     GameHost.FollowMaster(level); return "";
                 }
                 case "kickby": PhotonHost.ReceiveEvent(PhotonNetwork.CurrentRoom.Players.Values.First(p => !p.IsLocal && p.NickName == rest), NetworkManager.KickEventCode, null); Engine.Frame(); return "";

@@ -101,7 +101,8 @@ public class RunManager : MonoBehaviour
         return levelLobby ? levelLobby : levelMainMenu;
     }
 
-    Level PickRunLevel()
+    /// <summary>The run level the master plays next.</summary>
+    public Level PickRunLevel()
     {
         if (levels.Count == 0) return null;
         if (levels.Count == 1) return levels[0];
