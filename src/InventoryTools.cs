@@ -260,12 +260,14 @@ namespace RepoGeral
                 { status = "Alguns itens não chegaram à nova etapa. O mod não recria itens perdidos ou destruídos."; pending.Clear(); }
             }
             // Rebuilt from scratch on each half-second scan and keyed by spot index. It always
-            // reflects the inventory as last seen before a scene change.
+            // reflects the inventory as last seen before a scene change. Items without an
+            // instanceName are not preserved by the game and are not remembered.
             remembered.Clear();
             foreach (var spot in spots) if (spot && spot.IsOccupied() && spot.CurrentItem)
             {
                 var item = spot.CurrentItem.GetComponent<ItemAttributes>();
-                if (item) remembered[spot.inventorySpotIndex] = RuntimeSupport.Get<string>(item, "instanceName");
+                var instanceName = item ? RuntimeSupport.Get<string>(item, "instanceName") : null;
+                if (!string.IsNullOrEmpty(instanceName)) remembered[spot.inventorySpotIndex] = instanceName;
             }
         }
 

@@ -297,6 +297,21 @@ namespace RepoGeral.Tests
             Run("lobby", "frames 30", "grab Item Gun Handgun", "key Digit2", "frames 40", "level", "frames 60");
             Assert.Equal("Item Gun Handgun/1", Spot(1).CurrentItem.GetComponent<ItemAttributes>().instanceName);
         }
+
+        [Fact]
+        public void ReequipRemembersNoItemThatTheGameDoesNotPreserve()
+        {
+            // The level's own gun (not bought, no instance name) goes to slot 2; a gun made in the truck must not take its place.
+            Run("level", "frames 60");
+            OpenInventory();
+            Click("Reequipar na próxima etapa");
+            Run("key Escape", "frames 20", "look Item Gun Handgun", "hold W", "frames 120", "release W", "frames 20",
+                "grab Item Gun Handgun", "key Digit2", "frames 40");
+            Assert.NotNull(Spot(1).CurrentItem);
+            Run("lobby", "frames 10", "key R", "frames 2"); Click("Criar"); Click("Itens"); Click("Catálogo");
+            Run("frames 20", "type Pistola"); Click("Criar aqui agora"); Run("frames 60");
+            Assert.Null(Spot(1).CurrentItem);
+        }
     
         // ---- 14 to 18: personal powers and the join chime
 
