@@ -107,6 +107,12 @@ namespace RepoGeral.Example
                     GameHost.MoveGuest(w[0], new Vector3(At(1, 0.1f), At(2, 0f), At(3, 0f)), (int)At(4, 6)); return "";
                 }
                 case "mute": GuestNamed(rest).LinksVoice = false; return "";
+                case "stall":
+                {
+                    bool off = rest.EndsWith(" off");
+                    if (off) rest = rest.Substring(0, rest.Length - 4);
+                    (GameHost.FindGuest(rest) ?? GameHost.AddGuest(rest)).AutoReport = off; Engine.Frame(); return "";
+                }
                 case "extract":
                 {
                     int n = TakeNumber(ref rest) ?? 1;

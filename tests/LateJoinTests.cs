@@ -29,10 +29,8 @@ namespace RepoGeral.Tests
         /// <summary>A guest whose client stops answering right after it enters the room.</summary>
         Guest Stalled(string name)
         {
-            Guest guest = GameHost.AddGuest(name);
-            guest.AutoReport = false;
-            Run("frames 10");
-            return guest;
+            Run("stall " + name, "frames 10");
+            return GameHost.FindGuest(name);
         }
         static int Count(Guest guest, string rpc) => PhotonHost.DeliveredTo(guest.Player).Count(m => m.IsRpc && m.Method == rpc);
         static ExtractionPoint Point(int index) => RoundDirector.instance.extractionPointList[index].GetComponent<ExtractionPoint>();
@@ -166,7 +164,7 @@ namespace RepoGeral.Tests
             HostLevel();
             Guest bia = Stalled("Bia");
             GameDirector.instance.OutroStart();
-            bia.AutoReport = true;
+            Run("stall Bia off");
             Assert.True(GameHost.RunUntil(() => Logged("solicitação nativa de fim de fase enviada após carregamento"), 300));
             Assert.Contains(PhotonHost.DeliveredTo(bia.Player), m => m.Method == "OutroStartRPC" && m.ViewId == bia.Avatar.photonView.ViewID);
             Assert.True(bia.Received("GenerateDone"));
@@ -182,6 +180,11 @@ namespace RepoGeral.Tests
             Assert.True(Logged("Entrada direta, jogador 2: Sem confirmação nativa de carregamento"));
             OpenEntries("Quem está entrando");
             Assert.Contains("Ninguém aguardando", Screen);
+            Assert.False(Room.IsOpen);   // Bia is still in the room without her loading confirmation
+            Run("stall Bia off");         // her client goes on: the entry resumes and ends, the room opens again
+            Assert.True(GameHost.RunUntil(() => Room.IsOpen, 3000));
+            Run("guest Caio", "frames 300");
+            Assert.True(GameHost.FindGuest("Caio").Loaded);
         }
 
         // ------------------------------------------------------------------ 4, 5 progress view and diagnostics
@@ -313,23 +316,19 @@ namespace RepoGeral.Tests
         }
 
         [Fact]
-        public void HaulCleanupSkipsAHalfJoinedGuest()
+        public void ShopCleanupSkipsAHalfJoinedGuestAndTheItemIsStillBought()
         {
-            HostLevel();
-            Guest ana = JoinAna();
-            ana.Avatar.playerDeathHead.setup = false;
-            ExtractionPoint point = Point(0);
-            point.OnClick();
-            Run("frames 5");
-            ValuableObject[] valuables = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
-            foreach (ValuableObject valuable in valuables)
-            {
-                valuable.transform.position = point.transform.position + Vector3.up * 0.5f;
-                valuable.GetComponent<Rigidbody>().position = valuable.transform.position;
-            }
-            Assert.True(GameHost.RunUntil(() => RoundDirector.instance.extractionPointsCompleted == 1, 900));
+            Run("host Sala", "shop", "frames 150", "key F8");
+            Click("Ajustes"); Click("Ajuda"); Click("Conexão e desempenho"); Click("Coletar diagnóstico");
+            Run("key Escape");
+            Guest bia = Stalled("Bia");
+            Assert.Contains(bia.Avatar, GameDirector.instance.PlayerList);
+            BuyTheGunInTheShop();
+            Assert.Equal(39, StatsManager.instance.GetRunStatCurrency());
             Assert.True(Logged("Extração: 1 jogador(es) sem cabeça nativa pronta ignorado(s) somente nesta limpeza."));
-            Assert.All(valuables, v => Assert.False(v));
+            string folder = Path.Combine(Path.GetDirectoryName(S.Plugin.Config.ConfigFilePath), "RepoGeral", "diagnosticos");
+            Assert.True(GameHost.RunUntil(() => Directory.Exists(folder)
+                && Directory.GetFiles(folder, "falha-*.json").Any(f => File.ReadAllText(f).Contains("\"reason\":\"limpeza-extração\"")), 600));
         }
 
         // ------------------------------------------------------------------ 10 guest movement

@@ -144,7 +144,7 @@ namespace RepoGeral.Tests
             else
             {
                 RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
-                GameHost.RunUntil(() => BobGuest.Loaded, 3000); BobGuest.AutoReport = false; GameHost.WaitLevel();
+                GameHost.RunUntil(() => BobGuest.Loaded, 3000); Run("stall Bob"); GameHost.WaitLevel();
             }
             Run("key F8", "frames 2");
             Click("Sala"); Click("Pessoas"); Click("Pessoas"); Click(subTab);
@@ -214,12 +214,12 @@ namespace RepoGeral.Tests
         {
             OpenBob("Proteções");
             Click("Proteger contra dano");
-            Bob.playerHealth.HurtOther(30, Vector3.zero, false, -1);
-            Assert.False(BobGuest.Received("HurtOtherRPC"));
+            Run("hit Bob 30", "frames 5");
+            Assert.Equal(100, Bob.playerHealth.health);
             Assert.Contains("Danos calculados no computador do convidado continuam sob controle dele.", Screen);
             Click("Proteger contra dano");
-            Bob.playerHealth.HurtOther(30, Vector3.zero, false, -1);
-            Assert.True(BobGuest.Received("HurtOtherRPC"));
+            Run("hit Bob 30", "frames 5");
+            Assert.Equal(70, Bob.playerHealth.health);
         }
 
         [Fact]
@@ -348,7 +348,7 @@ namespace RepoGeral.Tests
             Assert.Contains("Escolha um nível entre 0 e 100.", Screen);
             TeamFloor("3");
             Assert.Contains("1 participante(s) aguardam", Screen);
-            BobGuest.AutoReport = true; Run("frames 40");
+            Run("stall Bob off", "frames 40");
             Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[BobId]);
         }
     }

@@ -39,9 +39,7 @@ namespace RepoGeral.Tests
         public void F2OpensTheRosterWithHealthAndEscClosesIt()
         {
             Run("host Sala", "guest Ana", "level", "frames 40");
-            Guest ana = GameHost.FindGuest("Ana");   // Ana's client reports a hit
-            PhotonHost.ReceiveRpc(ana.Player, ana.Avatar.playerHealth.photonView, "UpdateHealthRPC", 20, 100, true, true);
-            Run("key F2", "frames 30");
+            Run("hit Ana 80", "frames 5", "key F2", "frames 30");   // Ana's client applies the hit and reports her health
             Assert.Contains("Recolher", Screen);
             Assert.Contains("20/100", Screen);
             Assert.True(Cursor.visible);
@@ -287,9 +285,8 @@ namespace RepoGeral.Tests
         {
             // In the shop: a flashlight that is not bought goes to slot 1; the gun is bought (the balance set, the gun
             // carried to the extraction point and its button pressed).
-            Run("shop", "frames 30", "key F8", "click Buscar", "type saldo", "click Sala  ›", "type 50", "click Aplicar saldo", "key Escape",
-                "frames 20", "grab Item Flashlight", "key Digit1", "frames 40", "grab Item Gun Handgun", "look Extraction Point", "hold W", "frames 80",
-                "release W", "frames 30", "key E", "frames 200");
+            Run("shop", "frames 30", "grab Item Flashlight", "key Digit1", "frames 40");
+            BuyTheGunInTheShop();
             OpenInventory();
             Click("Reequipar na próxima etapa");
             Run("key Escape", "level", "frames 60");

@@ -25,6 +25,9 @@ namespace RepoGeral.Tests
         }
         protected bool Logged(string text) => S.Log.Any(l => l.Contains(text));
         /// <summary>Joins another host's public room through the game's server list and follows its master ("Host", with "Player 2") to the truck.</summary>
+        /// <summary>In the shop: sets the balance to 50, carries the gun to the extraction point and presses its button.</summary>
+        protected void BuyTheGunInTheShop() => Run("key F8", "click Buscar", "type saldo", "click Sala  ›", "type 50", "click Aplicar saldo", "key Escape",
+            "frames 20", "grab Item Gun Handgun", "look Extraction Point", "hold W", "frames 80", "release W", "frames 30", "key E", "frames 200");
         protected void JoinAsGuest() => Run("room Sala 2 6", "press PUBLIC GAME", "frames 3", "press Sala  2/6", "master lobby");
     }
 }

@@ -26,7 +26,7 @@ namespace GameStandIn
         public bool LateJoiner { get; internal set; }
         /// <summary>Reported its avatar, modules, spawn, loading animation and voice in this scene.</summary>
         public bool AvatarReported, ModulesReady, SpawnReported, Loaded, VoiceAnnounced;
-        /// <summary>The guest's client sends these reports on its own (turn off to stall it at a step).</summary>
+        /// <summary>The guest's client sends these reports on its own (off: once its avatar exists in a scene, it stalls at a step).</summary>
         public bool AutoReport = true;
         /// <summary>Its client links its voice object once loaded (off: it never does, so only its moves show it loaded).</summary>
         public bool LinksVoice = true;
@@ -34,7 +34,7 @@ namespace GameStandIn
         public int[] Colors;
         public int[] Cosmetics;
         internal bool lookSent;
-        internal int sceneHandle = int.MinValue, deliveredMark;
+        internal int sceneHandle = int.MinValue, deliveredMark, hurtsSeen;
         internal bool reloadReported, avatarRequested;
 
         internal void ResetScene(int handle, bool late)
@@ -44,7 +44,7 @@ namespace GameStandIn
             Avatar = null; Voice = null;
             AvatarReported = ModulesReady = SpawnReported = Loaded = VoiceAnnounced = false;
             reloadReported = avatarRequested = lookSent = false;
-            deliveredMark = PhotonHost.DeliveredTo(Player).Count;
+            deliveredMark = hurtsSeen = PhotonHost.DeliveredTo(Player).Count;
         }
 
         /// <summary>Whether the local client sent this guest (directly or to all) the RPC since the scene began.</summary>
@@ -243,7 +243,7 @@ namespace GameStandIn
         /// once the host sent it ModuleAmountRPC, or a buffered GenerateDone); LevelGenerator.PlayerSpawnedRPC once its avatar is spawned;
         /// PlayerAvatar.LoadingLevelAnimationCompletedRPC once generation is done (late joiner: once it received
         /// GenerateDone); then PlayerAvatar.UpdateMyPlayerVoiceChat with its voice view; in the Reload scene
-        /// ReloadScene.PlayerReadyRPC. A kick (event 199) makes it leave.
+        /// ReloadScene.PlayerReadyRPC. It applies the hits sent to it (HurtOtherRPC). A kick (event 199) makes it leave.
         /// </summary>
         public static Guest AddGuest(string name)
         {
@@ -350,9 +350,9 @@ namespace GameStandIn
             if (guest.ReceivedEvent(NetworkManager.KickEventCode)) { RemoveGuest(guest.Name); return; }
             Scene active = SceneManager.GetActiveScene();
             if (active.handle != guest.sceneHandle) guest.ResetScene(active.handle, LevelGenerator.Instance && LevelGenerator.Instance.Generated);
-            if (!guest.AutoReport) return;
             if (active.name == "Reload")
             {
+                if (!guest.AutoReport) return;
                 ReloadScene reload = UnityEngine.Object.FindFirstObjectByType<ReloadScene>();
                 if (reload && !guest.reloadReported) { guest.reloadReported = true; PhotonHost.ReceiveRpc(guest.Player, reload.photonView, "PlayerReadyRPC"); }
                 return;
@@ -371,7 +371,8 @@ namespace GameStandIn
                 return;
             }
             PlayerAvatar own = guest.Avatar;
-            if (!own) return;
+            if (!own || !guest.AutoReport) return;
+            ApplyHurts(guest, own);
             if (!guest.lookSent) SendLook(guest);
             if (!guest.AvatarReported)
             {
@@ -408,6 +409,23 @@ namespace GameStandIn
             {
                 guest.VoiceAnnounced = true;
                 PhotonHost.ReceiveRpc(guest.Player, own.photonView, "UpdateMyPlayerVoiceChat", guest.Voice.photonView.ViewID);
+            }
+        }
+
+        /// <summary>The guest's client owns its health: it applies each hit sent to it (HurtOtherRPC) as PlayerHealth.Hurt
+        /// does and passes its new health on (UpdateHealthRPC; PlayerDeathRPC when none is left).</summary>
+        static void ApplyHurts(Guest guest, PlayerAvatar own)
+        {
+            IReadOnlyList<SentMessage> delivered = PhotonHost.DeliveredTo(guest.Player);
+            PlayerHealth health = own.playerHealth;
+            for (; guest.hurtsSeen < delivered.Count; guest.hurtsSeen++)
+            {
+                SentMessage message = delivered[guest.hurtsSeen];
+                if (!health || !message.IsRpc || message.Method != "HurtOtherRPC" || message.ViewId != health.photonView.ViewID) continue;
+                int after = health.HealthAfterHurt((int)message.Args[0], (bool)message.Args[2]);
+                if (after < 0) continue;
+                PhotonHost.ReceiveRpc(guest.Player, health.photonView, "UpdateHealthRPC", after, health.maxHealth, true, true);
+                if (after == 0) PhotonHost.ReceiveRpc(guest.Player, own.photonView, "PlayerDeathRPC", (int)message.Args[3]);
             }
         }
 

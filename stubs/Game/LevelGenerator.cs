@@ -355,6 +355,9 @@ public class LevelGenerator : MonoBehaviourPun
     public void PlayerSpawnedRPC(PhotonMessageInfo _info)
     {
         if (_info.Sender != null && !SpawnedReadyPlayerList.Contains(_info.Sender)) SpawnedReadyPlayerList.Add(_info.Sender);
+        // Another player's death head is set up once its client has loaded the level and spawned its avatar there.
+        PlayerAvatar avatar = _info.Sender != null ? SemiFunc.PlayerAvatarGetFromPhotonPlayer(_info.Sender) : null;
+        if (avatar && avatar.playerDeathHead) avatar.playerDeathHead.Setup();
     }
 
     [PunRPC]

@@ -87,6 +87,7 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
 		started = true;
 		isLocal = !SemiFunc.IsMultiplayer() || (photonView && photonView.IsMine);
 		if (isLocal) instance = this;
+		if (isLocal && playerDeathHead) playerDeathHead.Setup();
 		IdentityFromNetwork();
 		DetachBody(tumble ? tumble.transform : null);
 		DetachBody(playerDeathHead ? playerDeathHead.transform : null);

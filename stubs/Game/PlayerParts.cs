@@ -30,14 +30,21 @@ public class PlayerHealth : MonoBehaviour
 	/// <summary>Damages the owner's player; with saving grace a big hit leaves 1 health instead of killing.</summary>
 	public void Hurt(int damage, bool savingGrace, int enemyIndex)
 	{
-		if (damage <= 0 || invincibleTimer > 0f || health <= 0 || !Owned) return;
-		if (playerAvatar && (playerAvatar.deadSet || playerAvatar.isDisabled)) return;
-		int before = health;
-		health = Mathf.Max(0, health - damage);
-		if (savingGrace && health <= 0 && before > 5) health = 1;
+		int after = Owned ? HealthAfterHurt(damage, savingGrace) : -1;
+		if (after < 0) return;
+		health = after;
 		hurtEffect = true;
 		Sync(true, false);
 		if (health <= 0 && playerAvatar) playerAvatar.PlayerDeath(enemyIndex);
+	}
+
+	/// <summary>The health a hit leaves, as the owner applies it (-1: the hit is ignored).</summary>
+	internal int HealthAfterHurt(int damage, bool savingGrace)
+	{
+		if (damage <= 0 || invincibleTimer > 0f || health <= 0) return -1;
+		if (playerAvatar && (playerAvatar.deadSet || playerAvatar.isDisabled)) return -1;
+		int after = Mathf.Max(0, health - damage);
+		return savingGrace && after <= 0 && health > 5 ? 1 : after;
 	}
 
 	/// <summary>Damage dealt to this player by someone else (usually the host); the owner applies it.</summary>
@@ -188,9 +195,12 @@ public class PlayerDeathHead : MonoBehaviour
 		if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
 		if (!playerCosmetics) playerCosmetics = GetComponent<PlayerCosmetics>();
 		if (!playerAvatar) playerAvatar = GetComponentInParent<PlayerAvatar>();
-		setup = physGrabObject;
 		PlayerBodies.MarkPlayer(physGrabObject);
 	}
+
+	/// <summary>Set up once its player is in the level: the local player's at once, another player's once its client reports
+	/// its avatar spawned in the loaded level (LevelGenerator.PlayerSpawnedRPC).</summary>
+	internal void Setup() { setup = physGrabObject; }
 
 	/// <summary>Shows the head at the given point, wearing the player's current look.</summary>
 	public void Trigger(Vector3 position)
