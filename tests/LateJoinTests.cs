@@ -26,7 +26,7 @@ namespace RepoGeral.Tests
         }
         void Do(string line) => Assert.Equal("", S.Run(line));
         Guest JoinAna() { Run("guest Ana", "frames 300"); return GameHost.FindGuest("Ana"); }
-        /// <summary>A guest whose client stops answering right after it enters the room.</summary>
+        /// <summary>A guest whose client stops answering once its avatar is in the scene (the start's stall).</summary>
         Guest Stalled(string name)
         {
             Run("stall " + name, "frames 10");
@@ -326,9 +326,8 @@ namespace RepoGeral.Tests
             BuyTheGunInTheShop();
             Assert.Equal(39, StatsManager.instance.GetRunStatCurrency());
             Assert.True(Logged("Extração: 1 jogador(es) sem cabeça nativa pronta ignorado(s) somente nesta limpeza."));
-            string folder = Path.Combine(Path.GetDirectoryName(S.Plugin.Config.ConfigFilePath), "RepoGeral", "diagnosticos");
-            Assert.True(GameHost.RunUntil(() => Directory.Exists(folder)
-                && Directory.GetFiles(folder, "falha-*.json").Any(f => File.ReadAllText(f).Contains("\"reason\":\"limpeza-extração\"")), 600));
+            Assert.True(GameHost.RunUntil(() => Directory.Exists(DiagnosticsFolder)
+                && Directory.GetFiles(DiagnosticsFolder, "falha-*.json").Any(f => File.ReadAllText(f).Contains("\"reason\":\"limpeza-extração\"")), 600));
         }
 
         // ------------------------------------------------------------------ 10 guest movement

@@ -356,7 +356,6 @@ namespace RepoGeral.Tests
     /// <summary>G5: diagnostics captures (Ajustes → Ajuda → "Conexão e desempenho") and the generation log.</summary>
     public class DiagnosticsPowersTests : PluginTest
     {
-        string Folder => Path.Combine(Path.GetDirectoryName(S.Plugin.Config.ConfigFilePath), "RepoGeral", "diagnosticos");
         void OpenDiagnostics() { Run("level", "key F8", "frames 2"); Click("Ajustes"); Click("Ajuda"); Click("Conexão e desempenho"); }
         static string Wait(string file) { GameHost.RunUntil(() => File.Exists(file), 3000); return File.ReadAllText(file); }
 
@@ -366,7 +365,7 @@ namespace RepoGeral.Tests
             OpenDiagnostics();
             Click("Coletar diagnóstico"); Run("frames 3");
             Click("Salvar diagnóstico");
-            string json = Wait(Path.Combine(Folder, "captura-manual.json"));
+            string json = Wait(Path.Combine(DiagnosticsFolder, "captura-manual.json"));
             Assert.Contains("\"reason\":\"manual\"", json);
             Assert.Contains("\"phase\":\"Main\"", json);
             Assert.Contains("ColetaLocal = true", Run("config"));
@@ -391,8 +390,8 @@ namespace RepoGeral.Tests
         {
             Run("host Sala"); OpenDiagnostics();
             Click("Coletar diagnóstico"); Run("frames 2", "disconnect");
-            GameHost.RunUntil(() => Directory.Exists(Folder) && Directory.GetFiles(Folder, "falha-*.json").Length > 0, 3000);
-            string json = Wait(Directory.GetFiles(Folder, "falha-*.json").Single());
+            GameHost.RunUntil(() => Directory.Exists(DiagnosticsFolder) && Directory.GetFiles(DiagnosticsFolder, "falha-*.json").Length > 0, 3000);
+            string json = Wait(Directory.GetFiles(DiagnosticsFolder, "falha-*.json").Single());
             Assert.Contains("\"reason\":\"desconexão-ClientTimeout\"", json);
             Assert.Contains("\"category\":\"desconexão\",\"detail\":\"ClientTimeout\"", json);
         }
@@ -402,7 +401,7 @@ namespace RepoGeral.Tests
         {
             Run("host Sala"); OpenDiagnostics();
             Click("Coletar diagnóstico"); Click("Mais detalhes"); Click("Salvar ao detectar falha"); Run("frames 2", "disconnect", "frames 30");
-            Assert.False(Directory.Exists(Folder) && Directory.GetFiles(Folder, "falha-*.json").Length > 0);
+            Assert.False(Directory.Exists(DiagnosticsFolder) && Directory.GetFiles(DiagnosticsFolder, "falha-*.json").Length > 0);
             Assert.Contains("SalvarAoFalhar = false", Run("config"));
         }
 
