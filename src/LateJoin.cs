@@ -96,6 +96,7 @@ namespace RepoGeral {
         private static string announcedLevel;
         private static string roomBaseName;
         private static string lastPrefixedName;
+        private static string replacedPrefixedName;
         /// <summary>
         /// Increases on every scene capture. Entries carry the value and are rejected once it moves
         /// on.
@@ -497,6 +498,7 @@ namespace RepoGeral {
             observedLoadingAcks.Clear();
             roomBaseName = null;
             lastPrefixedName = null;
+            replacedPrefixedName = null;
             generationNetwork = null;
             generationEventCaptured = false;
             VanillaLoadingBridge.Reset();
@@ -544,7 +546,8 @@ namespace RepoGeral {
 
         /// <summary>
         /// roomBaseName is the name without the prefix. It is learned again when the name differs
-        /// from the last one written here, so a rename by the game is kept. Example: base Sala with
+        /// from the last one written here and from the name that write is still replacing, so a
+        /// rename by the game is kept. Example: base Sala with
         /// prefix BR gives BR Sala. Later ticks see BR Sala equal to the last written name and keep
         /// the base, so the prefix is never doubled.
         /// </summary>
@@ -552,13 +555,17 @@ namespace RepoGeral {
             if (!IsMultiplayerHost || !IsPublicRoom()) return;
             string current = PhotonNetwork.CurrentRoom.CustomProperties["server_name"] as string;
             if (string.IsNullOrEmpty(current)) return;
-            if (roomBaseName == null || (lastPrefixedName != null && current != lastPrefixedName)) roomBaseName = current;
+            if (current == lastPrefixedName) replacedPrefixedName = null;
+            if (roomBaseName == null || (lastPrefixedName != null && current != lastPrefixedName && current != replacedPrefixedName)) roomBaseName = current;
             string prefix = RuntimeSupport.Clean(namePrefix.Value).Trim();
             if (string.IsNullOrWhiteSpace(namePrefix.Value)) prefix = "";
             // The prefix is kept to at most 24 characters, the same limit as its text field.
             if (prefix.Length > 24) prefix = prefix.Substring(0, 24);
             string desired = prefix == "" ? roomBaseName : prefix + " " + roomBaseName;
-            if (current != desired) PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "server_name", desired } });
+            if (current != desired) {
+                if (current == lastPrefixedName) replacedPrefixedName = current;
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "server_name", desired } });
+            }
             lastPrefixedName = desired;
         }
 
