@@ -119,11 +119,11 @@ internal static class NativeRpcEnqueue
 
     static bool MethodMatches(Hashtable data, string method)
     {
-        // When key 5 is present, the method is identified by its short code from the shortcut
+        // When key 5 is present, the method is identified by its byte code from the shortcut
         // table. A name missing from the table never matches. Otherwise key 3 is compared by name.
         if (data.ContainsKey((byte)5))
         {
-            if (!(data[(byte)5] is short code))
+            if (!(data[(byte)5] is byte code))
                 return false;
             if (!(shortcuts.GetValue(null) is Dictionary<string, int> table))
                 return false;

@@ -796,7 +796,7 @@ namespace Photon.Pun
             rpcEvent[(byte)0] = view.ViewID;
             if (view.Prefix > 0) rpcEvent[(byte)1] = (short)view.Prefix;
             rpcEvent[(byte)2] = timestamp;
-            if (rpcShortcuts.TryGetValue(methodName, out int shortcut)) rpcEvent[(byte)5] = (short)shortcut;
+            if (rpcShortcuts.TryGetValue(methodName, out int shortcut)) rpcEvent[(byte)5] = (byte)shortcut;
             else rpcEvent[(byte)3] = methodName;
             if (parameters != null && parameters.Length > 0) rpcEvent[(byte)4] = parameters;
             var sendOptions = new SendOptions { Reliability = true, Encrypt = encrypt };
@@ -999,7 +999,7 @@ namespace Photon.Pun
             if (viewId != 0) filter[(byte)0] = viewId;
             if (!string.IsNullOrEmpty(methodName))
             {
-                if (rpcShortcuts.TryGetValue(methodName, out int shortcut)) filter[(byte)5] = (short)shortcut;
+                if (rpcShortcuts.TryGetValue(methodName, out int shortcut)) filter[(byte)5] = (byte)shortcut;
                 else filter[(byte)3] = methodName;
             }
             var options = new RaiseEventOptions { CachingOption = EventCaching.RemoveFromRoomCache };
