@@ -298,12 +298,12 @@ namespace RepoGeral
 
         private static bool IsDestructionMethod(Hashtable data)
         {
-            // With key 5 the method is an index into RpcList, and a non-short value or an
+            // With key 5 the method is an index into RpcList, and a non-byte value or an
             // out-of-range index does not match. Without key 5, key 3 holds the name.
             if (data.ContainsKey((byte)5))
             {
-                if (!(data[(byte)5] is short)) return false;
-                int index = (short)data[(byte)5]; ServerSettings settings = PhotonNetwork.PhotonServerSettings;
+                if (!(data[(byte)5] is byte)) return false;
+                int index = (byte)data[(byte)5]; ServerSettings settings = PhotonNetwork.PhotonServerSettings;
                 return settings && index >= 0 && index < settings.RpcList.Count && settings.RpcList[index] == RpcName;
             }
             return data[(byte)3] as string == RpcName;
