@@ -117,15 +117,15 @@ namespace RepoGeral
                         AddName(item.Key.GetHashCode(), Spawner.NativeItemLabel(item.Value));
                 if (stats.item != null)
                 {
-                    foreach (var valuable in stats.item)
+                    foreach (var purchased in stats.item)
                     {
-                        if (string.IsNullOrEmpty(valuable.Key)) continue;
+                        if (string.IsNullOrEmpty(purchased.Key)) continue;
                         // Only the text before the first '/' is looked up as the prefab, so "A/3"
                         // resolves through "A". A key without '/' is looked up whole.
-                        string prefab = valuable.Key.Split('/')[0];
+                        string prefab = purchased.Key.Split('/')[0];
                         Item native;
                         if (stats.itemDictionary.TryGetValue(prefab, out native) && native)
-                            AddName(valuable.Key.GetHashCode(), Spawner.NativeItemLabel(native));
+                            AddName(purchased.Key.GetHashCode(), Spawner.NativeItemLabel(native));
                     }
                 }
             }
