@@ -26,10 +26,10 @@ namespace RepoGeral.Tests
         protected bool Logged(string text) => S.Log.Any(l => l.Contains(text));
         /// <summary>Where the plug-in saves its diagnostics captures.</summary>
         protected string DiagnosticsFolder => Path.Combine(Path.GetDirectoryName(S.Plugin.Config.ConfigFilePath), "RepoGeral", "diagnosticos");
-        /// <summary>Joins another host's public room through the game's server list and follows its master ("Host", with "Player 2") to the truck.</summary>
         /// <summary>In the shop: sets the balance to 50, carries the gun to the extraction point and presses its button.</summary>
         protected void BuyTheGunInTheShop() => Run("key F8", "click Buscar", "type saldo", "click Sala  ›", "type 50", "click Aplicar saldo", "key Escape",
             "frames 20", "grab Item Gun Handgun", "look Extraction Point", "hold W", "frames 80", "release W", "frames 30", "key E", "frames 200");
+        /// <summary>Joins another host's public room through the game's server list and follows its master ("Host", with "Player 2") to the truck.</summary>
         protected void JoinAsGuest() => Run("room Sala 2 6", "press PUBLIC GAME", "frames 3", "press Sala  2/6", "master lobby");
     }
 }
