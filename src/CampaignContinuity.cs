@@ -161,7 +161,7 @@ namespace RepoGeral
             try
             {
                 // Only native save version 1 is captured.
-                if (owner.latestSaveVersion != 1) throw new InvalidDataException("Formato nativo de salvamento ainda não suportado.");
+                if (owner.latestSaveVersion != CampaignContinuityData.SupportedSaveVersion) throw new InvalidDataException("Formato nativo de salvamento ainda não suportado.");
                 var native = RuntimeSupport.Get<IDictionary<string, Dictionary<string, int>>>(owner, "dictionaryOfDictionaries");
                 var names = new Dictionary<string, string>(StringComparer.Ordinal);
                 foreach (var p in HostTools.ConnectedPlayers())

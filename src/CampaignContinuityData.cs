@@ -85,7 +85,7 @@ namespace RepoGeral
             // The id must be a 32-digit GUID in "N" form. capturedUtc must round-trip with "o" as
             // UTC, meaning it ends in "Z". The group count must equal Groups.Length, and together
             // with the duplicate check below, each group appears exactly once.
-            if (capture == null || capture.format != 1 || capture.nativeSaveVersion != 1 ||
+            if (capture == null || capture.format != 1 || capture.nativeSaveVersion != SupportedSaveVersion ||
                 !Guid.TryParseExact(capture.id, "N", out _) ||
                 !DateTime.TryParseExact(capture.capturedUtc, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime captured) ||
                 captured.Kind != DateTimeKind.Utc || capture.groups == null || capture.groups.Length != Groups.Length ||

@@ -37,7 +37,7 @@ namespace RepoGeral
         /// Side menu entries in display order. Guests do not see 2 and Room, and the remaining
         /// entries close up with no gap.
         /// </summary>
-        static readonly int[] Navigation = { 0, 12, 2, 13, 14 };
+        static readonly int[] Navigation = { 0, You, 2, Room, Settings };
         /// <summary>
         /// Order of search result rows. It lists each content page 0 to 11 once, so hubs never
         /// appear as results.
@@ -314,7 +314,7 @@ namespace RepoGeral
                 {
                     // Small page headers give every module its own frame
                     // without adding another persistent section below it.
-                    if (page != 0 && page != 12 && page != Room && page != Settings)
+                    if (page != 0 && page != You && page != Room && page != Settings)
                     {
                         int destination = Parent(page);
                         if (HudTheme.Button(new Rect(ContentX, 100, 112, 44), "‹ Voltar"))

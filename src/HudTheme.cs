@@ -211,7 +211,7 @@ namespace RepoGeral
                     hintStyle = new GUIStyle(skin.label) { fontSize = 14, wordWrap = true }; hintStyle.normal.textColor = Muted;
                     sectionStyle = new GUIStyle(skin.label) { font = TitleFont, fontSize = 21, fontStyle = FontStyle.Bold, wordWrap = true, richText = false };
                     sectionStyle.normal.textColor = White;
-                    primaryStyle = new GUIStyle(skin.button); State(primaryStyle, Orange, new Color32(255, 191, 100, 255), Ink);
+                    primaryStyle = new GUIStyle(skin.button); State(primaryStyle, Orange, OrangeHover, Ink);
                     dangerStyle = new GUIStyle(skin.button); State(dangerStyle, Card, Hover, Danger);
                 }
                 return skin;

@@ -26,7 +26,7 @@ namespace RepoGeral
             internal PlayerAvatar Avatar;
             internal string Name;
             internal bool Known;
-            internal readonly int[] Levels = new int[13];
+            internal readonly int[] Levels = new int[ShoppingMath.UpgradeCount];
         }
 
         private static readonly string[] Tabs = { "Montar cestas", "Comparar planos" };
@@ -153,7 +153,7 @@ namespace RepoGeral
                 int price = RuntimeSupport.Get<int>(a, "value");
                 if (price < 0)
                     continue;
-                int[] gains = new int[13];
+                int[] gains = new int[ShoppingMath.UpgradeCount];
                 bool known = ReadGains(a, gains);
                 string id = a.item.GetInstanceID() + ":" + price + ":" +
                             (known ? string.Join(",", Array.ConvertAll(gains, g => g.ToString())) : "unknown");
@@ -413,7 +413,7 @@ namespace RepoGeral
                     continue;
                 }
                 bool changed = false;
-                for (int i = 0; i < 13; i++)
+                for (int i = 0; i < ShoppingMath.UpgradeCount; i++)
                 {
                     int a = totals[0].Gains[i];
                     int b = totals[1].Gains[i];
