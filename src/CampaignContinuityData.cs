@@ -108,7 +108,7 @@ namespace RepoGeral
                 {
                     // Keys are capped at 256 characters, the same limit Snapshot enforces, and
                     // must be unique within their group.
-                    if (pair == null || !SafeText(pair.key, MaximumPlayers) || values.ContainsKey(pair.key) || !ValidValue(group.name, pair.key, pair.value))
+                    if (pair == null || !SafeText(pair.key, 256) || values.ContainsKey(pair.key) || !ValidValue(group.name, pair.key, pair.value))
                         throw new InvalidDataException("Registro de campanha fora do formato ou dos limites permitidos.");
                     values.Add(pair.key, pair.value);
                 }
@@ -194,7 +194,7 @@ namespace RepoGeral
                 int e = 0;
                 foreach (var pair in values)
                 {
-                    if (pair.Key == null || pair.Key.Length > MaximumPlayers) throw new InvalidDataException("Chave nativa acima do limite.");
+                    if (pair.Key == null || pair.Key.Length > 256) throw new InvalidDataException("Chave nativa acima do limite.");
                     entries[e++] = new Pair { key = pair.Key, value = pair.Value };
                 }
                 groups[i] = new Group { name = Groups[i], entries = entries };

@@ -652,7 +652,7 @@ namespace RepoGeral
             if (shown == 0)
             {
                 HudTheme.Box(new Rect(ContentX, ContentY, ContentWidth, 156), HudTheme.Card);
-                HudTheme.Mascot(new Rect(278, 181, 108, 108), Tools);
+                HudTheme.Mascot(new Rect(278, 181, 108, 108), 15);
                 HudTheme.Text(new Rect(414, 196, 804, 36), "Nada por aqui", 25, HudTheme.White, true);
                 HudTheme.Text(new Rect(414, 244, 804, 46), "Tente outra palavra: aparência, itens, entradas ou carrinho.", 17, HudTheme.Muted);
             }
@@ -788,7 +788,7 @@ namespace RepoGeral
 
         static int Home(System.Action openObject, int page)
         {
-            HudTheme.Text(new Rect(ContentX, CardHeight, 600, 36), "Tudo à mão", 23, HudTheme.White, true);
+            HudTheme.Text(new Rect(ContentX, 158, 600, 36), "Tudo à mão", 23, HudTheme.White, true);
             if (HudTheme.Button(new Rect(1076, 150, 180, 44), "Editar atalhos"))
             {
                 quickTab = 0;

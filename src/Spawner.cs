@@ -252,8 +252,8 @@ namespace RepoGeral
 
             HudTheme.Button("Posicionar", () => Preview(selectedEntry), selectedEntry != null, true);
             GUILayout.BeginHorizontal(); GUILayout.Label(L.T("Quantidade"), GUILayout.Width(100f));
-            if (GUILayout.Button("−", GUILayout.Width(CatalogRowHeight))) amount.Value = Mathf.Max(1, amount.Value - 1);
-            GUILayout.Label(amount.Value.ToString(), GUILayout.Width(30f)); if (GUILayout.Button("+", GUILayout.Width(CatalogRowHeight))) amount.Value = Mathf.Min(10, amount.Value + 1); GUILayout.EndHorizontal();
+            if (GUILayout.Button("−", GUILayout.Width(38f))) amount.Value = Mathf.Max(1, amount.Value - 1);
+            GUILayout.Label(amount.Value.ToString(), GUILayout.Width(30f)); if (GUILayout.Button("+", GUILayout.Width(38f))) amount.Value = Mathf.Min(10, amount.Value + 1); GUILayout.EndHorizontal();
             HudTheme.Hint("Veja a prévia, ajuste o lugar e confirme.");
             HudTheme.Button("Criar aqui agora", () => Spawn(selectedEntry), selectedEntry != null);
             HudTheme.Hint("Cria à sua frente, sem prévia.");
@@ -535,7 +535,7 @@ namespace RepoGeral
         {
             // At most 64 pieces are read and pieces over 2048 characters are ignored. Malformed
             // escapes are skipped instead of failing the whole list.
-            foreach (string escaped in (value ?? "").Split(';').Take(MaximumPendingObjects))
+            foreach (string escaped in (value ?? "").Split(';').Take(64))
             {
                 if (escaped.Length == 0 || escaped.Length > 2048) continue;
                 string id = null;

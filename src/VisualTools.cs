@@ -704,7 +704,7 @@ namespace RepoGeral
                 marker.Caption.text = (marker.Text ?? L.T("Objeto valioso")) + " · " + roundedDistance + " m";
                 marker.Caption.tooltip = marker.Caption.text;
                 marker.TextWidth = label.CalcSize(marker.Caption).x + 24f;
-                FitMarkerCaption(marker.Caption, Mathf.Min(260, Screen.width - 16) - MaximumLabels);
+                FitMarkerCaption(marker.Caption, Mathf.Min(260, Screen.width - 16) - 18);
             }
             // Label width ranges from 76 px up to 260 px or the screen width minus 16, whichever
             // is smaller.
