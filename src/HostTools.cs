@@ -441,7 +441,7 @@ namespace RepoGeral
         {
             RuntimeSupport.RequireHost();
             if (!avatar) throw new InvalidOperationException("Jogador desconectado.");
-            if (!((Behaviour)avatar).isActiveAndEnabled || RuntimeSupport.Get<bool>(avatar, "deadSet") || RuntimeSupport.Get<bool>(avatar, "isDisabled"))
+            if (!avatar.isActiveAndEnabled || RuntimeSupport.Get<bool>(avatar, "deadSet") || RuntimeSupport.Get<bool>(avatar, "isDisabled"))
                 throw new InvalidOperationException("Jogador morto ou indisponível. Use Reviver primeiro.");
             // NaN or infinite coordinates are rejected before any spawn call.
             if (new[] { position.x, position.y, position.z }.Any(v => float.IsNaN(v) || float.IsInfinity(v)))

@@ -275,9 +275,8 @@ namespace RepoGeral
                 cachedBackupRoot = root;
                 nextFolderRefresh = Time.unscaledTime + 5f;
                 // The list and lookup both run on Unity's main thread; cap the I/O.
-                string[] all = Directory.Exists(root)
+                backupFolders = Directory.Exists(root)
                     ? Directory.GetDirectories(root).OrderByDescending(p => p).Take(20).ToArray() : new string[0];
-                backupFolders = all;
             }
             string[] folders = backupFolders;
             if (folders.Length == 0)

@@ -249,8 +249,7 @@ namespace RepoGeral
 
         public static void Tick()
         {
-            Scene currentScene = SceneManager.GetActiveScene();
-            int activeHandle = currentScene.handle;
+            int activeHandle = SceneManager.GetActiveScene().handle;
             bool ready = Ready;
             // A scene change turns the area powers off and releases everything. Losing Ready
             // releases only on the first such tick, because wasReady stops ReleaseScene from

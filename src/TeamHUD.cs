@@ -340,8 +340,7 @@ internal static class TeamHUD
             {
                 PlayerAvatar player = players[index];
                 if (!HostTools.IsConnectedPlayer(player)) continue;
-                PhotonView photon = multiplayer ? player.GetComponent<PhotonView>() : null;
-                int actor = multiplayer ? photon.OwnerActorNr : player.GetInstanceID();
+                int actor = multiplayer ? player.GetComponent<PhotonView>().OwnerActorNr : player.GetInstanceID();
                 // The actor is recorded before the self filter, so a second avatar with the same
                 // owner is still skipped.
                 if (!countedActors.Add(actor) || (!showSelf.Value && player == PlayerAvatar.instance)) continue;
