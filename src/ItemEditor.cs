@@ -218,8 +218,8 @@ namespace RepoGeral
             }
             if(activeEdits.Count==0)return;
             bool tickBattery=Time.unscaledTime>=nextBattery;if(tickBattery)nextBattery=Time.unscaledTime+0.5f;
-            // The loop below may remove entries from activeEdits, so it walks a snapshot, and 192
-            // skips entries already removed in this pass.
+            // The loop below may remove entries from activeEdits, so it walks a snapshot, and the
+            // first check skips entries already removed in this pass.
             activeBuffer.Clear();activeBuffer.AddRange(activeEdits);
             foreach(EditedItem entry in activeBuffer)
             {
@@ -585,8 +585,7 @@ namespace RepoGeral
                 HudTheme.Hint("Atual: $ "+currentValue.ToString("N0",MoneyCulture)+(itemPrice?"":" · Inteiro: $ "+fullValue.ToString("N0",MoneyCulture)));
                 string valueBlock=ValueUnavailable(selected);bool valueEnabled=string.IsNullOrEmpty(valueBlock);
                 UnityEngine.GUILayout.BeginHorizontal();
-                // Enter is checked before the field is drawn. The apply runs after the row closes
-                // at 494.
+                // Enter is checked before the field is drawn. The apply runs after the row closes.
                 bool enter=ValueEnterPressed("RepoGeral_Text_ItemValor");
                 selected.ValueText=RuntimeSupport.TextField("ItemValor",selected.ValueText??"",18,UnityEngine.GUILayout.Width(180));
                 Button("Aplicar · Enter",delegate{ChangeValueText(selected.ValueText);},valueEnabled,true);
