@@ -131,12 +131,12 @@ namespace RepoGeral
             }
             motorBuffer.Clear();
             if (riding) {
-                PlayerController walk = PlayerController.instance; Rigidbody body = riding.GetComponent<Rigidbody>();
+                PlayerController controller = PlayerController.instance; Rigidbody body = riding.GetComponent<Rigidbody>();
                 Vector3 delta = RuntimeSupport.LocalPlayer.transform.position - riding.transform.position;
                 // Riding ends on a jump, on death, or when the player is more than 0.5 m below or
                 // 3.5 m above the cart pivot, or more than 1.5 m away horizontally.
-                if (!walk || !body || PlayerState.IsDead(RuntimeSupport.LocalPlayer) || delta.y < -.5f || delta.y > 3.5f || new Vector2(delta.x, delta.z).magnitude > 1.5f || SemiFunc.InputDown(InputKey.Jump)) riding = null;
-                else walk.OverridePlatformVelocity(body.linearVelocity);
+                if (!controller || !body || PlayerState.IsDead(RuntimeSupport.LocalPlayer) || delta.y < -.5f || delta.y > 3.5f || new Vector2(delta.x, delta.z).magnitude > 1.5f || SemiFunc.InputDown(InputKey.Jump)) riding = null;
+                else controller.OverridePlatformVelocity(body.linearVelocity);
             }
             // Checked after the motor and riding work, so an open chat or text field blocks only
             // shortcuts, not driving.
@@ -201,7 +201,7 @@ namespace RepoGeral
             point = Vector3.zero;
             // Aim 2.3 m behind the player, not at the player.
             if (m.Goal == Destination.Host && RuntimeSupport.LocalPlayer) point = RuntimeSupport.LocalPlayer.transform.position - RuntimeSupport.LocalPlayer.transform.forward * 2.3f;
-            else if (m.Goal == Destination.Extraction && m.Extraction) { var active = RuntimeSupport.Get<ExtractionPoint.State>(m.Extraction, "currentState"); if (active != ExtractionPoint.State.Idle && active != ExtractionPoint.State.Active) return false; point = m.Extraction.extractionArea ? m.Extraction.extractionArea.transform.position : m.Extraction.transform.position; }
+            else if (m.Goal == Destination.Extraction && m.Extraction) { var state = RuntimeSupport.Get<ExtractionPoint.State>(m.Extraction, "currentState"); if (state != ExtractionPoint.State.Idle && state != ExtractionPoint.State.Active) return false; point = m.Extraction.extractionArea ? m.Extraction.extractionArea.transform.position : m.Extraction.transform.position; }
             else if (m.Goal == Destination.Truck && LevelGenerator.Instance && LevelGenerator.Instance.LevelPathTruck) point = LevelGenerator.Instance.LevelPathTruck.transform.position;
             else return false; return true;
         }
@@ -335,7 +335,7 @@ namespace RepoGeral
         {
             // Up to 8 loose valuables within 6 m (36 = 6²), nearest first, stacked 0.25 m apart
             // from 0.3 m above the cargo area.
-            RuntimeSupport.RequireHost(); if (!Ready || !Usable(selected)) return; Transform special = RuntimeSupport.Get<Transform>(selected, "inCart"); if (!special) return;
+            RuntimeSupport.RequireHost(); if (!Ready || !Usable(selected)) return; Transform cargoArea = RuntimeSupport.Get<Transform>(selected, "inCart"); if (!cargoArea) return;
             HashSet<PhysGrabObject> inside = new HashSet<PhysGrabObject>(Contents(selected));
             PhysGrabObject[] objects = SceneObjectIndex.Population<ValuableObject>()
                 .Where(v => v && !RuntimeSupport.Get<bool>(v, "committedToExtraction"))
@@ -343,7 +343,7 @@ namespace RepoGeral
                 .Where(o => o && !o.dead && !inside.Contains(o) && o.rb && !o.rb.isKinematic && o.playerGrabbing.Count == 0 && (o.transform.position - selected.transform.position).sqrMagnitude < 36f)
                 .OrderBy(o => (o.transform.position - selected.transform.position).sqrMagnitude).Take(8).ToArray();
             InvalidateCargo(selected);
-            for (int i = 0; i < objects.Length; i++) { objects[i].OverrideIndestructible(2f); objects[i].Teleport(special.position + Vector3.up * (.3f + i * .25f), objects[i].transform.rotation); }
+            for (int i = 0; i < objects.Length; i++) { objects[i].OverrideIndestructible(2f); objects[i].Teleport(cargoArea.position + Vector3.up * (.3f + i * .25f), objects[i].transform.rotation); }
             status = objects.Length + " valores colocados no carrinho; confira o espaço disponível.";
         }
         public static bool LoadObjects(IEnumerable<PhysGrabObject> objects, out string reason)
@@ -351,7 +351,7 @@ namespace RepoGeral
             reason = "Entre na sua partida para carregar objetos."; if (!Ready || objects == null) return false;
             if (!Usable(selected)) selected = carts.Where(Usable).Where(c => (c.transform.position - RuntimeSupport.LocalPlayer.transform.position).sqrMagnitude <= 36f).OrderBy(c => (c.transform.position - RuntimeSupport.LocalPlayer.transform.position).sqrMagnitude).FirstOrDefault();
             if (!Usable(selected)) { reason = "Selecione um carrinho ou fique a até 6 m de um."; return false; }
-            Transform special = RuntimeSupport.Get<Transform>(selected, "inCart"); if (!special) { reason = "Este carrinho não tem área de carga disponível."; return false; }
+            Transform cargoArea = RuntimeSupport.Get<Transform>(selected, "inCart"); if (!cargoArea) { reason = "Este carrinho não tem área de carga disponível."; return false; }
             HashSet<PhysGrabObject> inside = new HashSet<PhysGrabObject>(Contents(selected)); int id = selected.GetInstanceID();
             // The slot count carries on for the same cart within 2 s, otherwise it restarts at the
             // number of objects already inside.
@@ -367,7 +367,7 @@ namespace RepoGeral
                 // Four slots per layer on a ±0.225 m square, with layers 0.35 m apart. Slot 5
                 // gives x = +0.225, y = 0.60, z = −0.225. Slots stop at 12, which is three layers.
                 int slot = nextLoadSlot++; Vector3 local = new Vector3(((slot % 2) - .5f) * .45f, .25f + (slot / 4) * .35f, ((slot / 2 % 2) - .5f) * .45f);
-                candidate.OverrideIndestructible(2f); candidate.Teleport(special.position + special.rotation * local, candidate.transform.rotation); inside.Add(candidate); loaded++; lastLoadAt = Time.unscaledTime;
+                candidate.OverrideIndestructible(2f); candidate.Teleport(cargoArea.position + cargoArea.rotation * local, candidate.transform.rotation); inside.Add(candidate); loaded++; lastLoadAt = Time.unscaledTime;
             }
             reason = loaded > 0 ? loaded + " objeto(s) carregado(s). Confira o espaço no carrinho." : "Nenhum objeto solto disponível, ou limite de 12 posições atingido.";
             status = reason; return loaded > 0;

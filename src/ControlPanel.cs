@@ -624,7 +624,7 @@ namespace RepoGeral
         /// The parameter is the current page. It comes back unchanged unless a result row is
         /// clicked.
         /// </summary>
-        static int Search(int query)
+        static int Search(int page)
         {
             EnsureSearchResults();
             // Read before the loop because CloseSearch clears searchQuery, and the tab choice
@@ -642,7 +642,7 @@ namespace RepoGeral
                 HudTheme.TextRaw(new Rect(row.x + 50, row.y, row.width - 62, row.height), L.T(Titles[candidate]) + "  ›", 17, HudTheme.White, false, TextAnchor.MiddleLeft);
                 if (GUI.Button(row, GUIContent.none, GUIStyle.none))
                 {
-                    query = candidate;
+                    page = candidate;
                     SelectSearchDestination(candidate, normalized); CloseSearch();
                     // The break is required: CloseSearch clears searchResults, and continuing the
                     // foreach over a changed list would throw.
@@ -656,7 +656,7 @@ namespace RepoGeral
                 HudTheme.Text(new Rect(414, 196, 804, 36), "Nada por aqui", 25, HudTheme.White, true);
                 HudTheme.Text(new Rect(414, 244, 804, 46), "Tente outra palavra: aparência, itens, entradas ou carrinho.", 17, HudTheme.Muted);
             }
-            return query;
+            return page;
         }
 
         /// <summary>

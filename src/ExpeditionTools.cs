@@ -451,14 +451,14 @@ namespace RepoGeral
             var value = obj ? obj.GetComponent<ValuableObject>() : null;
             if (!obj || obj.dead || !value || !RuntimeSupport.Get<bool>(value,"dollarValueSet"))
                 throw new InvalidOperationException("Segure um objeto valioso com valor já definido pelo jogo.");
-            float euros = RuntimeSupport.Get<float>(value,"dollarValueCurrent");
-            if (!Finite(euros) || euros <= 0f)
+            float dollars = RuntimeSupport.Get<float>(value,"dollarValueCurrent");
+            if (!Finite(dollars) || dollars <= 0f)
                 throw new InvalidOperationException("O valor do objeto ainda não está disponível.");
             if (FlightTools.Flying || FlightTools.ThroughWalls)
                 throw new InvalidOperationException("Desligue o voo antes de acompanhar este transporte.");
             carried = obj;
             carriedValue = value;
-            carriedInitial = euros;
+            carriedInitial = dollars;
             carriedDistance = 0f;
             carryPosition = RuntimeSupport.LocalPlayer.transform.position;
             carryObjectPosition = obj.transform.position;

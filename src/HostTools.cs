@@ -749,11 +749,11 @@ namespace RepoGeral
             // any jump that targeted the call now pushes the grabber first. It is inserted
             // directly before the call, so the grabber is the last argument, matching
             // ObjectRaycast's trailing parameter.
-            var callee = new CodeInstruction(OpCodes.Ldarg_0) { labels = call.labels, blocks = call.blocks };
+            var loadGrabber = new CodeInstruction(OpCodes.Ldarg_0) { labels = call.labels, blocks = call.blocks };
             call.labels = new List<System.Reflection.Emit.Label>();
             call.blocks = new List<ExceptionBlock>();
             call.operand = AccessTools.Method(typeof(HostTools), "ObjectRaycast");
-            code.Insert(rayCalls[0], callee);
+            code.Insert(rayCalls[0], loadGrabber);
             return code;
         }
         static IEnumerable<CodeInstruction> ExtendReleaseCheck(IEnumerable<CodeInstruction> instructions)

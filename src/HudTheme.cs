@@ -262,7 +262,7 @@ namespace RepoGeral
             if (!useCompactTextures || compactTextureLimit <= 0 || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null || !SystemInfo.SupportsRenderTextureFormat(RenderTextureFormat.ARGB32) || Math.Max(t.width, t.height) <= compactTextureLimit)
                 return t;
             Texture2D compact = null;
-            RenderTexture compat = null;
+            RenderTexture renderTexture = null;
             RenderTexture previous = RenderTexture.active;
             bool srgb = GL.sRGBWrite;
             try
@@ -271,13 +271,13 @@ namespace RepoGeral
                 // Each side is at least 1.
                 float scale = (float)compactTextureLimit / Math.Max(t.width, t.height);
                 int width = Mathf.Max(1, Mathf.RoundToInt(t.width * scale)), height = Mathf.Max(1, Mathf.RoundToInt(t.height * scale));
-                compat = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-                compat.filterMode = FilterMode.Bilinear;
+                renderTexture = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+                renderTexture.filterMode = FilterMode.Bilinear;
                 // sRGB writes are on only in linear colour space. The previous setting is restored
                 // in finally.
                 GL.sRGBWrite = QualitySettings.activeColorSpace == ColorSpace.Linear;
-                Graphics.Blit(t, compat);
-                RenderTexture.active = compat;
+                Graphics.Blit(t, renderTexture);
+                RenderTexture.active = renderTexture;
                 compact = new Texture2D(width, height, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, filterMode = t.filterMode, wrapMode = t.wrapMode };
                 compact.ReadPixels(new Rect(0f, 0f, width, height), 0, 0, false);
                 // Passing makeNoLongerReadable frees the CPU copy of the pixels. The source is
@@ -300,7 +300,7 @@ namespace RepoGeral
                 // sRGB state are the same as before the call.
                 RenderTexture.active = previous;
                 GL.sRGBWrite = srgb;
-                if (compat) RenderTexture.ReleaseTemporary(compat);
+                if (renderTexture) RenderTexture.ReleaseTemporary(renderTexture);
             }
         }
 

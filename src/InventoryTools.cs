@@ -221,7 +221,7 @@ namespace RepoGeral
             nextScan = Time.unscaledTime + .5f;
             if (RuntimeSupport.IsHost && keepBetweenStages.Value && pending.Count > 0)
             {
-                var queue = RuntimeSupport.Find<ItemAttributes>();
+                var sceneItems = RuntimeSupport.Find<ItemAttributes>();
                 // Iterates over a copy because entries are removed from pending inside the loop.
                 foreach (var pair in pending.ToArray())
                 {
@@ -244,7 +244,7 @@ namespace RepoGeral
                     // Equips only when exactly one item has the remembered instanceName. With zero
                     // or several matches the entry stays pending until a later scan or the
                     // deadline.
-                    var matches = queue.Where(a => a && RuntimeSupport.Get<string>(a, "instanceName") == pair.Value).ToArray();
+                    var matches = sceneItems.Where(a => a && RuntimeSupport.Get<string>(a, "instanceName") == pair.Value).ToArray();
                     if (matches.Length != 1) continue;
                     var equippable = matches[0].GetComponent<ItemEquippable>();
                     if (!equippable) { pending.Remove(pair.Key); continue; }

@@ -491,33 +491,33 @@ namespace RepoGeral
             if(!string.IsNullOrEmpty(unavailable))throw new InvalidOperationException(unavailable);
             if(float.IsNaN(value)||float.IsInfinity(value)||value<1f||value>1000000f)throw new ArgumentException("Informe um valor inteiro entre 1 e 1.000.000.");
             if(round)value=Mathf.Round(value);
-            bool item_=item.Valuable==null;
+            bool itemPrice=item.Valuable==null;
             // Item prices must be whole thousands: 3,000 is sent as 3, while 2,500 is rejected.
-            if(item_&&value%1000f!=0f)throw new ArgumentException("Preços de itens usam milhares: digite 1.000, 2.000, 3.000…");
+            if(itemPrice&&value%1000f!=0f)throw new ArgumentException("Preços de itens usam milhares: digite 1.000, 2.000, 3.000…");
             float before=ReadValue(item),beforeFull=ReadValue(item,true);
             // Does nothing when both current and full value already equal the target, so no RPC is
             // sent.
             if(Mathf.Abs(before-value)<0.01f&&Mathf.Abs(beforeFull-value)<0.01f){status="Este objeto já está em $ "+value.ToString("N0",MoneyCulture)+".";return;}
-            Component target=item_?(Component)item.Attributes:item.Valuable;
+            Component target=itemPrice?(Component)item.Attributes:item.Valuable;
             if(SemiFunc.IsMultiplayer())
             {
                 PhotonView photonView=target.GetComponent<PhotonView>();
                 if(photonView==null||photonView.ViewID==0)throw new InvalidOperationException("O objeto ainda não está pronto na rede.");
-                if(item_)photonView.RPC("GetValueRPC",RpcTarget.All,Mathf.RoundToInt(value/1000f));
+                if(itemPrice)photonView.RPC("GetValueRPC",RpcTarget.All,Mathf.RoundToInt(value/1000f));
                 else photonView.RPC("DollarValueSetRPC",RpcTarget.All,value);
             }
-            else if(item_)item.Attributes.GetValueRPC(Mathf.RoundToInt(value/1000f));
+            else if(itemPrice)item.Attributes.GetValueRPC(Mathf.RoundToInt(value/1000f));
             else item.Valuable.DollarValueSetRPC(value);
             // Reads the local copy back to confirm the value took effect. Delivery to other
             // clients is not checked.
             float after=ReadValue(item),afterFull=ReadValue(item,true);
             if(Mathf.Abs(after-value)>0.01f||Mathf.Abs(afterFull-value)>0.01f)throw new InvalidOperationException("O jogo não confirmou esse valor. Selecione o objeto novamente e tente aplicar.");
             item.ValueText=Mathf.RoundToInt(value).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            status=(item_?"Preço":"Valor")+" aplicado: $ "+after.ToString("N0",MoneyCulture)+".";
-            if(log!=null)log.LogInfo("Editor de objetos: "+(item_?"preço":"valor")+" confirmado localmente; antes="+before.ToString(System.Globalization.CultureInfo.InvariantCulture)+"; depois="+after.ToString(System.Globalization.CultureInfo.InvariantCulture)+"; envioNativo="+SemiFunc.IsMultiplayer().ToString()+". Entrega remota não confirmada.");
+            status=(itemPrice?"Preço":"Valor")+" aplicado: $ "+after.ToString("N0",MoneyCulture)+".";
+            if(log!=null)log.LogInfo("Editor de objetos: "+(itemPrice?"preço":"valor")+" confirmado localmente; antes="+before.ToString(System.Globalization.CultureInfo.InvariantCulture)+"; depois="+after.ToString(System.Globalization.CultureInfo.InvariantCulture)+"; envioNativo="+SemiFunc.IsMultiplayer().ToString()+". Entrega remota não confirmada.");
             // Shop items also need the purchase total recalculated. If that fails, the new price
             // stays applied and only the status warns.
-            if(item_&&(bool)ItemShop.GetValue(item.Attributes)&&ShopManager.instance!=null&&PunManager.instance!=null)
+            if(itemPrice&&(bool)ItemShop.GetValue(item.Attributes)&&ShopManager.instance!=null&&PunManager.instance!=null)
             {
                 try{SemiFunc.ShopUpdateCost();}
                 catch(Exception problem)

@@ -260,10 +260,10 @@ namespace RepoGeral {
                     if (StableHostScene() || activeDrain) {
                         // Extraction holds back world data only outside a transition, where the
                         // outro path takes over.
-                        bool openTransition = !activeDrain && ExtractionTransactionActive(CurrentExtractionPoints());
+                        bool extractionTransaction = !activeDrain && ExtractionTransactionActive(CurrentExtractionPoints());
                         // A post-Start retry, when made, takes the whole tick instead of normal
                         // processing.
-                        if (!TryConfirmPostStart() && pending.Count > 0) ProcessPending(openTransition);
+                        if (!TryConfirmPostStart() && pending.Count > 0) ProcessPending(extractionTransaction);
                     }
                 }
             }

@@ -455,8 +455,8 @@ namespace RepoGeral
             bool selected = spanish == IsSpanish;
             // True when the mouse is over the button and the GUI is enabled; it only selects the
             // hover colour.
-            bool enabled = GUI.enabled && rect.Contains(Event.current.mousePosition);
-            HudTheme.Box(rect, selected ? HudTheme.Orange : enabled ? HudTheme.Hover : HudTheme.Card);
+            bool hovered = GUI.enabled && rect.Contains(Event.current.mousePosition);
+            HudTheme.Box(rect, selected ? HudTheme.Orange : hovered ? HudTheme.Hover : HudTheme.Card);
             // 33×22 keeps the 3:2 ratio of the 48×32 texture, centred vertically, e.g. a 56 px
             // high button puts the flag 17 px down.
             Rect flag = new Rect(rect.x + 14f, rect.y + (rect.height - 22f) / 2f, 33f, 22f);

@@ -173,7 +173,7 @@ namespace RepoGeral
             {
                 // A client that is no longer host counts as a failed cleanup, which blocks the
                 // room.
-                bool cached = Host;
+                bool cleared = Host;
                 if (Host)
                 {
                     try
@@ -183,15 +183,15 @@ namespace RepoGeral
                         // Sent through the client directly, not through the patched
                         // RaiseEventInternal, so the tag prefix never sees it. False means it was
                         // not queued.
-                        cached = PhotonNetwork.NetworkingClient.OpRaiseEvent(200, tombstone, options, SendOptions.SendReliable);
+                        cleared = PhotonNetwork.NetworkingClient.OpRaiseEvent(200, tombstone, options, SendOptions.SendReliable);
                     }
                     catch (Exception exception)
                     {
-                        cached = false;
+                        cleared = false;
                         if (log != null) log.LogWarning("Limpeza do histórico nativo de objetos: " + exception.Message);
                     }
                 }
-                if (!cached)
+                if (!cleared)
                 {
                     // Without a removed cache, no further capture is allowed in this room.
                     cleanupFailedRoom = capturedRoom;

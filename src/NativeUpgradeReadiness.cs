@@ -63,9 +63,7 @@ namespace RepoGeral
                     typeof(PlayerAvatar),
                     "UpdateMyPlayerVoiceChat",
                     new[] { typeof(int), typeof(PhotonMessageInfo) });
-                // This local, named scene, holds the LevelGenerator.Start method and hides the
-                // static scene handle field for the rest of this method.
-                var scene = AccessTools.Method(
+                var levelStart = AccessTools.Method(
                     typeof(LevelGenerator), "Start");
                 // Every hook and field is checked before any patch is applied. A missing or
                 // changed signature leaves the feature unavailable rather than half patched.
@@ -75,7 +73,7 @@ namespace RepoGeral
                     || grabberStart.ReturnType != typeof(IEnumerator)
                     || voice == null
                     || !voice.IsDefined(typeof(PunRPC), true)
-                    || movement == null || scene == null)
+                    || movement == null || levelStart == null)
                 {
                     throw new MissingMethodException(
                         "Contrato de inicialização das melhorias indisponível.");
@@ -105,7 +103,7 @@ namespace RepoGeral
                     postfix: new HarmonyMethod(typeof(NativeUpgradeReadiness),
                         nameof(ObserveMovement)));
                 harmony.Patch(
-                    scene, prefix: new HarmonyMethod(typeof(NativeUpgradeReadiness),
+                    levelStart, prefix: new HarmonyMethod(typeof(NativeUpgradeReadiness),
                         nameof(BeginScene)));
                 available = true;
             }

@@ -399,11 +399,11 @@ internal static class SkinCopy
     private static Appearance Capture(PlayerCosmetics cosmetics)
     {
         if (Colors.GetValue(cosmetics) is not int[] colors ||
-            Equipped.GetValue(cosmetics) is not List<int> cosmetics2)
+            Equipped.GetValue(cosmetics) is not List<int> equipped)
             throw new InvalidOperationException("A aparência ainda está carregando.");
         // Both lists are cloned so that later edits to the result cannot change the component's
         // live data.
-        return new Appearance { Colors = (int[])colors.Clone(), Cosmetics = new List<int>(cosmetics2) };
+        return new Appearance { Colors = (int[])colors.Clone(), Cosmetics = new List<int>(equipped) };
     }
     private static bool NativeCosmetics(List<int> values)
     {

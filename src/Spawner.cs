@@ -305,8 +305,8 @@ namespace RepoGeral
             Event current = Event.current;
             if (current.type == EventType.KeyDown && GUIUtility.keyboardControl == keyboardControl && visible.Length > 0)
             {
-                int current0 = Array.IndexOf(visible, selectedEntry);
-                int next = current0 < 0 ? 0 : current0;
+                int selectedIndex = Array.IndexOf(visible, selectedEntry);
+                int next = selectedIndex < 0 ? 0 : selectedIndex;
                 switch (current.keyCode)
                 {
                     case KeyCode.UpArrow: next = Mathf.Max(0, next - 1); break;

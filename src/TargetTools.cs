@@ -495,7 +495,7 @@ namespace RepoGeral
             if (!Ready)
                 return;
             Vector3 center = RuntimeSupport.LocalPlayer.transform.position + Vector3.up;
-            int force = 0;
+            int repelled = 0;
             foreach (PhysGrabObject obj in RuntimeSupport.Find<PhysGrabObject>())
             {
                 if (!Usable(obj) || obj.rb.isKinematic || obj.playerGrabbing.Count > 0) continue;
@@ -512,9 +512,9 @@ namespace RepoGeral
                 // for 1 s so the kick can carry them.
                 obj.rb.AddForce((delta.normalized + Vector3.up * 0.2f) * power.Value, ForceMode.VelocityChange);
                 obj.NetworkTrackerOverride(1f);
-                force++;
+                repelled++;
             }
-            status = force + " corpos repelidos; impactos usam o dano normal do jogo.";
+            status = repelled + " corpos repelidos; impactos usam o dano normal do jogo.";
         }
 
         public static void AddSelectedToOrbit()

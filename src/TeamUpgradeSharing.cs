@@ -170,12 +170,12 @@ namespace RepoGeral
             if (groups == null || !groups.ContainsKey(HostTools.UpgradeFields[0])) return false;
             Dictionary<string, int> values;
             if (!groups.TryGetValue(TotalsGroup, out values)) groups.Add(TotalsGroup, values = new Dictionary<string, int>());
-            Dictionary<string, int> reserved;
-            if (!groups.TryGetValue(ReceiptsGroup, out reserved)) groups.Add(ReceiptsGroup, reserved = new Dictionary<string, int>());
-            if (values == null || reserved == null) throw new InvalidOperationException("Histórico de melhorias inválido.");
+            Dictionary<string, int> receiptValues;
+            if (!groups.TryGetValue(ReceiptsGroup, out receiptValues)) groups.Add(ReceiptsGroup, receiptValues = new Dictionary<string, int>());
+            if (values == null || receiptValues == null) throw new InvalidOperationException("Histórico de melhorias inválido.");
             // Validation runs only when the manager or either group dictionary instance changed,
             // such as after a load replaced them. Otherwise the cached references are reused.
-            if (ledgerOwner != manager || !ReferenceEquals(totals, values) || !ReferenceEquals(receipts, reserved))
+            if (ledgerOwner != manager || !ReferenceEquals(totals, values) || !ReferenceEquals(receipts, receiptValues))
             {
                 var memberIds = new HashSet<string>(StringComparer.Ordinal);
                 bool anyGain = false;
@@ -183,7 +183,7 @@ namespace RepoGeral
                 {
                     // Receipt keys must be "id|index", with index inside UpgradeKeys, or the
                     // membership marker "id|m". Every value must stay between 0 and MaximumTotal.
-                    foreach (var receipt in reserved)
+                    foreach (var receipt in receiptValues)
                     {
                         if (receipt.Value < 0 || receipt.Value > MaximumTotal)
                             throw new InvalidOperationException("Recibo de melhoria fora da faixa.");
@@ -208,7 +208,7 @@ namespace RepoGeral
                     // This pass runs only after the first loop checked every index. The "m" marker
                     // fails TryParse and is skipped. No receipt may exceed the campaign total for
                     // its attribute.
-                    foreach (var receipt in reserved)
+                    foreach (var receipt in receiptValues)
                     {
                         int split = receipt.Key.LastIndexOf('|');
                         int index;
@@ -222,7 +222,7 @@ namespace RepoGeral
                 catch { ledgerInvalid = true; throw; }
                 // Caches are assigned only after the whole ledger passed, so a partly checked
                 // ledger is never used.
-                ledgerOwner = manager; totals = values; receipts = reserved;
+                ledgerOwner = manager; totals = values; receipts = receiptValues;
                 members.Clear();
                 receiptKeys.Clear();
                 foreach (string id in memberIds) members.Add(id);
@@ -449,11 +449,11 @@ namespace RepoGeral
         {
             HudTheme.BeginCard();
             HudTheme.Section("Como as compras beneficiam a equipe", "A regra vale quando o consumível é usado.");
-            bool enabled = GUI.enabled;
-            GUI.enabled = enabled && RuntimeSupport.IsHost && available;
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && RuntimeSupport.IsHost && available;
             int chosen;
             try { chosen = HudTheme.Tabs(SharingEnabled ? 0 : 1, PurchasePolicies); }
-            finally { GUI.enabled = enabled; }
+            finally { GUI.enabled = wasEnabled; }
             if (RuntimeSupport.IsHost && available && chosen != (SharingEnabled ? 0 : 1))
                 RuntimeSupport.Safe(() => SetSharing(chosen == 0));
             if (!RuntimeSupport.IsHost) HudTheme.Hint("O anfitrião escolhe esta regra.");

@@ -313,7 +313,7 @@ namespace RepoGeral
             int next = GUILayout.SelectionGrid(attribute, L.A(Attributes), 3); if (next != attribute) { attribute = next; confirm = null; }
             GUILayout.Label(L.T("Quantidade · 1 a 100 níveis"));
             GUILayout.BeginHorizontal(); HudTheme.Button("−", () => SetQuantity(Math.Max(1, quantity - 1)), true, false, false);
-            string next2 = RuntimeSupport.TextField("quantidadeBonusIndividual", quantityText, 3); if (next2 != quantityText) { quantityText = next2; confirm = null; }
+            string nextText = RuntimeSupport.TextField("quantidadeBonusIndividual", quantityText, 3); if (nextText != quantityText) { quantityText = nextText; confirm = null; }
             HudTheme.Button("+", () => SetQuantity(Math.Min(100, quantity + 1)), true, false, false); GUILayout.EndHorizontal();
             // Typed text updates quantity only when it parses to 1–100; otherwise the old value
             // stays and the grant button is disabled.

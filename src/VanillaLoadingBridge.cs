@@ -243,7 +243,7 @@ namespace RepoGeral
             var peerView = peerAvatar.GetComponent<PhotonView>();
             if (peerView == null || peerView.OwnerActorNr != peer.ActorNumber || peerView.Owner != peer)
                 return false;
-            var viewsByActor = new Dictionary<int, PlayerAvatar>();
+            var avatarsByActor = new Dictionary<int, PlayerAvatar>();
             int count = 0;
             foreach (PlayerAvatar avatar in acknowledged)
             {
@@ -257,9 +257,9 @@ namespace RepoGeral
                 PhotonView view = avatar.GetComponent<PhotonView>();
                 // Two acknowledged avatars with the same owner would make the per-player match
                 // ambiguous, so the whole list is rejected.
-                if (view == null || viewsByActor.ContainsKey(view.OwnerActorNr))
+                if (view == null || avatarsByActor.ContainsKey(view.OwnerActorNr))
                     return false;
-                viewsByActor.Add(view.OwnerActorNr, avatar);
+                avatarsByActor.Add(view.OwnerActorNr, avatar);
             }
 
             views = new List<ViewSnapshot>();
@@ -275,7 +275,7 @@ namespace RepoGeral
                 }
                 if (player == peer)
                     continue;
-                if (!viewsByActor.TryGetValue(player.ActorNumber, out PlayerAvatar avatar)
+                if (!avatarsByActor.TryGetValue(player.ActorNumber, out PlayerAvatar avatar)
                     || avatar == null || !roster.TryGetValue(player.ActorNumber, out PlayerAvatar authoritative)
                     || authoritative != avatar || avatar.gameObject.scene != scene
                     || !RuntimeSupport.Get<bool>(avatar, CompletedField))

@@ -104,12 +104,12 @@ namespace RepoGeral
             mapHarmony.Patch(AccessTools.Method(typeof(Map), nameof(Map.AddValuable)), prefix: new HarmonyMethod(typeof(VisualTools), nameof(BeforeMapValuable)));
             try
             {
-                var draw = AccessTools.DeclaredMethod(typeof(MapValuable), "Start", Type.EmptyTypes);
+                var start = AccessTools.DeclaredMethod(typeof(MapValuable), "Start", Type.EmptyTypes);
                 // A missing or non-void Start is treated as a failure, so the lifecycle hooks are
                 // skipped and the scan-based fallback is used. The AddValuable prefix above is
                 // installed either way.
-                if (draw == null || draw.ReturnType != typeof(void)) throw new MissingMethodException(nameof(MapValuable), "Start");
-                mapHarmony.Patch(draw, prefix: new HarmonyMethod(typeof(VisualTools), nameof(MapMarkerStarted)));
+                if (start == null || start.ReturnType != typeof(void)) throw new MissingMethodException(nameof(MapValuable), "Start");
+                mapHarmony.Patch(start, prefix: new HarmonyMethod(typeof(VisualTools), nameof(MapMarkerStarted)));
                 // The postfix is installed only after the Start hook has succeeded, so
                 // mapLifecycleAvailable is true only when both hooks are in place.
                 mapHarmony.Patch(AccessTools.Method(typeof(Map), nameof(Map.AddValuable)), postfix: new HarmonyMethod(typeof(VisualTools), nameof(AfterMapValuable)));
